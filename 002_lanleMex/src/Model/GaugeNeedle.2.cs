@@ -1,0 +1,29 @@
+using System.Drawing;
+using _lanleMex.Charts;
+
+namespace _lanleMex.Model
+{
+    /// <summary>
+    /// Settings for a gauge needle's color, radius and dot size.
+    /// </summary>
+    public class GaugeNeedle
+    {
+        /// <summary>
+        /// Gets or sets radial line point radius.
+        /// </summary>
+        /// <value>The radius.</value>
+        public float Radius { get; set; }
+
+        /// <summary>
+        /// Gets or sets thesize of the needle dot.
+        /// </summary>
+        /// <value>The size.</value>
+        public Color Color { get; set; } 
+
+        /// <summary>
+        /// Gets or sets the size of the needle dot.
+        /// </summary>
+        /// <value>The size.</value>
+        public float Size { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace _velreRia.Services
+{
+    /// <summary>
+    /// Gives the platform folder for app files.
+    /// </summary>
+    public interface IFileService
+    {
+        string GetStorageFolderPath();
+    }
+}

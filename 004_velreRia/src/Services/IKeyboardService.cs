@@ -1,0 +1,10 @@
+namespace _velreRia.Services
+{
+    /// <summary>
+    /// Closes the on-screen keyboard.
+    /// </summary>
+    public interface IKeyboardService
+    {
+        void HideKeyboard();
+    }
+}

@@ -1,0 +1,11 @@
+namespace _velreRia.Views
+{
+    /// <summary>
+    /// How a validation error is displayed.
+    /// </summary>
+    public enum ErrorDisplay
+    {
+        Underline,
+        None
+    }
+}
