@@ -8,7 +8,7 @@ using _123Helpers;
 
 #endregion
 
-namespace _zenteRo
+namespace _123Connection
 {
 	/// <summary>
 	/// Runs one text command over a DeviceConnection and reports the outcome once through the

@@ -8,7 +8,7 @@ using _123Helpers;
 
 #endregion
 
-namespace _zenteRo
+namespace _123Connection
 {
 	/// <summary>
 	/// Base for a BlueRadios link. It defines the service and characteristic ids, byte queues and

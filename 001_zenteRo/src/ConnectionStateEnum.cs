@@ -1,4 +1,4 @@
-namespace _zenteRo
+namespace _123Connection
 {
 	public enum ConnectionStateEnum
 	{

@@ -5,7 +5,7 @@ using _123Helpers;
 
 #endregion
 
-namespace _zenteRo
+namespace _123Connection
 {
 	/// <summary>
 	/// A discovered device as shown in the UI, with bindable properties and its connection.

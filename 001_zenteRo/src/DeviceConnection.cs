@@ -10,7 +10,7 @@ using _123Helpers;
 
 #endregion
 
-namespace _zenteRo
+namespace _123Connection
 {
 	// ReSharper disable once ClassWithVirtualMembersNeverInherited.Global
 	// ReSharper disable once ConvertPropertyToExpressionBody
@@ -193,7 +193,7 @@ namespace _zenteRo
 			AttemptConnectDevice = device;
 		}
 
-		public virtual void Disconnect(Device device, bool hardDisconnect, Action onDisconnected)
+		public virtual void Disconnect(Device device, bool hardDisconnect = false, Action onDisconnected = null)
 		{
 
 		}

@@ -1,4 +1,4 @@
-namespace _zenteRo
+namespace _123Connection
 {
 	/// <summary>
 	/// Fields taken from advertisement manufacturer data. DeviceType defaults to Unknown.

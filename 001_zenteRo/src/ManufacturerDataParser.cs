@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-namespace _zenteRo
+namespace _123Connection
 {
 	/// <summary>
 	/// Parses the OEM Data from a device's Scan Record

@@ -1,5 +1,5 @@
 using System;
-namespace _zenteRo
+namespace _123Connection
 {
 	/// <summary>
 	/// Global Unique IDentifiers that are Raytac specific

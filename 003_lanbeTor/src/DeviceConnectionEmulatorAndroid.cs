@@ -16,7 +16,7 @@ namespace _lanbeTor
 
         public DeviceConnectionEmulatorAndroid()
         {
-            State = ConnectionStateEnum.Disconnected;
+            State = ConnectionStateEnum.PoweredOn;
             IsEmulator = true;
 
             // Created stopped, so nothing fires until StartDiscovering arms it.

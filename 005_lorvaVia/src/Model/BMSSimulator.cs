@@ -1,4 +1,4 @@
-using _zenteRo;
+using _123Connection;
 using _velleRix;
 using _lorvaVia.Service;
 using System;

@@ -1,4 +1,4 @@
-using _zenteRo;
+using _123Connection;
 using _lorvaVia.Model;
 using System;
 using System.Collections.Generic;
