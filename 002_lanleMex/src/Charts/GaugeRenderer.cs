@@ -342,9 +342,9 @@ namespace _lanleMex.Charts
 						{
 							for (int j = 0; j < (scale.MinorTickCount + 1); j++)
 							{
-								// Angles that fall exactly on a major tick give a remainder of
-								// zero and are skipped so minor ticks do not overdraw major ones.
-								if (angle % degreeStep > 0)
+								// The first angle of each interval falls on a major tick and is
+								// skipped so minor ticks do not overdraw major ones.
+								if (j > 0)
 								{
 									float x1 = _centerX + rad * (float)Math.Cos(ToRadians(angle));
 									float y1 = _centerY + rad * (float)Math.Sin(ToRadians(angle));

@@ -13,16 +13,6 @@ namespace _lanleMex.Model
         Circle
     }
 
-    /// <summary>
-    /// Where tick marks sit relative to the axis line.
-    /// </summary>
-    public enum TickMarkPosition
-    {
-        None,
-        Inside,
-        Outside
-    }
-
     public enum LineMode
     {
         None,

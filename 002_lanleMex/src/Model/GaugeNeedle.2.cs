@@ -6,14 +6,8 @@ namespace _lanleMex.Model
     /// <summary>
     /// Settings for a gauge needle's color, radius and dot size.
     /// </summary>
-    public class GaugeNeedle
+    public partial class GaugeNeedle
     {
-        /// <summary>
-        /// Gets or sets radial line point radius.
-        /// </summary>
-        /// <value>The radius.</value>
-        public float Radius { get; set; }
-
         /// <summary>
         /// Gets or sets thesize of the needle dot.
         /// </summary>

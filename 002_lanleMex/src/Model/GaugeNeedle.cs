@@ -5,7 +5,7 @@ namespace _lanleMex.Model
     /// <summary>
     /// The needle of a gauge chart.
     /// </summary>
-    public class GaugeNeedle
+    public partial class GaugeNeedle
     {
         /// <summary>
         /// Gets or sets the radius of the central origin of the needle.

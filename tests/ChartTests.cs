@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using System.Drawing;
+using _lanleMex.Charts;
+using _lanleMex.Model;
+using _lanleMex.Views;
+using SkiaSharp;
+using Xunit;
+using Rectangle = Xamarin.Forms.Rectangle;
+
+namespace lorvaVia.Tests
+{
+	public class ChartTests
+	{
+		static GridStyle Grid(params string[] texts) => new GridStyle
+		{
+			LineColor = Color.FromArgb(60, 60, 60),
+			LineWidth = 1,
+			TickMark = new TickMark { LineWidth = 2, Length = 10, Color = Color.Gray },
+			TickStyle = new LabelStyle { TextColor = Color.White, TextSize = 14, Align = TextAlign.Center },
+			TickTexts = new List<string>(texts),
+			Label = new ChartLabel { TextSize = 20, Align = TextAlign.Center, Orientation = TextOrientation.Vertical, Text = "SoC" }
+		};
+
+		[Fact]
+		public void ChartViewDrawsTheLineChartSeriesInsideTheArea()
+		{
+			var chart = new LineChart
+			{
+				Padding = 20,
+				XAxis = new Axis(AxisPosition.X, 0, 168, 24, 50, Color.White) { MajorGrid = Grid("-7d", "now") },
+				YAxis = new Axis(AxisPosition.Y, 0, 100, 25, 40, Color.White) { MajorGrid = Grid("0%", "25%", "50%", "75%", "100%") },
+				BackgroundColor = Color.Black,
+				AreaBackgroundColor = Color.FromArgb(66, 66, 66),
+				Series = new DataPointSeries { LineColor = Color.FromArgb(0, 255, 0) }
+			};
+			chart.Series.AddPoint(0, 60);
+			chart.Series.AddPoint(168, 60);
+			var view = new ChartView();
+			view.Layout(new Rectangle(0, 0, 350, 200));
+			SKBitmap drawn = null;
+			view.PaintSurface += (sender, e) => drawn = SKBitmap.FromImage(e.Surface.Snapshot());
+
+			view.Chart = chart;
+
+			// The area spans x 60..330 and y 20..130, so 60 % lies at y 64.
+			Assert.NotNull(drawn);
+			Assert.Equal(new SKColor(0, 255, 0), drawn.GetPixel(200, 64));
+			Assert.Equal(new SKColor(66, 66, 66), drawn.GetPixel(200, 100));
+			Assert.Equal(SKColors.Black, drawn.GetPixel(5, 5));
+		}
+	}
+}
