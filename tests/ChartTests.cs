@@ -1,9 +1,11 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Drawing;
 using _lanleMex.Charts;
 using _lanleMex.Model;
 using _lanleMex.Views;
 using SkiaSharp;
+using Android.App;
 using Xunit;
 using Rectangle = Xamarin.Forms.Rectangle;
 
@@ -47,6 +49,65 @@ namespace lorvaVia.Tests
 			Assert.Equal(new SKColor(0, 255, 0), drawn.GetPixel(200, 64));
 			Assert.Equal(new SKColor(66, 66, 66), drawn.GetPixel(200, 100));
 			Assert.Equal(SKColors.Black, drawn.GetPixel(5, 5));
+		}
+
+		static SKBitmap Draw(SkiaSharp.Views.Forms.SKCanvasView view, System.Action show)
+		{
+			FormsHost.Start();
+			SKBitmap drawn = null;
+			MainLoop.Main.Invoke(() =>
+			{
+				view.Layout(new Rectangle(0, 0, 400, 400));
+				view.PaintSurface += (sender, e) => drawn = SKBitmap.FromImage(e.Surface.Snapshot());
+				show();
+			});
+			Assert.True(Wait.Until(() => drawn != null));
+			return drawn;
+		}
+
+		[Fact]
+		public void GaugeViewDrawsTheNeedleWhereTheValuePoints()
+		{
+			var red = Color.FromArgb(255, 0, 0);
+			var scale = new GaugeScale
+			{
+				Key = "soc",
+				MinDisplayValue = 0,
+				MaxDisplayValue = 100,
+				MajorTickInterval = 25,
+				MajorTick = new GaugeTick { Length = 12, Radius = 180, Thickness = 3 },
+				MinorTick = new GaugeTick { Length = 6, Radius = 180, Thickness = 1 },
+				TickLabels = new float[] { 0, 50, 100 },
+				TickLabelRadius = 140,
+				TickFontSource = "Resources.Fonts.digital7monoitalic.ttf",
+				Needle = new GaugeNeedle { Radius = 120, StartColor = red, EndColor = red },
+				CurrentDisplayValue = 50
+			};
+			var gauge = new Gauge
+			{
+				ResourcesAssembly = typeof(Gauge).Assembly,
+				BackgroundColor = Color.Black,
+				KnobSvg = "<svg xmlns='http://www.w3.org/2000/svg' width='10' height='10'><circle cx='5' cy='5' r='5' fill='gray'/></svg>",
+				Scales = { scale }
+			};
+			var view = new GaugeView();
+
+			var drawn = Draw(view, () => view.Gauge = gauge);
+
+			// Half of the 225..135 degree sweep points straight up from the centre.
+			Assert.Equal(SKColors.Red, drawn.GetPixel(200, 110));
+			Assert.NotEqual(SKColors.Red, drawn.GetPixel(110, 200));
+		}
+
+		[Fact]
+		public void SegmentViewDrawsTheValueInItsFont()
+		{
+			var segment = new SegmentModel { ResourcesAssembly = typeof(SegmentModel).Assembly, Value = 42, FontSize = 120, Top = 200, ForegroundColor = Color.White };
+			var view = new SegmentView();
+
+			var drawn = Draw(view, () => view.Segment = segment);
+
+			Assert.Contains(SKColors.White, drawn.Pixels);
 		}
 	}
 }

@@ -21,8 +21,8 @@ namespace _velreRia
             // before any page is constructed.
             Style = SharedStyles.GetStyle(SharedStylesEnum.ContentPage);
 
-            Page.SetUseSafeArea(On<Xamarin.Forms.PlatformConfiguration.iOS>(), true);
-            Page.SetLargeTitleDisplay(On<Xamarin.Forms.PlatformConfiguration.iOS>(), LargeTitleDisplayMode.Always);
+            Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(On<Xamarin.Forms.PlatformConfiguration.iOS>(), true);
+            Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetLargeTitleDisplay(On<Xamarin.Forms.PlatformConfiguration.iOS>(), LargeTitleDisplayMode.Always);
         }
 
         protected override void OnParentSet()

@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using _velreRia.Services;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(DownloadService))]
+
 namespace _velreRia.Services
 {
 	public class DownloadService : IDownloadService

@@ -10,11 +10,11 @@ namespace _velreRia.Services
 
         void ShowToast(string message);
         void ShowSnackbar(string message, string action, Action tapCallback);
-        void ShowOverlay(string message, bool busy, Action tapCallback);
+        void ShowOverlay(string message, bool busy, Action tapCallback = null);
         /// <summary>
         /// Shows progress as a percentage, expected to be from 0 to 100.
         /// </summary>
-        void ShowProgress(string message, int percentage, Action tapCallback);
-        void HideOverlay(bool animated);
+        void ShowProgress(string message, int percentage, Action tapCallback = null);
+        void HideOverlay(bool animated = true);
     }
 }

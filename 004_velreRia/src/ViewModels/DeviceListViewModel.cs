@@ -148,12 +148,12 @@ namespace _velreRia.ViewModels
             {
                 // An off or unsupported adapter shows the disabled text and stops the busy
                 // indicator.
-                if (Connection.State == ConnectionStateEnum.StateOff || Connection.State == ConnectionStateEnum.StateUnsupported)
+                if (Connection.State == ConnectionStateEnum.PoweredOff || Connection.State == ConnectionStateEnum.Unsupported)
                 {
                     IsBusy = false;
                     Status = "Bluetooth disabled";
                 }
-                else if (Connection.State == ConnectionStateEnum.StateOn)
+                else if (Connection.State == ConnectionStateEnum.PoweredOn)
                 {
                     _deviceHandler.IsNetworkActivityIndicatorVisible = Connection.IsDiscovering;
                     string str = Connection.IsDiscovering ? "Searching..." : "Search devices";
@@ -184,7 +184,7 @@ namespace _velreRia.ViewModels
             switch (e.PropertyName)
             {
                 case "IsDiscovering":
-                case "IsConnecting":
+                case "AttemptConnectDevice":
                     RefreshActivity();
                     break;
                 case "State":

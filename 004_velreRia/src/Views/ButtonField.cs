@@ -2,7 +2,7 @@ using _velreRia.ViewModels;
 using _123Helpers;
 using Xamarin.Forms;
 using BaseEntryViewModel = _velreRia.ViewModels.BaseEntryViewModel;
-using ButtonImageField = _velreRia.ViewModels.ButtonImageField;
+using ButtonImageField = _velreRia.ViewModels.ButtonEntryViewModel;
 
 namespace _velreRia.Views
 {
@@ -34,7 +34,7 @@ namespace _velreRia.Views
 			// Visibility follows IsVisibleCommand, so the button can be hidden while the rest of
 			// the row stays.
 			button.SetBinding(VisualElement.IsVisibleProperty, nameof(ButtonImageField.IsVisibleCommand));
-			button.SetBinding(Button.CommandProperty, nameof(BaseEntryViewModel.Command));
+			button.SetBinding(Button.CommandProperty, nameof(ButtonEntryViewModel.Command));
 
 			// The labels view is added a second time at the same cell.
 			mainLayout.Children.Add(labels, 1, 0);

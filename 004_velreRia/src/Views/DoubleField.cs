@@ -11,7 +11,7 @@ namespace _velreRia.Views
         /// </summary>
         public DoubleField(Style entryStyle = null, Style unitStyle = null)
         {
-            var grid = CreateLayout(true, height: BaseApp.FieldHeight);
+            var grid = CreateLayout(true, fixedHeight: BaseApp.FieldHeight);
 
             // Image
             var icon = GetIconLabel();

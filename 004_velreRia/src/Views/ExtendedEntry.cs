@@ -15,13 +15,13 @@ namespace _velreRia.Views
       Style = SharedStyles.GetStyle(SharedStylesEnum.Entry);
       // Binding paths resolve against BindingContext, so they expect a view model exposing these
       // property names.
-      SetBinding(Entry.PlaceholderProperty, "PlaceHolder");
-      SetBinding(Entry.TextProperty, "Text");
-      SetBinding(ErrorProperty, "Error");
-      SetBinding(IsEditableProperty, "IsEditable");
+      this.SetBinding(Entry.PlaceholderProperty, "PlaceHolder");
+      this.SetBinding(Entry.TextProperty, "Text");
+      this.SetBinding(ErrorProperty, "Error");
+      this.SetBinding(IsEditableProperty, "IsEditable");
       // IsEnabled is also set by OnIsEditableChanged, so whichever of IsEnabled or IsEditable
       // changes last decides it.
-      SetBinding(VisualElement.IsEnabledProperty, "IsEnabled");
+      this.SetBinding(VisualElement.IsEnabledProperty, "IsEnabled");
       Unfocused += (sender, e) =>
                      {
                        // Focus loss pushes the value only when the view model opts in. Completed

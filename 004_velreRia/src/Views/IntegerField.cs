@@ -12,7 +12,7 @@ namespace _velreRia.Views
         public IntegerField(Style entryStyle = null, Style unitStyle = null)
         {
             //  Grid
-            var grid = CreateLayout(addHorizontalSpace: true, height: BaseApp.FieldHeight, columnSpacing: 2);
+            var grid = CreateLayout(includeIcon: true, fixedHeight: BaseApp.FieldHeight, extraAutoColumns: 2);
 
             // Add icon label
             FontLabel iconLabel = GetIconLabel();

@@ -1,0 +1,7 @@
+// Stand-in for the Android host (Mono.Android): Java.Lang.
+namespace Java.Lang
+{
+	public class Object
+	{
+	}
+}
