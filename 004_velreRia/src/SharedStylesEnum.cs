@@ -19,6 +19,11 @@ namespace _velreRia
         Frame,
         Entry,
         EntryError,
-        SettingList
+        SettingList,
+        HeaderLabelDark,
+        BorderFrame,
+        LabelSmall,
+        Clickable,
+        StepFrameTitle
     }
 }

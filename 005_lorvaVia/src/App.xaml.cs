@@ -21,7 +21,7 @@ namespace _lorvaVia {
     public class App : Application {
 
         private static readonly SystemLog _log = new SystemLog(typeof(App));
-        public static readonly string Name = _123Connection.Device.GetDeviceName(_123Connection.DeviceType.SmartBMS);
+        public static readonly string Name = _123Connection.Device.GetDeviceName(_123Connection.DeviceType._lorvaVia);
 
         public static MainTabbedPage Main { get; private set; }
 

@@ -338,21 +338,26 @@ namespace _lorvaVia
             // The local StylesEnum entries are stored under the enum member's name as a string.
             // They must not collide with the keys that SharedStyles.AddStyle produces.
             AddStyle(resources, StylesEnum.PointsList, tablePointsStyle);
-            SharedStyles.AddStyle(resources, SharedStylesEnum.TableView, itemTableStyle);
-            SharedStyles.AddStyle(resources, SharedStylesEnum.Tabs, tabStyle);
-            SharedStyles.AddStyle(resources, SharedStylesEnum.Page, pageStyle);
-            SharedStyles.AddStyle(resources, SharedStylesEnum.Header, nameStyle);
-            // The registered IconButton style is buttonStyle, which has an accent background and
+            SharedStyles.AddStyle(resources, SharedStylesEnum.SettingList, itemTableStyle);
+            SharedStyles.AddStyle(resources, SharedStylesEnum.TabbedPage, tabStyle);
+            SharedStyles.AddStyle(resources, SharedStylesEnum.ContentPage, pageStyle);
+            SharedStyles.AddStyle(resources, SharedStylesEnum.CardTitle, nameStyle);
+            // The registered Button style is buttonStyle, which has an accent background and
             // plain text colour. It is not fontIconButtonStyle.
-            SharedStyles.AddStyle(resources, SharedStylesEnum.IconButton, buttonStyle);
+            SharedStyles.AddStyle(resources, SharedStylesEnum.Button, buttonStyle);
             SharedStyles.AddStyle(resources, SharedStylesEnum.Frame, frameStyle);
-            SharedStyles.AddStyle(resources, SharedStylesEnum.BottomTab_Icon, fontIcon);
-            SharedStyles.AddStyle(resources, SharedStylesEnum.Cell_Label, labelStyle);
-            SharedStyles.AddStyle(resources, SharedStylesEnum.Cell_SubLabel, subTextStyle);
-            SharedStyles.AddStyle(resources, SharedStylesEnum.Entry_Label, unitStyle);
+            SharedStyles.AddStyle(resources, SharedStylesEnum.IconLabel, fontIcon);
+            SharedStyles.AddStyle(resources, SharedStylesEnum.TitleLabel, labelStyle);
+            SharedStyles.AddStyle(resources, SharedStylesEnum.SubTitleLabel, subTextStyle);
+            SharedStyles.AddStyle(resources, SharedStylesEnum.UnitLabel, unitStyle);
             SharedStyles.AddStyle(resources, SharedStylesEnum.Entry, entryStyle);
-            SharedStyles.AddStyle(resources, SharedStylesEnum.Entry_Error, entryErrorStyle);
+            SharedStyles.AddStyle(resources, SharedStylesEnum.EntryError, entryErrorStyle);
             SharedStyles.AddStyle(resources, SharedStylesEnum.StatusLabel, statusBar);
+            SharedStyles.AddStyle(resources, SharedStylesEnum.HeaderLabelDark, new Style(typeof(Label)));
+            SharedStyles.AddStyle(resources, SharedStylesEnum.BorderFrame, new Style(typeof(Frame)));
+            SharedStyles.AddStyle(resources, SharedStylesEnum.LabelSmall, new Style(typeof(Label)));
+            SharedStyles.AddStyle(resources, SharedStylesEnum.Clickable, new Style(typeof(Label)));
+            SharedStyles.AddStyle(resources, SharedStylesEnum.StepFrameTitle, new Style(typeof(Label)));
 
             // These derived styles are added after the shared ones. Their BasedOn parents are the
             // style objects themselves, not dictionary lookups, so the order of registration does

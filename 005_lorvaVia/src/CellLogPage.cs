@@ -4,13 +4,13 @@ using _lanleMex.Views;
 using _velreRia;
 using _velreRia.Views;
 using _123Helpers;
-using _lorvaVia.Services;
 using _lorvaVia.ViewModels;
 using _lorvaVia.Views;
 using Plugin.Badge.Abstractions;
 using Sharpnado.Tabs;
 using SkiaSharp.Views.Forms;
 using Xamarin.Forms;
+using ConnectionStatusView = _lorvaVia.Views.ConnectionStatusView;
 
 namespace _lorvaVia
 {

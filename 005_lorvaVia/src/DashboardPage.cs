@@ -324,12 +324,12 @@ namespace _lorvaVia
 
         private void UpdateRelayStates()
         {
-            var newChargeValue = BMS.AllowToCharge ? RelayState.ON : RelayState.OFF;
+            var newChargeValue = BMS.AllowToCharge ? RelayState.Closed : RelayState.Open;
             // The second argument is true only when the BMS is disconnected and no communication
             // error is flagged.
             _allowToChargeView.Update(newChargeValue, !BMS.Connected && !BMS.CommunicationError);
 
-            var newDischargeValue = BMS.AllowToDischarge ? RelayState.ON : RelayState.OFF;
+            var newDischargeValue = BMS.AllowToDischarge ? RelayState.Closed : RelayState.Open;
             _allowToDischargeView.Update(newDischargeValue, !BMS.Connected && !BMS.CommunicationError);
         }
 

@@ -142,7 +142,7 @@ namespace _lorvaVia
         {
             // Marshalled to the main thread because this may be called from outside the UI thread
             // and CurrentPage must be changed on it.
-            Device.BeginInvokeOnMainThread(() =>
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
                 CurrentPage = _settingsPage;
             });

@@ -311,7 +311,7 @@ namespace _lorvaVia
                 {
                     // Each field gets a separator. ShowHideSeparatorsItems later adjusts these as
                     // fields show and hide.
-                    fieldLayout.AddItem(field, separator: true);
+                    fieldLayout.AddItem(field, addSeparator: true);
                 }
             }
 

@@ -1,5 +1,5 @@
 using _123Connection;
-using _velleRix;
+using _123Helpers;
 using _lorvaVia.Service;
 using System;
 using System.Collections;
@@ -43,7 +43,7 @@ namespace _lorvaVia.Model
 
         public BMSSimulator(DeviceConnection connection) : base(connection, new ManufacturerData()
         {
-            DeviceType = DeviceType.Bluetooth,
+            DeviceType = DeviceType._lorvaViaGen3Raytac,
             DeviceName = $"{App.Name} Simulator",
             SerialNumber = "123456"
         })
@@ -102,6 +102,7 @@ namespace _lorvaVia.Model
             {
                 _bms.EnergyConsumedTotal = 0;
                 _bms.SolarEnergyCollectedTotal = 0;
+                WriteOK(dataStr);
             }
             else if (dataStr.Contains("T") && dataStr.Contains(":"))
             {
@@ -464,16 +465,16 @@ namespace _lorvaVia.Model
             return Int2((int)Math.Round((232.1+celsius)/0.857));
         }
         /// <summary>
-        /// The offset of 276 keeps negative temperatures non-negative. For example, 20 °C becomes
-        /// 296, which is "128".
+        /// Hex.ToTemperature, the inverse of Hex.ParseTemperature. For example, 20 °C becomes
+        /// 294, which is "126".
         /// </summary>
         private static string Temp3(int value)
         {
-            return ((int)(value+276)).ToString("X3");
+            return Hex.ToTemperature(value).ToString("X3");
         }
         private static string Temp4(int value)
         {
-            return ((int)(value + 276)).ToString("X4");
+            return Hex.ToTemperature(value).ToString("X4");
         }
         /// <summary>
         /// Converts kWh to whole Wh, dropping the fraction. For example, 2.1 becomes 2100, which is
@@ -1032,7 +1033,7 @@ namespace _lorvaVia.Model
             var availableCapacity = bms.BatteryStateOfCharge * (bms.BatteryFactoryCapacity / 1000d) / 100d;
             bms.BatteryEnergyStored = availableCapacity;
             bms.SolarEnergyCollectedToday += bms.SolarPower / 10000d;
-            bms.EnergyConsumedToday += bms.SolarPower / 10000d;
+            bms.EnergyConsumedToday += bms.BatteryVoltage * bms.ConsumptionCurrent / 10000d;
 
             int newSoC = bms.BatteryStateOfCharge;
             // Discharge lowers the charge more slowly than charging raises it. The int cast

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using _123Connection;
 using _123Helpers;
+using _lorvaVia.Model;
 
 namespace _lorvaVia.Service
 {

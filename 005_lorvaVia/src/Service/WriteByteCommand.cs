@@ -1,7 +1,6 @@
 using System;
 using _123Connection;
 using _123Helpers;
-using _lorvaVia.Helpers;
 using _lorvaVia.Model;
 
 namespace _lorvaVia.Service

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using _123Connection;
 using _123Helpers;
-using _lorvaVia.Helpers;
 using _lorvaVia.Model;
 
 namespace _lorvaVia.Service

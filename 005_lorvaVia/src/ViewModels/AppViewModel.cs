@@ -22,7 +22,6 @@ using _velreRia.Views;
 
 using _lorvaVia.Service;
 using _lorvaVia.Model;
-using _lorvaVia.ViewModels.Sections;
 
 using Device = _123Connection.Device;
 using DeviceType = _123Connection.DeviceType;
@@ -182,7 +181,7 @@ namespace _lorvaVia.ViewModels
                 _connection = value;
                 if (_connection != null)
                 {
-                    _connection.FilterDeviceTypes = new List<DeviceType> { DeviceType.iCharger208B, DeviceType.Unknown, DeviceType.SmartBMSGen3, DeviceType.SmartBMSGen3Boot };
+                    _connection.FilterDeviceTypes = new List<DeviceType> { DeviceType.Unknown, DeviceType._lorvaViaGen3Blueradios, DeviceType._lorvaViaGen3Raytac };
                     _connection.PlaySounds = false;
                     _connection.PreferredSerialNumber = Settings.PreferredDeviceSerial;
 
@@ -223,7 +222,7 @@ namespace _lorvaVia.ViewModels
             get { return _authorizing; }
             set { SetProperty(ref _authorizing, value); }
         }
-        public void UpdateOverlay(string message, bool isVisible, bool isBusy, Action tapCallback)
+        public void UpdateOverlay(string message, bool isVisible, bool isBusy, Action tapCallback = null)
         {
             if (!string.IsNullOrEmpty(message))
             {
@@ -474,7 +473,7 @@ namespace _lorvaVia.ViewModels
 
         public Task<bool> PromptEnableBluetooth()
         {
-            if (Connection.State == ConnectionStateEnum.On)
+            if (Connection.State == ConnectionStateEnum.PoweredOn)
             {
                 return Task.FromResult(true);
             }
@@ -487,7 +486,7 @@ namespace _lorvaVia.ViewModels
         {
             //Cached generation
             BMS.Generation = 2;
-            if (device.DeviceType == DeviceType.SmartBMSGen3 || device.DeviceType == DeviceType.SmartBMSGen3Boot)
+            if (device.DeviceType == DeviceType._lorvaViaGen3Blueradios || device.DeviceType == DeviceType._lorvaViaGen3Raytac)
             {
                 BMS.Generation = 3;
             }
@@ -578,7 +577,7 @@ namespace _lorvaVia.ViewModels
                 _log.Trace("OnDeviceAttemptConnectTimeoutEvent: " + device.Description);
 
                 Settings.PreferredDeviceSerial = device.SerialNumber;
-                Settings.IsPreferredDeviceGen3OrNewer = device.DeviceType == DeviceType.SmartBMSGen3 || device.DeviceType == DeviceType.SmartBMSGen3Boot;
+                Settings.IsPreferredDeviceGen3OrNewer = device.DeviceType == DeviceType._lorvaViaGen3Blueradios || device.DeviceType == DeviceType._lorvaViaGen3Raytac;
                 Connection.PreferredSerialNumber = device.SerialNumber;
             }
 

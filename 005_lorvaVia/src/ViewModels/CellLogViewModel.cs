@@ -586,13 +586,13 @@ namespace _lorvaVia.ViewModels
 			{
 
 				Padding = 20,
-				XAxis = new Axis(AxisPosition.lower, 0, 168, 24, 50, AppStyles.GraphAxisColor),
-				YAxis = new Axis(AxisPosition.left, 0, 100, 25, 40, AppStyles.GraphAxisColor),
+				XAxis = new Axis(AxisPosition.X, 0, 168, 24, 50, AppStyles.GraphAxisColor),
+				YAxis = new Axis(AxisPosition.Y, 0, 100, 25, 40, AppStyles.GraphAxisColor),
 
 				BackgroundColor = System.Drawing.Color.Transparent,
 				AreaBackgroundColor = System.Drawing.Color.FromArgb(66, 66, 66),
 
-				MarkerType = MarkerType.none,
+				MarkerType = MarkerType.None,
 			};
 
 			// The series range equals the axis ranges so that points use the same hour and percent
@@ -618,8 +618,8 @@ namespace _lorvaVia.ViewModels
 				TextColor = System.Drawing.Color.White,
 				TextSize = 14,
 				Padding = 2,
-				Align = TextAlign.center,
-				Orientation = TextOrientation.horizontal,
+				Align = TextAlign.Center,
+				Orientation = TextOrientation.Horizontal,
 				BackgroundColor = System.Drawing.Color.Transparent
 			};
 
@@ -631,7 +631,7 @@ namespace _lorvaVia.ViewModels
 				TickMark = tickMark,
 				TickStyle = tickStyle,
 				TickTexts = new List<string>() { "-7d", "-6d", "-5d", "-4d", "-3d", "-2d", "-1d", "now" },
-				Label = new ChartLabel() { TextSize = 20, Padding = 2, Align = TextAlign.center, Text = "days ago" }
+				Label = new ChartLabel() { TextSize = 20, Padding = 2, Align = TextAlign.Center, Text = "days ago" }
 			};
 
 			// A separate, right-aligned label style for the Y axis. The tick mark is shared by
@@ -641,8 +641,8 @@ namespace _lorvaVia.ViewModels
 				TextColor = System.Drawing.Color.White,
 				TextSize = 14,
 				Padding = 2,
-				Align = TextAlign.right,
-				Orientation = TextOrientation.horizontal,
+				Align = TextAlign.End,
+				Orientation = TextOrientation.Horizontal,
 				BackgroundColor = System.Drawing.Color.Transparent
 			};
 
@@ -654,7 +654,7 @@ namespace _lorvaVia.ViewModels
 				TickMark = tickMark,
 				TickStyle = tickStyle,
 				TickTexts = new List<string>() { "0%", "25%", "50%", "75%", "100%" },
-				Label = new ChartLabel() { TextSize = 20, Padding = 2, Align = TextAlign.center, Orientation = TextOrientation.vertical, Text = "SoC" }
+				Label = new ChartLabel() { TextSize = 20, Padding = 2, Align = TextAlign.Center, Orientation = TextOrientation.Vertical, Text = "SoC" }
 			};
 
 			return c;

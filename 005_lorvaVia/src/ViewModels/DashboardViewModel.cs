@@ -1,5 +1,4 @@
 using System;
-using _lorvaVia.OTA;
 using Xamarin.Forms;
 
 namespace _lorvaVia.ViewModels

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Xamarin.Forms;
+using Cell = _lorvaVia.Model.Cell;
 
 namespace _lorvaVia.ViewModels
 {

@@ -68,6 +68,8 @@ namespace _lorvaVia.ViewModels
             Invert.Toggled = _relay.Invert;
         }
 
+        public bool IsInExpertMode => _settingsViewModel.BMS.ExpertMode;
+
         public Relay Relay
         {
             get => _relay;
@@ -90,6 +92,7 @@ namespace _lorvaVia.ViewModels
         /// </summary>
         public void UpdateState(bool checkIsEnabled = true)
         {
+            RaisePropertyChanged(nameof(IsInExpertMode));
             ForceOff.IsVisible = _settingsViewModel.BMS.ExpertMode && (_settingsViewModel.IsSettingVisible(BMS.Firmware3_2_0, BMS.Firmware3_3_0));
             ForceOff.IsEnabled = _settingsViewModel.IsConfigurable;
 

@@ -1,5 +1,4 @@
 using _123Connection;
-using _123Connection.Helpers;
 using _velreRia.Helpers;
 using _velreRia.Services;
 using _velreRia.ViewModels;
@@ -933,12 +932,12 @@ namespace _lorvaVia.ViewModels
             if (args.NewValue.HasValue)
             {
                 wantedValue = args.NewValue.Value;
+            }
 
-                if (!String.IsNullOrEmpty(args.Error))
-                {
-                    _notificationService.ShowToast(args.Error);
-                    return;
-                }
+            if (!String.IsNullOrEmpty(args.Error))
+            {
+                _notificationService.ShowToast(args.Error);
+                return;
             }
 
             var modelValue = (int)(wantedValue * args.DivideBy);
@@ -986,12 +985,12 @@ namespace _lorvaVia.ViewModels
             if (args.NewValue.HasValue)
             {
                 wantedValue = args.NewValue.Value;
+            }
 
-                if (!String.IsNullOrEmpty(args.Error))
-                {
-                    _notificationService.ShowToast(args.Error);
-                    return;
-                }
+            if (!String.IsNullOrEmpty(args.Error))
+            {
+                _notificationService.ShowToast(args.Error);
+                return;
             }
 
             var modelValue = (int)(wantedValue * args.DivideBy);
@@ -1207,20 +1206,21 @@ namespace _lorvaVia.ViewModels
             if (result.Ok)
             {
                 var count = result.Input1.Length;
+                // alphanumeric and \ [ , - , _ , *, !, @, #, &, / ]
+                var re = new System.Text.RegularExpressions.Regex(@"^[a-zA-Z0-9\\ ,\-_\*!@#&/]*$");
                 if (count > 12 || count == 0)
                 {
                     await AppViewModel.AlertAsync("Incorrect name length", "Name length must be between 1 and 12 characters", "OK");
-                    return;
                 }
-                // alphanumeric and \ [ , - , _ , *, !, @, #, &, / ]
-                var re = new System.Text.RegularExpressions.Regex(@"^[a-zA-Z0-9\\ ,\-_\*!@#&/]*$");
-                if (!re.IsMatch(result.Input1))
+                else if (!re.IsMatch(result.Input1))
                 {
                     await AppViewModel.AlertAsync("Illegal name", "New name contains illegal characters. The following are accepted: [A-Z][a-z][0-9][!, @#%&\\/]", "OK");
-                    return;
                 }
-                _nrCommandAttempts = 0;
-                await SetName(result.Input1);
+                else
+                {
+                    _nrCommandAttempts = 0;
+                    await SetName(result.Input1);
+                }
             }
             await BMS.Service.StartData();
 
@@ -1273,17 +1273,14 @@ namespace _lorvaVia.ViewModels
                 if (result.Input1 != result.Input2)
                 {
                     await AppViewModel.AlertAsync("PIN unequal", "Please enter equal PIN numbers", "OK");
-                    return;
                 }
-                if (result.Input1.Length != 4)
+                else if (result.Input1.Length != 4)
                 {
                     await AppViewModel.AlertAsync("PIN must be 4 numbers", "Please enter 4 numbers in a PIN", "OK");
-                    return;
                 }
-                if (!result.Input1.All(char.IsDigit))
+                else if (!result.Input1.All(char.IsDigit))
                 {
                     await AppViewModel.AlertAsync("PIN numbers only", "Please enter only numbers in a PIN", "OK");
-                    return;
                 }
                 if (result.Input1 == result.Input2 && result.Input1.Length == 4)
                 {

@@ -1,6 +1,5 @@
 namespace _lorvaVia.Views
 {
-    using _123Connection.Snoop;
     using _123Helpers;
 
     using System;

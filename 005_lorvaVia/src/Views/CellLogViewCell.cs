@@ -41,7 +41,7 @@ namespace _lorvaVia.Views
             };
             // The cell number is shown only for entries whose IsCellError is true.
             nrLabel.SetBinding(CellNrView.NrProperty, "DisplayNr");
-            nrLabel.SetBinding(IsVisibleProperty, "IsCellError");
+            nrLabel.SetBinding(VisualElement.IsVisibleProperty, "IsCellError");
 
             if (App.ShowLayout)
                 nrLabel.BackgroundColor = Color.Purple;
@@ -59,7 +59,7 @@ namespace _lorvaVia.Views
                 IsError = true,
                 Margin = new Thickness(10, 0, 10, 0),
             };
-            cellLabel.SetBinding(IsVisibleProperty, "IsVoltageError");
+            cellLabel.SetBinding(VisualElement.IsVisibleProperty, "IsVoltageError");
             cellLabel.SetBinding(DigitLabel.ValueProperty, "Voltage");
 
             var voltageLabel = new FontLabel
@@ -72,7 +72,7 @@ namespace _lorvaVia.Views
                 Text = "V ",
                 Margin = new Thickness(0, 0, 10, 0)
             };
-            voltageLabel.SetBinding(IsVisibleProperty, "IsVoltageError");
+            voltageLabel.SetBinding(VisualElement.IsVisibleProperty, "IsVoltageError");
 
             if (App.ShowLayout)
                 voltageLabel.BackgroundColor = Color.Purple;
@@ -90,7 +90,7 @@ namespace _lorvaVia.Views
             // Error colouring and visibility both follow IsTemperatureError, so a visible
             // temperature is always coloured as an error.
             temperatureLabel.SetBinding(DigitLabel.IsErrorProperty, "IsTemperatureError");
-            temperatureLabel.SetBinding(IsVisibleProperty, "IsTemperatureError");
+            temperatureLabel.SetBinding(VisualElement.IsVisibleProperty, "IsTemperatureError");
             temperatureLabel.SetBinding(DigitLabel.ValueProperty, "Temperature");
 
             if (App.ShowLayout)
@@ -106,7 +106,7 @@ namespace _lorvaVia.Views
                 Text = "°C",
                 Margin = new Thickness(0, 0, 10, 0)
             };
-            tempLabel.SetBinding(IsVisibleProperty, "IsTemperatureError");
+            tempLabel.SetBinding(VisualElement.IsVisibleProperty, "IsTemperatureError");
 
             if (App.ShowLayout)
                 tempLabel.BackgroundColor = Color.Purple;

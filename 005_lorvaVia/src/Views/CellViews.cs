@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using _123Connection.Communication;
 using _velreRia.Views;
 using _123Helpers;
 using Xamarin.Forms;

@@ -4,7 +4,7 @@ namespace _lorvaVia.Views
 {
     /// <summary>
     /// List row showing hours ago and charge percentage; its binding context is expected to carry
-    /// HoursAgo and Percentage as named on StateOfChargeViewModel.
+    /// HoursAgo and Percentage as named on StateOfChargeHistoryItemViewModel.
     /// </summary>
     public class StateOfChargeHistoryViewCell : ViewCell
     {
@@ -24,7 +24,7 @@ namespace _lorvaVia.Views
                 FontAttributes = FontAttributes.None,
                 VerticalTextAlignment = TextAlignment.End
             };
-            hoursAgo.SetBinding(Label.TextProperty, nameof(StateOfChargeViewModel.HoursAgo));
+            hoursAgo.SetBinding(Label.TextProperty, nameof(ViewModels.StateOfChargeHistoryItemViewModel.HoursAgo));
 
             var percentage = new Label
             {
@@ -33,7 +33,7 @@ namespace _lorvaVia.Views
                 FontAttributes = FontAttributes.None,
                 VerticalTextAlignment = TextAlignment.Start
             };
-            percentage.SetBinding(Label.TextProperty, nameof(StateOfChargeViewModel.Percentage));
+            percentage.SetBinding(Label.TextProperty, nameof(ViewModels.StateOfChargeHistoryItemViewModel.Percentage));
 
             // One row split 30 to 70 between hours ago and percentage; column spacing 0 keeps the
             // split exact.
