@@ -128,7 +128,7 @@ namespace _lanbeTor {
                     Gatt = null;
                     
                 }
-                OnStateChanged(BlueRadiosState.Idle);
+                OnStateChanged(BlueRadiosState.NotReady);
             } catch (Exception e) {
                 _log.Error("Disconnect exception: ", e);
             }
@@ -171,7 +171,7 @@ namespace _lanbeTor {
                 return true;
             }
 
-            if (State != BlueRadiosState.Connected) {
+            if (State != BlueRadiosState.Ready) {
                 return false;
             }
 
@@ -190,7 +190,7 @@ namespace _lanbeTor {
         }
 
         void SendPacket() {
-            if (Gatt == null || State == BlueRadiosState.Idle) {
+            if (Gatt == null || State == BlueRadiosState.NotReady) {
                 return;
             }
 
@@ -376,8 +376,8 @@ namespace _lanbeTor {
                     _blueRadios.OnModeChanged(mode);
                     // The connection counts as Connected only once the mode write is acknowledged,
                     // which is the last init step.
-                    if (_blueRadios.State != BlueRadiosState.Connected) {
-                        _blueRadios.OnStateChanged(BlueRadiosState.Connected);
+                    if (_blueRadios.State != BlueRadiosState.Ready) {
+                        _blueRadios.OnStateChanged(BlueRadiosState.Ready);
                     }
                 }
             }

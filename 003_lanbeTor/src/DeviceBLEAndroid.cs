@@ -17,7 +17,7 @@ public class DeviceBLEAndroid : Device
         // Replaced on each rediscovery, so it holds the latest BluetoothDevice object.
         Native = device;
         NeedsPing = true;
-        Source = DeviceSource.Scanned;
+        Source = DeviceSource.Bluetooth;
         DiscoverTime = DateTime.Now;
         LastSeenTime = DateTime.Now;
     }

@@ -76,7 +76,7 @@ public class DeviceBleAdapterBlueRadios : IDeviceAdapter
 
     private void BlueRadiosOnStateChangedEvent(BlueRadiosState state)
     {
-        if (state == BlueRadiosState.Connected)
+        if (state == BlueRadiosState.Ready)
         {
             _connection.Disconnecting = false;
             _connection.ConnectedDevice = _connection.AttemptConnectDevice;

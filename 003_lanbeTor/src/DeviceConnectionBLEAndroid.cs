@@ -65,7 +65,7 @@ public class DeviceConnectionBLEAndroid : DeviceConnection
     {
         try
         {
-            if (State != ConnectionStateEnum.Connected)
+            if (State != ConnectionStateEnum.PoweredOn)
             {
                 return;
             }
@@ -196,12 +196,12 @@ public class DeviceConnectionBLEAndroid : DeviceConnection
         IDeviceAdapter adapter;
         switch (device.ChipType)
         {
-            case DeviceChipType.BluRadios:
+            case DeviceChipType.BlueRadios:
                 // The adapter fields are never set, so each call makes a new adapter; unknown chip
                 // types use BlueRadios.
                 adapter = _blueRadiosAdapter ?? new DeviceBleAdapterBlueRadios(this, _bluetoothManager);
                 break;
-            case DeviceChipType.Raytec:
+            case DeviceChipType.Raytac:
                 adapter = _raytecAdapter ?? new DeviceBleAdapterRaytac(this, _bluetoothManager);
                 break;
             default:
@@ -260,11 +260,12 @@ public class DeviceConnectionBLEAndroid : DeviceConnection
             return;
         }
        
-        _log.Debug("OnAttemptConnectionTimeOut: " + ((DeviceBLEAndroid)AttemptConnectDevice).Native.Address);
+        var device = AttemptConnectDevice;
+        _log.Debug("OnAttemptConnectionTimeOut: " + ((DeviceBLEAndroid)device).Native.Address);
 
         HandleFailedToConnect();
 
-        OnDeviceAttemptConnectTimeoutEvent(AttemptConnectDevice);
+        OnDeviceAttemptConnectTimeoutEvent(device);
     }
 
     private void HandleFailedToConnect()
@@ -387,10 +388,10 @@ public class DeviceConnectionBLEAndroid : DeviceConnection
             case Android.Bluetooth.State.Connecting:
                 // Connected here means the phone's Bluetooth is usable, not that a device is
                 // connected.
-                State = ConnectionStateEnum.Connected;
+                State = ConnectionStateEnum.PoweredOn;
                 break;
             case Android.Bluetooth.State.On:
-                State = ConnectionStateEnum.Connected;
+                State = ConnectionStateEnum.PoweredOn;
                 break;
             case Android.Bluetooth.State.Off:
             case Android.Bluetooth.State.TurningOff:
@@ -409,7 +410,7 @@ public class DeviceConnectionBLEAndroid : DeviceConnection
                 StopDiscovering();
                 ClearDevices();
 
-                State = ConnectionStateEnum.Disconnected;
+                State = ConnectionStateEnum.PoweredOff;
                 break;
             case Android.Bluetooth.State.Connected:
             case Android.Bluetooth.State.TurningOn:

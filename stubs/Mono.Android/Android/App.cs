@@ -6,7 +6,7 @@ using Android.OS;
 
 namespace Android.Content
 {
-	public class Context : Java.Lang.Object
+	public partial class Context : Java.Lang.Object
 	{
 	}
 
