@@ -169,7 +169,8 @@ namespace Android.Bluetooth
 	{
 		readonly ConcurrentDictionary<UUID, BluetoothGattService> _services = new ConcurrentDictionary<UUID, BluetoothGattService>();
 		readonly object _lock = new object();
-		Task _callbacks = Task.CompletedTask;
+		// Setting up the link takes a moment, so no callback comes before ConnectGatt returns.
+		Task _callbacks = Task.Delay(100);
 		bool _closed;
 
 		internal BluetoothGatt(BluetoothDevice device, BluetoothGattCallback callback)
