@@ -26,6 +26,7 @@ using AndroidHUD;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+using Device = Xamarin.Forms.Device;
 
 namespace _lorvaViaAndroid
 {
@@ -101,9 +102,9 @@ namespace _lorvaViaAndroid
         {
             BluetoothManager bluetoothManager = (BluetoothManager)this.Application.BaseContext.GetSystemService(Context.BluetoothService);
             DeviceConnectionBLEAndroid bleAndroid = new DeviceConnectionBLEAndroid(bluetoothManager);
-            // A missing adapter and a switched-off adapter both start as UNAVAILABLE; only an
-            // enabled adapter starts as DISCONNECTED.
-            bleAndroid.State = bluetoothManager.Adapter == null || !bluetoothManager.Adapter.IsEnabled ? ConnectionStateEnum.UNAVAILABLE : ConnectionStateEnum.DISCONNECTED;
+            // A missing adapter and a switched-off adapter both start as PoweredOff; only an
+            // enabled adapter starts as PoweredOn.
+            bleAndroid.State = bluetoothManager.Adapter == null || !bluetoothManager.Adapter.IsEnabled ? ConnectionStateEnum.PoweredOff : ConnectionStateEnum.PoweredOn;
             return (DeviceConnection)bleAndroid;
         }
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Android.Content.PM.Permission[] grantResults)

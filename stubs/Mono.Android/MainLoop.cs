@@ -20,6 +20,21 @@ namespace Android.App
 		public bool IsMainThread => Thread.CurrentThread == _thread;
 
 		/// <summary>
+		/// The activity the user sees: the one started last.
+		/// </summary>
+		public Activity TopActivity { get; private set; }
+
+		/// <summary>
+		/// Starts the activity on the loop, as the system does: it becomes the top activity and
+		/// gets OnCreate.
+		/// </summary>
+		public void Start(Activity activity) => Post(() =>
+		{
+			TopActivity = activity;
+			activity.PerformCreate(null);
+		});
+
+		/// <summary>
 		/// Starts the loop on a thread of its own, once.
 		/// </summary>
 		public void Start()

@@ -7,11 +7,14 @@ namespace Xamarin.Essentials
 {
 	public static class Platform
 	{
-		public static void Init(Activity activity, Android.OS.Bundle bundle)
+		public static Activity CurrentActivity { get; private set; }
+
+		public static void Init(Activity activity, global::Android.OS.Bundle bundle)
 		{
+			CurrentActivity = activity;
 		}
 
-		public static void OnRequestPermissionsResult(int requestCode, string[] permissions, Android.Content.PM.Permission[] grantResults)
+		public static void OnRequestPermissionsResult(int requestCode, string[] permissions, global::Android.Content.PM.Permission[] grantResults)
 		{
 		}
 	}

@@ -2,6 +2,8 @@
 using System;
 using System.Threading;
 using Android.Content;
+using Android.Content.PM;
+using Android.Content.Res;
 using Android.OS;
 
 namespace Android.Content
@@ -34,6 +36,17 @@ namespace Android.App
 	{
 		public static Application Current { get; } = new Application();
 
+		/// <summary>
+		/// The app's private data folder; the app finds its files folder as its documents folder.
+		/// </summary>
+		internal static readonly string DataDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Current.PackageName);
+
+		static Application()
+		{
+			var files = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(DataDir, "files")).FullName;
+			Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", files);
+		}
+
 		public static Context Context => Current;
 
 		public static SynchronizationContext SynchronizationContext => MainLoop.Main;
@@ -41,6 +54,24 @@ namespace Android.App
 		Application() : base(new Context())
 		{
 		}
+	}
+
+	public enum Result
+	{
+		Canceled = 0,
+		Ok = -1
+	}
+
+	[AttributeUsage(AttributeTargets.Class)]
+	public sealed class ActivityAttribute : Attribute
+	{
+		public string Label { get; set; }
+		public bool MainLauncher { get; set; }
+		public bool NoHistory { get; set; }
+		public ConfigChanges ConfigurationChanges { get; set; }
+		public string Icon { get; set; }
+		public string RoundIcon { get; set; }
+		public string Theme { get; set; }
 	}
 
 	/// <summary>
@@ -56,6 +87,8 @@ namespace Android.App
 
 		public bool IsFinishing { get; private set; }
 
+		public ScreenOrientation RequestedOrientation { get; set; }
+
 		public void RunOnUiThread(Action action)
 		{
 			if (MainLoop.Main.IsMainThread)
@@ -63,6 +96,22 @@ namespace Android.App
 			else
 				MainLoop.Main.Post(action);
 		}
+
+		public void StartActivity(Type type) => MainLoop.Main.Start((Activity)Activator.CreateInstance(type));
+
+		/// <summary>
+		/// The system activity asked for (Bluetooth enable) asks the user and reports the answer.
+		/// </summary>
+		public void StartActivityForResult(Intent intent, int requestCode) => RunOnUiThread(() => new AlertDialog.Builder(this)
+			.SetMessage("An app wants to turn on Bluetooth")
+			.SetPositiveButton("Allow", (sender, e) => OnActivityResult(requestCode, Result.Ok, null))
+			.SetNegativeButton("Deny", (sender, e) => OnActivityResult(requestCode, Result.Canceled, null))
+			.Show());
+
+		public void Finish() => IsFinishing = true;
+
+		public void RequestPermissions(string[] permissions, int requestCode) =>
+			OnRequestPermissionsResult(requestCode, permissions, Array.ConvertAll(permissions, CheckSelfPermission));
 
 		public void PerformCreate(Bundle bundle) => OnCreate(bundle);
 
@@ -81,6 +130,18 @@ namespace Android.App
 		protected virtual void OnPause()
 		{
 		}
+
+		protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data)
+		{
+		}
+
+		public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
+		{
+		}
+
+		public virtual void OnConfigurationChanged(Configuration newConfig)
+		{
+		}
 	}
 }
 
@@ -90,5 +151,49 @@ namespace Android.Content.PM
 	{
 		Denied = -1,
 		Granted = 0
+	}
+
+	public enum ScreenOrientation
+	{
+		Unspecified = -1,
+		Landscape = 0,
+		Portrait = 1
+	}
+
+	[Flags]
+	public enum ConfigChanges
+	{
+		Orientation = 128,
+		ScreenSize = 1024
+	}
+}
+
+namespace Android.Content.Res
+{
+	public enum Orientation
+	{
+		Undefined = 0,
+		Portrait = 1,
+		Landscape = 2
+	}
+
+	public class Configuration : Java.Lang.Object
+	{
+		public Orientation Orientation { get; set; }
+	}
+}
+
+namespace Android.Runtime
+{
+	[AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue)]
+	public sealed class GeneratedEnumAttribute : Attribute
+	{
+	}
+
+	public static class ResourceIdManager
+	{
+		public static void UpdateIdValues()
+		{
+		}
 	}
 }

@@ -67,6 +67,7 @@ namespace Android.Bluetooth
 	public class BluetoothAdapter : Java.Lang.Object
 	{
 		public const string ActionStateChanged = "android.bluetooth.adapter.action.STATE_CHANGED";
+		public const string ActionRequestEnable = "android.bluetooth.adapter.action.REQUEST_ENABLE";
 
 		public static BluetoothAdapter DefaultAdapter { get; } = new BluetoothAdapter();
 

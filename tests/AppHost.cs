@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using _lorvaVia;
+using _lorvaViaAndroid;
+using Android.App;
+using Xunit;
+
+namespace lorvaVia.Tests
+{
+	/// <summary>
+	/// Starts the app as the host does (the launcher activity on the main loop) and drives it as a
+	/// user would: dialogs are answered through the stand-in.
+	/// </summary>
+	static class AppHost
+	{
+		/// <summary>
+		/// The app's data (preferences, log files, saved PINs) goes to a folder of this run.
+		/// </summary>
+		[ModuleInitializer]
+		internal static void UseFreshAppData() =>
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("lorvaVia").FullName);
+
+		public static MainActivity Activity => (MainActivity)MainLoop.Main.TopActivity;
+
+		public static MainTabbedPage Main => App.Main;
+
+		/// <summary>
+		/// Stops the app started before, if any, as if it was closed, then starts it anew.
+		/// </summary>
+		public static MainActivity Start(string preferredSerial = "")
+		{
+			MainLoop.Main.Start();
+			var previous = Xamarin.Forms.Application.Current;
+			if (App.AppViewModel != null)
+				MainLoop.Main.Invoke(() => App.AppViewModel.Stop());
+			new _lorvaVia.Service.BMSSettings(new _velreRiaAndroid.SettingsAndroid(Application.Context)).PreferredDeviceSerial = preferredSerial;
+			MainLoop.Main.Start(new SplashActivity());
+			Assert.True(Wait.Until(() => Xamarin.Forms.Application.Current != previous && Xamarin.Forms.Application.Current?.MainPage != null, 10000));
+			return Activity;
+		}
+
+		public static AlertDialog WaitForDialog(string title, int timeoutMs = 10000)
+		{
+			Assert.True(Wait.Until(() => AlertDialog.Current?.Title?.StartsWith(title) == true, timeoutMs), "no dialog " + title);
+			return AlertDialog.Current;
+		}
+
+		/// <summary>
+		/// Presses the dialog's button, as the user taps it.
+		/// </summary>
+		public static void Press(this AlertDialog dialog, DialogButtonType button) =>
+			MainLoop.Main.Invoke(() => dialog.GetButton((int)button).PerformClick());
+
+		public static string[] Tabs => MainLoop.Main.Invoke(() => Main.Children.Select(page => page.GetType().Name).ToArray());
+	}
+}
