@@ -35,7 +35,9 @@ namespace lorvaVia.Tests
 			var previous = Xamarin.Forms.Application.Current;
 			if (App.AppViewModel != null)
 				MainLoop.Main.Invoke(() => App.AppViewModel.Stop());
-			new _lorvaVia.Service.BMSSettings(new _velreRiaAndroid.SettingsAndroid(Application.Context)).PreferredDeviceSerial = preferredSerial;
+			var settings = new _lorvaVia.Service.BMSSettings(new _velreRiaAndroid.SettingsAndroid(Application.Context));
+			settings.PreferredDeviceSerial = preferredSerial;
+			settings.ShowSimulator = false;
 			MainLoop.Main.Start(new SplashActivity());
 			Assert.True(Wait.Until(() => Xamarin.Forms.Application.Current != previous && Xamarin.Forms.Application.Current?.MainPage != null, 10000));
 			return Activity;

@@ -285,7 +285,7 @@ namespace _lorvaVia.ViewModels
                 await ShowWelcomeMessage();
                 if (!Connection.IsConnected)
                 {
-                    EnableSimulator(false, false);
+                    EnableSimulator(false, true);
                     await StartFindingDevice();
                 }
                 else

@@ -1,0 +1,104 @@
+using System;
+using System.Linq;
+using _123Connection;
+using _lanbeTor;
+using _lorvaVia.Model;
+using _lorvaVia;
+using _lorvaVia.Views;
+using _lorvaVia.ViewModels;
+using Android.App;
+using Plugin.Badge.Abstractions;
+using Xamarin.Forms;
+using Xunit;
+
+namespace lorvaVia.Tests
+{
+	/// <summary>
+	/// The app's jobs, each from the start as the README starts it, driven as a user drives them.
+	/// </summary>
+	public class JobTests
+	{
+		[Fact]
+		public void SimulatorSwitchConnectsTheSimulatorAndBackToBluetooth()
+		{
+			var session = SimulatorSession.Start();
+
+			Assert.IsType<DeviceConnectionEmulatorAndroid>(session.App.Connection);
+			Assert.IsType<BMSSimulator>(session.App.Connection.ConnectedDevice);
+			Assert.True(Wait.Until(() => session.App.DashboardViewModel.BMS.BatteryStateOfCharge > 0));
+
+			MainLoop.Main.Invoke(() => session.Settings.ShowSimulator.OnTapped());
+
+			Assert.True(Wait.Until(() => session.App.Connection is DeviceConnectionBLEAndroid && !session.Bms.Connected));
+		}
+
+		[Fact]
+		public void AfterConnectingTheSettingsShowTheDevicesValuesAndTheTimeIsSet()
+		{
+			var session = SimulatorSession.Start();
+
+			Assert.Equal("1.20", session.Settings.SolarPeakPower.Text);
+			Assert.Equal(SensorTypeEnum.DualRange500A_20A, session.Settings.SensorType.TranslateFromOption(session.Settings.SensorType.SelectedOption));
+			Assert.Equal("LFP", session.Settings.BatteryChemistry.SelectedOption);
+			Assert.Equal("-20", session.Settings.CellTemperatureDischargeLimit.Text);
+			Assert.Contains(session.Log, line => line.StartsWith("Writing command: 'T") && line.Contains(":"));
+		}
+
+		static T Page<T>() where T : Page => MainLoop.Main.Invoke(() => AppHost.Main.Children.OfType<T>().Single());
+
+		static void ShowTab<T>() where T : Page => MainLoop.Main.Invoke(() => AppHost.Main.CurrentPage = Page<T>());
+
+		/// <summary>
+		/// The views of the given type on the page, found through its layout tree.
+		/// </summary>
+		static T[] Views<T>(Element root) => MainLoop.Main.Invoke(() => Descendants(root).OfType<T>().ToArray());
+
+		static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
+			new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(Descendants));
+
+		[Fact]
+		public void DashboardAndDetailsFollowTheDataLines()
+		{
+			var session = SimulatorSession.Start();
+			var battery = Views<BatteryPanelImageView>(Page<DashboardPage>()).Single();
+
+			Assert.True(Wait.Until(() => MainLoop.Main.Invoke(() => battery.Percentage) == session.Bms.BatteryStateOfCharge && battery.Percentage > 0));
+			ShowTab<DetailsPage>();
+			var details = session.App.DetailsViewModel;
+			Assert.True(Wait.Until(() => details.Cells.Count > 0 && details.MinVoltage > 3 && details.MaxVoltage >= details.MinVoltage));
+			Assert.False(details.ExceedVmax || details.ExceedVmin || details.CommunicationError);
+		}
+
+		[Fact]
+		public void LogTabRefreshesClearsAndBadgesTheLog()
+		{
+			var session = SimulatorSession.Start();
+			var logPage = Page<CellLogPage>();
+			var log = session.App.CellLogViewModel;
+
+			Assert.True(Wait.Until(() => MainLoop.Main.Invoke(() => (string)logPage.GetValue(TabBadge.BadgeTextProperty)) == session.Bms.CellLogItems.Count.ToString()));
+			ShowTab<CellLogPage>();
+			Assert.True(Wait.Until(() => MainLoop.Main.Invoke(() => (string)logPage.GetValue(TabBadge.BadgeTextProperty)) == string.Empty));
+
+			MainLoop.Main.Invoke(() => log.RefreshLogCommand.Execute(null));
+			Assert.True(Wait.Until(() => log.CellLogItems.Any(item => item.Title == "Thigh")));
+
+			MainLoop.Main.Invoke(() => log.ClearLogCommand.Execute(null));
+			AppHost.WaitForDialog("Clear cell log").Press(DialogButtonType.Positive);
+			Assert.True(Wait.Until(() => log.CellLogItems.Count == 0 && log.Message == "No log entries found"));
+		}
+
+		[Fact]
+		public void StateOfChargeHistoryFillsTheChart()
+		{
+			var session = SimulatorSession.Start();
+			ShowTab<CellLogPage>();
+			var log = session.App.CellLogViewModel;
+
+			MainLoop.Main.Invoke(() => log.SegmentSelectedCommand.Execute(0));
+
+			Assert.True(Wait.Until(() => log.SoCHistoryChart.Series.Points.Count == 168));
+			Assert.All(log.SoCHistoryChart.Series.Points, point => Assert.InRange(point.Y, 0, 100));
+		}
+	}
+}
