@@ -55,6 +55,28 @@ namespace lorvaVia.Tests
 		public static void Press(this AlertDialog dialog, DialogButtonType button) =>
 			MainLoop.Main.Invoke(() => dialog.GetButton((int)button).PerformClick());
 
+		/// <summary>
+		/// Types the texts into the dialog's text fields, in order.
+		/// </summary>
+		public static AlertDialog Type(this AlertDialog dialog, params string[] texts)
+		{
+			MainLoop.Main.Invoke(() =>
+			{
+				var fields = ((Android.Widget.LinearLayout)dialog.View).Children.OfType<Android.Widget.EditText>().ToArray();
+				for (int i = 0; i < texts.Length; i++)
+					fields[i].Text = texts[i];
+			});
+			return dialog;
+		}
+
+		/// <summary>
+		/// Picks the item of the dialog's list, as the user taps it.
+		/// </summary>
+		public static void Pick(this AlertDialog dialog, string item) =>
+			MainLoop.Main.Invoke(() => dialog.ListView.PerformItemClick(null, Array.IndexOf(dialog.ListView.Items, item), 0));
+
+		public static bool Toasted(string text, int timeoutMs = 10000) => Wait.Until(() => Android.Widget.Toast.Shown.Contains(text), timeoutMs);
+
 		public static string[] Tabs => MainLoop.Main.Invoke(() => Main.Children.Select(page => page.GetType().Name).ToArray());
 	}
 }

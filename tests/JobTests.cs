@@ -100,5 +100,54 @@ namespace lorvaVia.Tests
 			Assert.True(Wait.Until(() => log.SoCHistoryChart.Series.Points.Count == 168));
 			Assert.All(log.SoCHistoryChart.Series.Points, point => Assert.InRange(point.Y, 0, 100));
 		}
+
+		static void Tap(_velreRia.ViewModels.BaseEntryViewModel field) => MainLoop.Main.Invoke(field.OnTapped);
+
+		static void Enter(_velreRia.ViewModels.EntryViewModel field, string text) => MainLoop.Main.Invoke(() => field.UpdateValue(text));
+
+		static bool Wrote(SimulatorSession session, string command) => Wait.Until(() => session.Log.Any(line => line.StartsWith("Writing command: '") && line.Contains(command)));
+
+		[Fact]
+		public void SettingsPageWritesValuesAndRefusesInvalidInput()
+		{
+			var session = SimulatorSession.Start();
+			var settings = session.Settings;
+
+			Enter(settings.SolarPeakPower, "1.3");
+			Assert.True(AppHost.Toasted("Saved solar peak power 1.30"));
+			Assert.Equal(1300, session.Bms.SolarPeakPower);
+			Assert.True(Wrote(session, "82-011!"));
+
+			Enter(settings.ChargeRestart, "90");
+			Assert.True(AppHost.Toasted("Saved charge restart percentage 90"));
+			Assert.True(Wrote(session, "5A-080!"));
+
+			Enter(settings.CellVoltageUpperLimitHysteresis, "0.1");
+			Assert.True(Wrote(session, "-052!"));
+
+			Tap(settings.SensorType);
+			AppHost.WaitForDialog("").Pick("Dual range 250A - 10A");
+			Assert.True(AppHost.Toasted("Switched sensor type 'Dual range 250A - 10A'"));
+			Assert.True(Wrote(session, "-016!"));
+
+			Tap(settings.BatteryChemistry);
+			AppHost.WaitForDialog("").Pick("LTO");
+			AppHost.WaitForDialog("Switch chemistry").Press(DialogButtonType.Positive);
+			Assert.True(Wrote(session, "30-051!"));
+			AppHost.WaitForDialog("V balance").Press(DialogButtonType.Positive);
+			Assert.True(AppHost.Toasted("Switched to LTO with standard settings"));
+
+			var written = session.Log.Count(line => line.StartsWith("Writing command"));
+			var power = session.Bms.SolarPeakPower;
+			Enter(settings.SolarPeakPower, "abc");
+			Assert.True(AppHost.Toasted("'abc' is not a valid number"));
+			Enter(settings.InverterPeakPower, "x");
+			Assert.True(AppHost.Toasted("'x' is not a valid number"));
+			Enter(settings.SolarPeakPower, "101");
+			Assert.True(Wait.Until(() => settings.SolarPeakPower.Error.Contains("is above maximum")));
+			System.Threading.Thread.Sleep(500);
+			Assert.Equal(written, session.Log.Count(line => line.StartsWith("Writing command")));
+			Assert.Equal(power, session.Bms.SolarPeakPower);
+		}
 	}
 }
