@@ -77,6 +77,33 @@ namespace lorvaVia.Tests
 
 		public static bool Toasted(string text, int timeoutMs = 10000) => Wait.Until(() => Android.Widget.Toast.Shown.Contains(text), timeoutMs);
 
+		/// <summary>
+		/// Starts the app, shows Settings and taps the peripheral in the device list; with its PIN
+		/// saved, waits until its settings are read.
+		/// </summary>
+		public static void StartAndConnect(PeripheralBms bms, bool authorized = true)
+		{
+			if (authorized)
+				_velreRia.Helpers.AuthorizedDevices.AddOrUpdateAuthorizedDevice(bms.Serial, "1234");
+			else
+				_velreRia.Helpers.AuthorizedDevices.RemoveDevice(bms.Serial);
+			Start();
+			MainLoop.Main.Invoke(() => Main.CurrentPage = Main.Children.OfType<SettingsPage>().Single());
+			Tap(bms.Serial);
+			if (authorized)
+				Assert.True(Wait.Until(() => App.AppViewModel.BMS.SettingsRead && App.AppViewModel.BMS.Cells.Count > 0, 20000), "the settings were not read");
+		}
+
+		/// <summary>
+		/// Taps the device in the Settings page's device list.
+		/// </summary>
+		public static void Tap(string serial)
+		{
+			var devices = App.AppViewModel.SettingsViewModel.DeviceListViewModel.Devices;
+			Assert.True(Wait.Until(() => MainLoop.Main.Invoke(() => devices.Any(d => d.Device?.SerialNumber == serial))), "device " + serial + " is not listed");
+			MainLoop.Main.Invoke(() => devices.First(d => d.Device?.SerialNumber == serial).OnTapped());
+		}
+
 		public static string[] Tabs => MainLoop.Main.Invoke(() => Main.Children.Select(page => page.GetType().Name).ToArray());
 	}
 }

@@ -149,5 +149,163 @@ namespace lorvaVia.Tests
 			Assert.Equal(written, session.Log.Count(line => line.StartsWith("Writing command")));
 			Assert.Equal(power, session.Bms.SolarPeakPower);
 		}
+
+		[Fact]
+		public void RelaysInExpertModeTakeForcePositionFunctionAndInvert()
+		{
+			var session = SimulatorSession.Start();
+			Tap(session.Settings.ExpertMode);
+			Assert.True(Wait.Until(() => session.Settings.Relays.Count == 2 && session.Settings.Relays.All(relay => relay.IsInExpertMode && relay.ForcePosition.IsVisible)));
+			var relay = session.Settings.Relays.Single(r => r.Relay.Nr == 1);
+
+			Tap(relay.ForcePosition);
+			AppHost.WaitForDialog("").Pick("Force relay on (manual supervision may be needed!)");
+			AppHost.WaitForDialog("Force position on").Press(DialogButtonType.Positive);
+			Assert.True(AppHost.Toasted("Forced relay position succesfully"));
+			Assert.True(Wrote(session, "02-342!"));
+			Assert.Equal(RelayForcePositionEnum.KeepOn, relay.Relay.ForcePosition);
+
+			Tap(relay.Function);
+			AppHost.WaitForDialog("").Pick("Main relay (combined charge & discharge)");
+			Assert.True(AppHost.Toasted("Changed relay function"));
+			Assert.True(Wrote(session, "02-340!"));
+
+			Tap(relay.Invert);
+			Assert.True(AppHost.Toasted("Switched charge relay invert on"));
+			Assert.True(Wrote(session, "01-341!"));
+		}
+
+		[Fact]
+		public void RelayForceOffOnFirmware32()
+		{
+			using (var bms = new PeripheralBms(BluetoothTests.RaytacCompany, 0x1101))
+			{
+				bms.Answer = command =>
+				{
+					if (!command.Contains("V@"))
+						return null;
+					var version = "3200_03_05_03_2BC";
+					return command + "\r" + version + "_" + _lorvaVia.Service.DataService.GetChecksum(version).ToString("X2") + "\r";
+				};
+				AppHost.StartAndConnect(bms);
+				var settings = App.AppViewModel.SettingsViewModel;
+				Tap(settings.ExpertMode);
+				Assert.True(Wait.Until(() => settings.Relays.Count == 2 && settings.Relays.All(relay => relay.Relay.HasForceOff && relay.ForceOff.IsVisible)));
+
+				Tap(settings.Relays.Single(r => r.Relay.Nr == 2).ForceOff);
+
+				Assert.True(AppHost.Toasted("Switched relay force on"));
+				Assert.True(App.AppViewModel.BMS.DischargeRelay.ForceOff);
+			}
+		}
+
+		[Fact]
+		public void RenameWritesTheNameAndRefusesAnEmptyOne()
+		{
+			using (var bms = new PeripheralBms(BluetoothTests.RaytacCompany, 0x1201))
+			{
+				string name = null;
+				bms.Answer = command =>
+				{
+					if (!command.StartsWith("NAME"))
+						return null;
+					name = command.Substring(4, command.IndexOf('!') - 4);
+					return command + "OK\r";
+				};
+				AppHost.StartAndConnect(bms);
+				var settings = App.AppViewModel.SettingsViewModel;
+
+				Tap(settings.ChangeName);
+				AppHost.WaitForDialog("Change name").Type("Garage").Press(DialogButtonType.Positive);
+				Assert.True(AppHost.Toasted("Saved new name"));
+				Assert.Equal("Garage", name);
+				Assert.Equal("Garage", App.AppViewModel.BMS.Device.Description);
+				Assert.True(Wait.Until(() => settings.IsEnabled));
+
+				Tap(settings.ChangeName);
+				AppHost.WaitForDialog("Change name").Type("").Press(DialogButtonType.Positive);
+				AppHost.WaitForDialog("Incorrect name length").Press(DialogButtonType.Positive);
+				Assert.True(Wait.Until(() => settings.IsEnabled && App.AppViewModel.BMS.State == BMSStateEnum.Running));
+			}
+		}
+
+		[Fact]
+		public void ChangePinWritesReadsBackAndSavesThePin()
+		{
+			using (var bms = new PeripheralBms(BluetoothTests.RaytacCompany, 0x1301))
+			{
+				var stored = "1234";
+				bms.Answer = command =>
+				{
+					var digit = System.Text.RegularExpressions.Regex.Match(command, "^3([0-9])-02([6-9])!");
+					if (digit.Success)
+					{
+						var index = digit.Groups[2].Value[0] - '6';
+						stored = stored.Remove(index, 1).Insert(index, digit.Groups[1].Value);
+						return command + "OK\r";
+					}
+					if (!command.StartsWith("S1@"))
+						return null;
+					var line = "0078_0168_0018_" + string.Concat(stored.Select(c => ((int)c).ToString("X2")));
+					return command + "\r" + line + "_" + _lorvaVia.Service.DataService.GetChecksum(line).ToString("X2") + "\r";
+				};
+				AppHost.StartAndConnect(bms);
+				var settings = App.AppViewModel.SettingsViewModel;
+
+				Tap(settings.ChangePin);
+				AppHost.WaitForDialog("Alter PIN").Type("4321", "4322").Press(DialogButtonType.Positive);
+				AppHost.WaitForDialog("PIN unequal").Press(DialogButtonType.Positive);
+				Assert.True(Wait.Until(() => settings.IsEnabled));
+
+				Tap(settings.ChangePin);
+				AppHost.WaitForDialog("Alter PIN").Type("4321", "4321").Press(DialogButtonType.Positive);
+				Assert.True(AppHost.Toasted("Saved new PIN"));
+				Assert.Equal("4321", stored);
+				Assert.Equal("4321", _velreRia.Helpers.AuthorizedDevices.GetSavedPin(bms.Serial));
+			}
+		}
+
+		[Fact]
+		public void ClearEnergyCountersResetsTheTotals()
+		{
+			var session = SimulatorSession.Start();
+			Assert.True(Wait.Until(() => session.Bms.EnergyConsumedTotal > 0));
+
+			Tap(session.Settings.ClearEnergyCounters);
+			AppHost.WaitForDialog("Clear energy counters").Press(DialogButtonType.Positive);
+
+			Assert.True(Wrote(session, "C!"));
+			Assert.True(Wait.Until(() => session.Bms.EnergyConsumedTotal == 0 && session.Bms.SolarEnergyCollectedTotal == 0));
+			Assert.True(Wait.Until(() => session.Settings.IsEnabled));
+		}
+
+		[Fact]
+		public void ExpertAndDeveloperModesAndTheTerminal()
+		{
+			using (var bms = new PeripheralBms(BluetoothTests.RaytacCompany, 0x1601))
+			{
+				AppHost.StartAndConnect(bms);
+				var settings = App.AppViewModel.SettingsViewModel;
+				Assert.False(settings.ChargePauseDelay.IsVisible);
+				Tap(settings.ExpertMode);
+				Assert.True(Wait.Until(() => settings.ChargePauseDelay.IsVisible));
+
+				var logo = MainLoop.Main.Invoke(() => (global::Views.LogoTitleView)NavigationPage.GetTitleView(AppHost.Main));
+				void TapLogo(int times)
+				{
+					for (int i = 0; i < times; i++)
+						MainLoop.Main.Invoke(() => ((TapGestureRecognizer)logo.GestureRecognizers[0]).SendTapped(logo));
+				}
+				TapLogo(5);
+				Assert.Contains("TerminalPage", AppHost.Tabs);
+
+				var terminal = App.AppViewModel.TerminalViewModel;
+				MainLoop.Main.Invoke(() => terminal.SendCommand.Execute("V@"));
+				Assert.True(Wait.Until(() => terminal.Text?.Contains("3303_") == true));
+
+				TapLogo(5);
+				Assert.DoesNotContain("TerminalPage", AppHost.Tabs);
+			}
+		}
 	}
 }
