@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using _123Helpers;
 using _lorvaVia;
 using _lorvaViaAndroid;
 using Android.App;
@@ -29,15 +30,17 @@ namespace lorvaVia.Tests
 		/// <summary>
 		/// Stops the app started before, if any, as if it was closed, then starts it anew.
 		/// </summary>
-		public static MainActivity Start(string preferredSerial = "")
+		public static MainActivity Start(bool simulatorWasOn = false, RotationPreferenceEnum rotation = RotationPreferenceEnum.ScreenOrientationSensorAware)
 		{
 			MainLoop.Main.Start();
 			var previous = Xamarin.Forms.Application.Current;
 			if (App.AppViewModel != null)
 				MainLoop.Main.Invoke(() => App.AppViewModel.Stop());
 			var settings = new _lorvaVia.Service.BMSSettings(new _velreRiaAndroid.SettingsAndroid(Application.Context));
-			settings.PreferredDeviceSerial = preferredSerial;
-			settings.ShowSimulator = false;
+			settings.PreferredDeviceSerial = string.Empty;
+			settings.ShowSimulator = simulatorWasOn;
+			settings.Rotation = rotation;
+			Android.Widget.Toast.Shown.Clear();
 			MainLoop.Main.Start(new SplashActivity());
 			Assert.True(Wait.Until(() => Xamarin.Forms.Application.Current != previous && Xamarin.Forms.Application.Current?.MainPage != null, 10000));
 			return Activity;

@@ -7,6 +7,7 @@ using _lorvaVia;
 using _lorvaVia.Views;
 using _lorvaVia.ViewModels;
 using Android.App;
+using Android.Bluetooth;
 using Plugin.Badge.Abstractions;
 using Xamarin.Forms;
 using Xunit;
@@ -306,6 +307,130 @@ namespace lorvaVia.Tests
 				TapLogo(5);
 				Assert.DoesNotContain("TerminalPage", AppHost.Tabs);
 			}
+		}
+
+		static string Status => App.AppViewModel.SettingsViewModel.DeviceListViewModel.Status;
+
+		[Fact]
+		public void ConnectsDisconnectsSwitchesAndReconnectsThePreferredDeviceOverBluetooth()
+		{
+			using (var raytac = new PeripheralBms(BluetoothTests.RaytacCompany, 0x0301))
+			using (var blueRadios = new PeripheralBms(BluetoothTests.BlueRadiosCompany, 0x0302))
+			{
+				_velreRia.Helpers.AuthorizedDevices.AddOrUpdateAuthorizedDevice(blueRadios.Serial, "1234");
+				AppHost.StartAndConnect(raytac);
+				Assert.Equal("Connected to 00769", Status);
+
+				AppHost.Tap(blueRadios.Serial);
+				Assert.True(Wait.Until(() => Status == "Connected to 00770" && App.AppViewModel.BMS.SettingsRead, 20000));
+
+				AppHost.Tap(blueRadios.Serial);
+				Assert.True(Wait.Until(() => !App.AppViewModel.BMS.Connected && Status == "Searching..."));
+				Assert.Equal(string.Empty, App.AppViewModel.Settings.PreferredDeviceSerial);
+
+				AppHost.Tap(raytac.Serial);
+				Assert.True(Wait.Until(() => Status == "Connected to 00769", 10000));
+				BluetoothAdapter.DefaultAdapter.Disable();
+				Assert.True(Wait.Until(() => Status == "Bluetooth disabled"));
+				BluetoothAdapter.DefaultAdapter.Enable();
+				Assert.True(Wait.Until(() => Status == "Connected to 00769", 20000));
+			}
+		}
+
+		[Fact]
+		public void PinIsAskedCheckedSavedAndCancelDisconnects()
+		{
+			var session = SimulatorSession.Start(authorized: false);
+
+			AppHost.WaitForDialog("PIN required").Type("0000").Press(DialogButtonType.Positive);
+			var refusal = AppHost.WaitForDialog("Not authorized");
+			Assert.Equal("Incorrect PIN", refusal.Message);
+			refusal.Press(DialogButtonType.Positive);
+			AppHost.WaitForDialog("PIN required").Type("1234").Press(DialogButtonType.Positive);
+			Assert.True(Wait.Until(() => session.Bms.Authorized && session.Bms.SettingsRead, 20000));
+			Assert.Equal("1234", _velreRia.Helpers.AuthorizedDevices.GetSavedPin(SimulatorSession.Serial));
+
+			session = SimulatorSession.Start();
+			Assert.Null(AlertDialog.Current);
+
+			session = SimulatorSession.Start(authorized: false);
+			AppHost.WaitForDialog("PIN required").Press(DialogButtonType.Negative);
+			Assert.True(AppHost.Toasted("Disconnected"));
+		}
+
+		[Fact]
+		public void PreventLockAndTheIdleDisconnectWithReconnectOnResume()
+		{
+			using (var bms = new PeripheralBms(BluetoothTests.RaytacCompany, 0x1701))
+			{
+				AppHost.StartAndConnect(bms);
+				var settings = App.AppViewModel.SettingsViewModel;
+				Assert.True(Xamarin.Essentials.DeviceDisplay.KeepScreenOn);
+				Tap(settings.PreventLock);
+				Assert.True(Wait.Until(() => !Xamarin.Essentials.DeviceDisplay.KeepScreenOn));
+				Tap(settings.PreventLock);
+				Assert.True(Wait.Until(() => Xamarin.Essentials.DeviceDisplay.KeepScreenOn));
+
+				MainLoop.Main.Invoke(AppHost.Activity.PerformPause);
+				Assert.False(Wait.Until(() => !App.AppViewModel.BMS.Connected, 50000));
+				Assert.True(Wait.Until(() => !App.AppViewModel.BMS.Connected, 20000));
+				MainLoop.Main.Invoke(AppHost.Activity.PerformResume);
+
+				Assert.True(Wait.Until(() => App.AppViewModel.BMS.Connected && App.AppViewModel.BMS.Device.SerialNumber == bms.Serial, 20000));
+			}
+		}
+
+		[Fact]
+		public void FeedbackMailCarriesTheLatestLogFiles()
+		{
+			var session = SimulatorSession.Start();
+			var files = session.App.FileLogger.Latest().ToArray();
+			Assert.NotEmpty(files);
+
+			Tap(session.Settings.Feedback);
+
+			Assert.True(Wait.Until(() => Android.Content.Context.StartedIntents.Any(i => i.Action == Android.Content.Intent.ActionSendMultiple)));
+			var mail = Android.Content.Context.StartedIntents.Last(i => i.Action == Android.Content.Intent.ActionSendMultiple);
+			var attachments = ((System.Collections.Generic.IList<Android.OS.IParcelable>)mail.Extras[Android.Content.Intent.ExtraStream]).Select(uri => uri.ToString()).ToArray();
+			Assert.Equal(files.Select(f => System.IO.Path.GetFileName(f)), attachments.Select(a => a.Substring(a.LastIndexOf('/') + 1)));
+			Assert.Contains("OnStart", System.IO.File.ReadAllText(files.First()));
+		}
+
+		[Fact]
+		public void RotationPreferenceAndOrientationChangesRelayThePages()
+		{
+			AppHost.Start(rotation: _123Helpers.RotationPreferenceEnum.Landscape);
+			var app = (App)Xamarin.Forms.Application.Current;
+			var dashboard = Page<DashboardPage>();
+
+			Assert.Equal(Android.Content.PM.ScreenOrientation.Landscape, AppHost.Activity.RequestedOrientation);
+			Assert.True(Wait.Until(() => app.Orientation == _123Helpers.OrientationEnum.Landscape));
+			var landscape = MainLoop.Main.Invoke(() => dashboard.Content);
+
+			MainLoop.Main.Invoke(() => AppHost.Activity.OnConfigurationChanged(new Android.Content.Res.Configuration { Orientation = Android.Content.Res.Orientation.Portrait }));
+
+			Assert.Equal(_123Helpers.OrientationEnum.Portrait, app.Orientation);
+			var portrait = MainLoop.Main.Invoke(() => dashboard.Content);
+			Assert.NotSame(landscape, portrait);
+			Assert.NotEmpty(MainLoop.Main.Invoke(() => ((AbsoluteLayout)portrait).Children.ToArray()));
+			Assert.Empty(MainLoop.Main.Invoke(() => ((AbsoluteLayout)landscape).Children.ToArray()));
+		}
+
+		[Fact]
+		public void StoreReviewAfterTenConnectionsAndPinsSavedEncrypted()
+		{
+			var settings = new _lorvaVia.Service.BMSSettings(new _velreRiaAndroid.SettingsAndroid(Android.App.Application.Context));
+			settings.ConnectedCount = 9;
+			settings.RequestCountReviews = 0;
+
+			var session = SimulatorSession.Start();
+
+			Assert.True(Wait.Until(() => Android.Content.Context.StartedIntents.Any(i => i.Data?.ToString() == "market://details?id=lorvavia.lorvavia")));
+			Assert.Equal(1, settings.RequestCountReviews);
+			var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "authorizeddevices.bin");
+			var stored = System.IO.File.ReadAllText(path);
+			Assert.DoesNotContain(SimulatorSession.Serial, stored);
+			Assert.Contains(SimulatorSession.Serial + "-1234;", _velreRia.Helpers.Crypto.DecryptStringAES(stored, "ENCRYPTION_PASSWORD_PLACEHOLDER"));
 		}
 	}
 }

@@ -51,5 +51,15 @@ namespace lorvaVia.Tests
 				BluetoothAdapter.DefaultAdapter.RemovePeripheral(peripheral);
 			}
 		}
+
+		[Fact]
+		public void AStartAfterASimulatorSessionSearchesOnBluetooth()
+		{
+			AppHost.Start(simulatorWasOn: true);
+			Wait.Until(() => AlertDialog.Current?.Title?.StartsWith("Welcome") == true, 2000);
+			AlertDialog.Current?.Press(DialogButtonType.Negative);
+
+			Assert.True(Wait.Until(() => App.AppViewModel.Connection is DeviceConnectionBLEAndroid && App.AppViewModel.Connection.IsDiscovering));
+		}
 	}
 }

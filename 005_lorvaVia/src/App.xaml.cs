@@ -96,8 +96,10 @@ namespace _lorvaVia {
             // Handle when your app sleeps
             base.OnSleep();
             _log.Trace("OnSleep");
-            // Restart zeroes any earlier elapsed time so each sleep gets a full 60 seconds.
-            _stopWatch.Restart();
+            // Restart zeroes any earlier elapsed time so each sleep gets a full 60 seconds; the
+            // setting "disconnect in background" switches the idle disconnect on or off.
+            if (AppViewModel.Settings.DisconnectInBackground)
+                _stopWatch.Restart();
         }
 
         protected override void OnResume() {

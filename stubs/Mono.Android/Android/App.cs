@@ -87,7 +87,21 @@ namespace Android.App
 
 		public bool IsFinishing { get; private set; }
 
-		public ScreenOrientation RequestedOrientation { get; set; }
+		ScreenOrientation _requestedOrientation = ScreenOrientation.Unspecified;
+
+		/// <summary>
+		/// A fixed orientation turns the screen, and the activity hears of the new configuration.
+		/// </summary>
+		public ScreenOrientation RequestedOrientation
+		{
+			get => _requestedOrientation;
+			set
+			{
+				_requestedOrientation = value;
+				if (value != ScreenOrientation.Unspecified)
+					MainLoop.Main.Post(() => OnConfigurationChanged(new Configuration { Orientation = value == ScreenOrientation.Landscape ? Orientation.Landscape : Orientation.Portrait }));
+			}
+		}
 
 		public void RunOnUiThread(Action action)
 		{
