@@ -34,8 +34,14 @@ namespace lorvaVia.Tests
 		{
 			MainLoop.Main.Start();
 			var previous = Xamarin.Forms.Application.Current;
-			if (App.AppViewModel != null)
-				MainLoop.Main.Invoke(() => App.AppViewModel.Stop());
+			var closed = App.AppViewModel;
+			if (closed != null)
+				MainLoop.Main.Invoke(() =>
+				{
+					closed.Stop();
+					// Nothing of the closed app hears the Bluetooth adapter any more.
+					closed.Connection = new _lanbeTor.DeviceConnectionEmulatorAndroid();
+				});
 			var settings = new _lorvaVia.Service.BMSSettings(new _velreRiaAndroid.SettingsAndroid(Application.Context));
 			settings.PreferredDeviceSerial = string.Empty;
 			settings.ShowSimulator = simulatorWasOn;
@@ -44,6 +50,26 @@ namespace lorvaVia.Tests
 			MainLoop.Main.Start(new SplashActivity());
 			Assert.True(Wait.Until(() => Xamarin.Forms.Application.Current != previous && Xamarin.Forms.Application.Current?.MainPage != null, 10000));
 			return Activity;
+		}
+
+		static readonly System.Collections.Generic.HashSet<string> Authorized = new System.Collections.Generic.HashSet<string>();
+
+		/// <summary>
+		/// Saves the PIN of the device, as an earlier connection would have.
+		/// </summary>
+		public static void Authorize(string serial, string pin = "1234")
+		{
+			Authorized.Add(serial);
+			_velreRia.Helpers.AuthorizedDevices.AddOrUpdateAuthorizedDevice(serial, pin);
+		}
+
+		/// <summary>
+		/// Forgets every saved PIN, as on a phone where the app has never connected.
+		/// </summary>
+		public static void ForgetAuthorizations()
+		{
+			foreach (var serial in Authorized)
+				_velreRia.Helpers.AuthorizedDevices.RemoveDevice(serial);
 		}
 
 		public static AlertDialog WaitForDialog(string title, int timeoutMs = 10000)
@@ -87,7 +113,7 @@ namespace lorvaVia.Tests
 		public static void StartAndConnect(PeripheralBms bms, bool authorized = true)
 		{
 			if (authorized)
-				_velreRia.Helpers.AuthorizedDevices.AddOrUpdateAuthorizedDevice(bms.Serial, "1234");
+				Authorize(bms.Serial);
 			else
 				_velreRia.Helpers.AuthorizedDevices.RemoveDevice(bms.Serial);
 			Start();

@@ -317,7 +317,7 @@ namespace lorvaVia.Tests
 			using (var raytac = new PeripheralBms(BluetoothTests.RaytacCompany, 0x0301))
 			using (var blueRadios = new PeripheralBms(BluetoothTests.BlueRadiosCompany, 0x0302))
 			{
-				_velreRia.Helpers.AuthorizedDevices.AddOrUpdateAuthorizedDevice(blueRadios.Serial, "1234");
+				AppHost.Authorize(blueRadios.Serial);
 				AppHost.StartAndConnect(raytac);
 				Assert.Equal("Connected to 00769", Status);
 

@@ -32,7 +32,7 @@ namespace lorvaVia.Tests
 		public static SimulatorSession Start(bool authorized = true)
 		{
 			if (authorized)
-				AuthorizedDevices.AddOrUpdateAuthorizedDevice(Serial, "1234");
+				AppHost.Authorize(Serial);
 			else
 				AuthorizedDevices.RemoveDevice(Serial);
 			AppHost.Start();

@@ -13,6 +13,7 @@ namespace lorvaVia.Tests
 		[Fact]
 		public void StartsWithTheTabsAndTheWelcomeThatShowsSettings()
 		{
+			AppHost.ForgetAuthorizations();
 			AppHost.Start();
 
 			Assert.Equal(new[] { "DashboardPage", "DetailsPage", "CellLogPage", "SettingsPage" }, AppHost.Tabs);
@@ -25,6 +26,7 @@ namespace lorvaVia.Tests
 		[Fact]
 		public void ClosingTheWelcomeStaysOnTheDashboard()
 		{
+			AppHost.ForgetAuthorizations();
 			AppHost.Start();
 
 			AppHost.WaitForDialog("Welcome").Press(DialogButtonType.Negative);
@@ -35,6 +37,7 @@ namespace lorvaVia.Tests
 		[Fact]
 		public void TappingAListedDeviceStartsConnecting()
 		{
+			AppHost.ForgetAuthorizations();
 			AppHost.Start();
 			AppHost.WaitForDialog("Welcome").Press(DialogButtonType.Positive);
 			var peripheral = BluetoothAdapter.DefaultAdapter.AddPeripheral("00:00:00:00:08:01", BluetoothTests.ScanRecord(BluetoothTests.RaytacCompany, DeviceType._lorvaViaGen3Raytac, 0x0801));
