@@ -32,6 +32,12 @@ namespace lorvaVia.Tests
 			{
 				if (!characteristic.Equals(rx.ToUuid()))
 					return;
+				var bytes = AnswerBytes?.Invoke(value);
+				if (bytes != null)
+				{
+					Peripheral.Notify(_tx.ToUuid(), bytes);
+					return;
+				}
 				var reply = Answer?.Invoke(Encoding.ASCII.GetString(value));
 				if (reply != null)
 					Notify(reply);
@@ -48,6 +54,11 @@ namespace lorvaVia.Tests
 		public string Serial { get; }
 
 		public Func<string, string> Answer { get; set; }
+
+		/// <summary>
+		/// Answers the raw bytes the app writes, before Answer; null passes them on.
+		/// </summary>
+		public Func<byte[], byte[]> AnswerBytes { get; set; }
 
 		public void Notify(string text) => Peripheral.Notify(_tx.ToUuid(), Encoding.ASCII.GetBytes(text));
 

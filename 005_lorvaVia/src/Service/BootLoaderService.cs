@@ -160,8 +160,9 @@ namespace _lorvaVia.Service
         void WriteAddress()
         {
             // Counts attempts per page; a CRC mismatch restarts from the address command, which
-            // increments this again.
+            // increments this again and waits for the address to be acknowledged anew.
             _currentPage.NrWriteAttempts++;
+            _currentPage.IsAddressSet = false;
             var pageCommand = _currentPage.AddressCommand;
             _log.Trace($"WriteAddress: '{BitConverter.ToString(pageCommand)}'");
             _state = BootLoaderStateEnum.WriteAddress;
