@@ -292,7 +292,6 @@ namespace Android.OS
 
 	public static class Build
 	{
-		public static string Manufacturer => "Generic";
 		public static string Model => "Phone";
 		public static string Fingerprint => "phone/phone/phone:13/TP1A/1:user/release-keys";
 		public static string Hardware => "phone";
