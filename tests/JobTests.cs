@@ -332,7 +332,8 @@ namespace lorvaVia.Tests
 				Assert.True(Wait.Until(() => Status == "Connected to 00769", 10000));
 				BluetoothAdapter.DefaultAdapter.Disable();
 				Assert.True(Wait.Until(() => Status == "Bluetooth disabled"));
-				BluetoothAdapter.DefaultAdapter.Enable();
+				Assert.True(Wait.Until(() => AlertDialog.Current?.Message == "An app wants to turn on Bluetooth"));
+				AlertDialog.Current.Press(DialogButtonType.Positive);
 				Assert.True(Wait.Until(() => Status == "Connected to 00769", 20000));
 			}
 		}

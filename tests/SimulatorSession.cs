@@ -47,7 +47,5 @@ namespace lorvaVia.Tests
 				Assert.True(Wait.Until(() => session.Bms.SettingsRead && session.Bms.Cells.Count > 0, 20000), "the simulator's settings were not read");
 			return session;
 		}
-
-		public void Stop() => SystemLog.ClearLoggers();
 	}
 }

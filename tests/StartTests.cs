@@ -1,4 +1,3 @@
-using System.Linq;
 using _123Connection;
 using _lanbeTor;
 using _lorvaVia;
@@ -44,8 +43,7 @@ namespace lorvaVia.Tests
 			var devices = App.AppViewModel.SettingsViewModel.DeviceListViewModel;
 			try
 			{
-				Assert.True(Wait.Until(() => MainLoop.Main.Invoke(() => devices.Devices.Any(d => d.Device?.SerialNumber == "02049"))));
-				MainLoop.Main.Invoke(() => devices.Devices.Single(d => d.Device.SerialNumber == "02049").OnTapped());
+				AppHost.Tap("02049");
 
 				Assert.True(Wait.Until(() => devices.Status == "Connecting to 02049..." || devices.Status == "Connected to 02049"));
 			}

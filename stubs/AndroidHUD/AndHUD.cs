@@ -16,12 +16,9 @@ namespace AndroidHUD
 		/// </summary>
 		public string Status { get; private set; }
 
-		public int Progress { get; private set; }
-
 		public void Show(Context context, string status = null, int progress = -1, TimeSpan? timeout = null, Action clickCallback = null)
 		{
 			Status = status ?? string.Empty;
-			Progress = progress;
 			_clickCallback = clickCallback;
 			Console.WriteLine("[HUD] " + Status + (progress >= 0 ? " " + progress + "%" : string.Empty));
 		}

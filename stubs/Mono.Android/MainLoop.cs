@@ -78,8 +78,6 @@ namespace Android.App
 
 		public override void Post(SendOrPostCallback d, object state) => Post(() => d(state));
 
-		public override void Send(SendOrPostCallback d, object state) => Invoke(() => d(state));
-
 		/// <summary>
 		/// Runs the function on the loop and waits for its result, at most the timeout.
 		/// </summary>
@@ -113,7 +111,5 @@ namespace Android.App
 		}
 
 		public void Invoke(Action action, int timeoutMs = 10000) => Invoke(() => { action(); return true; }, timeoutMs);
-
-		public override SynchronizationContext CreateCopy() => this;
 	}
 }

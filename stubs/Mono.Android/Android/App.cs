@@ -85,7 +85,7 @@ namespace Android.App
 
 		public Application Application => Application.Current;
 
-		public bool IsFinishing { get; private set; }
+		public bool IsFinishing { get; }
 
 		ScreenOrientation _requestedOrientation = ScreenOrientation.Unspecified;
 
@@ -121,8 +121,6 @@ namespace Android.App
 			.SetPositiveButton("Allow", (sender, e) => OnActivityResult(requestCode, Result.Ok, null))
 			.SetNegativeButton("Deny", (sender, e) => OnActivityResult(requestCode, Result.Canceled, null))
 			.Show());
-
-		public void Finish() => IsFinishing = true;
 
 		public void RequestPermissions(string[] permissions, int requestCode) =>
 			OnRequestPermissionsResult(requestCode, permissions, Array.ConvertAll(permissions, CheckSelfPermission));

@@ -235,7 +235,7 @@ namespace Android.Bluetooth
 			return true;
 		}
 
-		public BluetoothGattService GetService(UUID uuid) => _services.GetOrAdd(uuid, id => new BluetoothGattService(id));
+		public BluetoothGattService GetService(UUID uuid) => _services.GetOrAdd(uuid, id => new BluetoothGattService());
 
 		public bool SetCharacteristicNotification(BluetoothGattCharacteristic characteristic, bool enable) => true;
 
@@ -266,13 +266,6 @@ namespace Android.Bluetooth
 	public class BluetoothGattService : Java.Lang.Object
 	{
 		readonly ConcurrentDictionary<UUID, BluetoothGattCharacteristic> _characteristics = new ConcurrentDictionary<UUID, BluetoothGattCharacteristic>();
-
-		internal BluetoothGattService(UUID uuid)
-		{
-			Uuid = uuid;
-		}
-
-		public UUID Uuid { get; }
 
 		public BluetoothGattCharacteristic GetCharacteristic(UUID uuid) => _characteristics.GetOrAdd(uuid, id => new BluetoothGattCharacteristic(id));
 	}
