@@ -371,6 +371,11 @@ namespace lorvaVia.Tests
 				Assert.True(Wait.Until(() => !Xamarin.Essentials.DeviceDisplay.KeepScreenOn));
 				Tap(settings.PreventLock);
 				Assert.True(Wait.Until(() => Xamarin.Essentials.DeviceDisplay.KeepScreenOn));
+				Assert.True(settings.DisconnectInBackground.Toggled);
+				Tap(settings.DisconnectInBackground);
+				Assert.False(App.AppViewModel.Settings.DisconnectInBackground || settings.DisconnectInBackground.Toggled);
+				Tap(settings.DisconnectInBackground);
+				Assert.True(App.AppViewModel.Settings.DisconnectInBackground && settings.DisconnectInBackground.Toggled);
 
 				MainLoop.Main.Invoke(AppHost.Activity.PerformPause);
 				Assert.False(Wait.Until(() => !App.AppViewModel.BMS.Connected, 50000));

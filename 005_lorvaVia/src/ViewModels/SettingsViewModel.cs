@@ -542,7 +542,8 @@ namespace _lorvaVia.ViewModels
                 UnToggledTitle = "",
                 ToggledTitle = "",
                 Icon = AppIcons.DisconnectInBackground,
-                ToggledCommand = DisconnectInBackgroundCommand
+                ToggledCommand = DisconnectInBackgroundCommand,
+                Toggled = Settings.DisconnectInBackground
             };
 
 
