@@ -44,11 +44,17 @@ namespace lorvaVia.Tests
 
 			view.Chart = chart;
 
-			// The area spans x 60..330 and y 20..130, so 60 % lies at y 64.
+			// The axes take the room their tick texts and labels need: the area spans x 100..330
+			// and y 20..126, so 60 % lies at y 62.
 			Assert.NotNull(drawn);
-			Assert.Equal(new SKColor(0, 255, 0), drawn.GetPixel(200, 64));
+			Assert.Equal(new SKColor(0, 255, 0), drawn.GetPixel(200, 62));
 			Assert.Equal(new SKColor(66, 66, 66), drawn.GetPixel(200, 100));
 			Assert.Equal(SKColors.Black, drawn.GetPixel(5, 5));
+			// Left of the area the Y label (light green) lies inside the canvas, beyond the column of the tick texts (white).
+			var left = Enumerable.Range(0, 100).SelectMany(x => Enumerable.Range(0, 126).Select(y => (x, pixel: drawn.GetPixel(x, y)))).ToList();
+			var label = left.Where(p => p.pixel.Green > p.pixel.Red + 40).Select(p => p.x).ToList();
+			Assert.NotEmpty(label);
+			Assert.True(label.Min() > 0 && label.Max() < left.Where(p => p.pixel.Blue > 150).Min(p => p.x));
 		}
 
 		static SKBitmap Draw(SkiaSharp.Views.Forms.SKCanvasView view, System.Action show)

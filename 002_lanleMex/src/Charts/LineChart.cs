@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Drawing;
 using _lanleMex.Model;
 using SkiaSharp;
@@ -7,7 +8,8 @@ namespace _lanleMex.Charts
 {
     /// <summary>
     /// Draws the series as a straight line over the major grid of its X and Y axes. Each axis
-    /// takes Size of room beside the area for its tick texts and its label.
+    /// takes Size of room beside the area for its tick texts and its label, or more where they
+    /// need it.
     /// </summary>
     public class LineChart : Chart
     {
@@ -21,7 +23,7 @@ namespace _lanleMex.Charts
             var area = new ChartArea
             {
                 BackgroundColor = AreaBackgroundColor,
-                Rect = RectangleF.FromLTRB(padding + YAxis.Size * scale, padding, width - padding, height - padding - XAxis.Size * scale)
+                Rect = RectangleF.FromLTRB(padding + Room(YAxis, scale), padding, width - padding, height - padding - Room(XAxis, scale))
             };
 
             using (var paint = new SKPaint { Style = SKPaintStyle.Fill, Color = area.BackgroundColor.ToSKColor2() })
@@ -68,9 +70,7 @@ namespace _lanleMex.Charts
             var outward = isX ? new SKPoint(0, 1) : new SKPoint(-1, 0);
             var grid = axis.MajorGrid;
             var tick = grid.TickMark;
-            float tickLength = tick.TickMarkPosition == TickMarkPosition.None ? 0 : tick.Length * scale;
-            float tickStart = tick.TickMarkPosition == TickMarkPosition.Inside ? -tickLength
-                : tick.TickMarkPosition == TickMarkPosition.Across ? -tickLength / 2 : 0;
+            float textsEnd = TickTextsEnd(axis, scale, out float tickStart, out float tickLength);
             int count = (int)Math.Round((axis.Maximum - axis.Minimum) / axis.Interval);
 
             for (int i = 0; i <= count; i++)
@@ -108,16 +108,48 @@ namespace _lanleMex.Charts
             if (label == null)
                 return;
 
-            // The label sits at the outer edge of the axis room, centred along the axis.
+            // The label sits beyond the tick texts, centred along the axis.
             float labelSize = label.TextSize * scale;
             var anchor = (isX ? new SKPoint(rect.MidX, rect.Bottom) : new SKPoint(rect.Left, rect.MidY))
-                + Scale(outward, axis.Size * scale - labelSize / 2 - label.Padding * scale);
+                + Scale(outward, textsEnd + label.Padding * scale + labelSize / 2);
             using (new SKAutoCanvasRestore(canvas))
             {
                 if (label.Orientation == TextOrientation.Vertical)
                     canvas.RotateDegrees(-90, anchor.X, anchor.Y);
                 canvas.DrawCaptionLabels(label.Text, label.TextColor.ToSKColor2(), null, SKColor.Empty, labelSize, anchor, label.Align.ToSKTextAlign());
             }
+        }
+
+        /// <summary>
+        /// The outward distance from the area to the far edge of the axis' tick texts (each taken
+        /// at its full width on the Y axis), or of its tick marks when it has no tick texts.
+        /// </summary>
+        static float TickTextsEnd(Axis axis, float scale, out float tickStart, out float tickLength)
+        {
+            var grid = axis.MajorGrid;
+            var tick = grid.TickMark;
+            tickLength = tick.TickMarkPosition == TickMarkPosition.None ? 0 : tick.Length * scale;
+            tickStart = tick.TickMarkPosition == TickMarkPosition.Inside ? -tickLength
+                : tick.TickMarkPosition == TickMarkPosition.Across ? -tickLength / 2 : 0;
+            if (grid.TickTexts == null || grid.TickTexts.Count == 0)
+                return tickStart + tickLength;
+
+            var style = grid.TickStyle;
+            using (var paint = new SKPaint { TextSize = style.TextSize * scale })
+            {
+                return tickStart + tickLength + style.Padding * scale
+                    + (axis.Position == AxisPosition.X ? paint.TextSize : grid.TickTexts.Max(text => paint.MeasureText(text)));
+            }
+        }
+
+        /// <summary>
+        /// The room an axis takes beside the area: its Size, or more where its tick texts and its
+        /// label need it.
+        /// </summary>
+        static float Room(Axis axis, float scale)
+        {
+            var label = axis.MajorGrid.Label;
+            return Math.Max(axis.Size * scale, TickTextsEnd(axis, scale, out _, out _) + (label == null ? 0 : (label.Padding + label.TextSize) * scale));
         }
 
         static SKPoint Scale(SKPoint direction, float length)
