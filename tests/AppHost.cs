@@ -17,11 +17,15 @@ namespace lorvaVia.Tests
 	static class AppHost
 	{
 		/// <summary>
-		/// The app's data (preferences, log files, saved PINs) goes to a folder of this run.
+		/// The app's data (preferences, log files, saved PINs) goes to a folder of this run, which
+		/// the host names as the app's documents folder before any test saves a PIN.
 		/// </summary>
 		[ModuleInitializer]
-		internal static void UseFreshAppData() =>
+		internal static void UseFreshAppData()
+		{
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("lorvaVia").FullName);
+			RuntimeHelpers.RunClassConstructor(typeof(Application).TypeHandle);
+		}
 
 		public static MainActivity Activity => (MainActivity)MainLoop.Main.TopActivity;
 
@@ -36,12 +40,19 @@ namespace lorvaVia.Tests
 			var previous = Xamarin.Forms.Application.Current;
 			var closed = App.AppViewModel;
 			if (closed != null)
+			{
+				// Its start, which waits for an open dialog and then picks its connection on a task of
+				// its own, runs through before the app is closed, so no later dialog or adapter event
+				// wakes it.
+				MainLoop.Main.Invoke(closed.CancelModalAlert);
+				Wait.Until(() => closed.Connection.IsDiscovering || closed.Connection.IsConnecting || closed.Connection.IsConnected, 5000);
 				MainLoop.Main.Invoke(() =>
 				{
 					closed.Stop();
 					// Nothing of the closed app hears the Bluetooth adapter any more.
 					closed.Connection = new _lanbeTor.DeviceConnectionEmulatorAndroid();
 				});
+			}
 			var settings = new _lorvaVia.Service.BMSSettings(new _velreRiaAndroid.SettingsAndroid(Application.Context));
 			settings.PreferredDeviceSerial = string.Empty;
 			settings.ShowSimulator = simulatorWasOn;
