@@ -221,7 +221,7 @@ namespace lorvaVia.Tests
 				Assert.True(AppHost.Toasted("Saved new name"));
 				Assert.Equal("Garage", name);
 				Assert.Equal("Garage", App.AppViewModel.BMS.Device.Description);
-				Assert.True(Wait.Until(() => settings.IsEnabled));
+				Assert.True(Wait.Until(() => settings.IsEnabled && App.AppViewModel.BMS.State == BMSStateEnum.Running));
 
 				Tap(settings.ChangeName);
 				AppHost.WaitForDialog("Change name").Type("").Press(DialogButtonType.Positive);
@@ -256,7 +256,7 @@ namespace lorvaVia.Tests
 				Tap(settings.ChangePin);
 				AppHost.WaitForDialog("Alter PIN").Type("4321", "4322").Press(DialogButtonType.Positive);
 				AppHost.WaitForDialog("PIN unequal").Press(DialogButtonType.Positive);
-				Assert.True(Wait.Until(() => settings.IsEnabled));
+				Assert.True(Wait.Until(() => settings.IsEnabled && App.AppViewModel.BMS.State == BMSStateEnum.Running));
 
 				Tap(settings.ChangePin);
 				AppHost.WaitForDialog("Alter PIN").Type("4321", "4321").Press(DialogButtonType.Positive);
