@@ -103,6 +103,52 @@ namespace lorvaVia.Tests
 			// Half of the 225..135 degree sweep points straight up from the centre.
 			Assert.Equal(SKColors.Red, drawn.GetPixel(200, 110));
 			Assert.NotEqual(SKColors.Red, drawn.GetPixel(110, 200));
+			FitsItsAspectAndTakesNoModel(view, ratio => view.DesiredAspectRatio = ratio, () => view.Gauge = null);
+		}
+
+		/// <summary>
+		/// A landscape view asks for the width its height and ratio give, once; a cleared model
+		/// leaves a view that still draws.
+		/// </summary>
+		static void FitsItsAspectAndTakesNoModel(SkiaSharp.Views.Forms.SKCanvasView view, System.Action<float> setRatio, System.Action clear)
+		{
+			MainLoop.Main.Invoke(() =>
+			{
+				setRatio(2f);
+				view.Layout(new Rectangle(0, 0, 300, 100));
+				Assert.Equal(200, view.WidthRequest);
+				view.Layout(new Rectangle(0, 0, 200, 100));
+				Assert.Equal(200, view.WidthRequest);
+				clear();
+				view.InvalidateSurface();
+			});
+		}
+
+		[Fact]
+		public void GaugeScaleSweepsFromTheStartAngleInEitherDirection()
+		{
+			var clockwise = new GaugeScale { MinDisplayValue = 0, MaxDisplayValue = 100, StartAngle = 0, EndAngle = 90 };
+			var counterClockwise = new GaugeScale { MinDisplayValue = 0, MaxDisplayValue = 100, StartAngle = 90, EndAngle = 0, PositiveClockwise = false };
+
+			Assert.Equal(90, clockwise.Degrees);
+			Assert.Equal(45, clockwise.GetAngle(50));
+			Assert.Equal(90, counterClockwise.GetAngle(0));
+			Assert.Equal(45, counterClockwise.GetAngle(50));
+		}
+
+		[Fact]
+		public void GaugeModelAnimatesTheFirstReadingAfterAResetFromTheDefault()
+		{
+			var model = new GaugeModel { MinInputValue = 100, MaxInputValue = 1100, MinValue = 0, MaxValue = 100, DefaultInputValue = 100 };
+			model.ResetToDefault();
+			var shown = new System.Collections.Concurrent.ConcurrentQueue<float>();
+			model.UpdatedEvent = m => shown.Enqueue(m.CurrentDisplayValue);
+
+			// Input 0x2BC = 700 is 60 on the display scale; the default input 100 is 0 on it.
+			model.Update("2BC", 6);
+
+			Assert.True(Wait.Until(() => shown.Any(value => System.Math.Abs(value - 60) < 0.1)));
+			Assert.True(shown.First() < 30);
 		}
 
 		[Fact]
@@ -114,6 +160,7 @@ namespace lorvaVia.Tests
 			var drawn = Draw(view, () => view.Segment = segment);
 
 			Assert.Contains(SKColors.White, drawn.Pixels);
+			FitsItsAspectAndTakesNoModel(view, ratio => view.DesiredAspectRatio = ratio, () => view.Segment = null);
 		}
 	}
 }

@@ -182,8 +182,8 @@ namespace _lanleMex.Charts
 		/// </summary>
 		public void ClearCache()
 		{
-			if (_backgroundRenderedImage != null)
-				_backgroundRenderedImage = null;
+			_backgroundRenderedImage?.Dispose();
+			_backgroundRenderedImage = null;
 
 			_backgroundColor = SKColor.Empty;
 		}
@@ -292,7 +292,7 @@ namespace _lanleMex.Charts
 				float degreeStep = scale.Degrees / (steps - 1);
 				using (new SKAutoCanvasRestore(canvas))
 				{
-					float angle = -90 + (scale.PositiveClockwise ? scale.StartAngle : scale.EndAngle);
+					float angle = -90 + scale.StartAngle;
 					float outer = majorTick.Length * Scale;
 					float inner = majorTick.Radius * Scale;
 					float rad = inner - outer;
@@ -334,7 +334,7 @@ namespace _lanleMex.Charts
 
 					using (new SKAutoCanvasRestore(canvas))
 					{
-						float angle = -90 + (scale.PositiveClockwise ? scale.StartAngle : scale.EndAngle);
+						float angle = -90 + scale.StartAngle;
 						float outer = scale.MinorTick.Length * Scale;
 						float inner = scale.MinorTick.Radius * Scale;
 						float rad = inner - outer;
@@ -386,7 +386,7 @@ namespace _lanleMex.Charts
 
 						using (new SKAutoCanvasRestore(canvas))
 						{
-							int angle = -90 + (scale.PositiveClockwise ? scale.StartAngle : scale.EndAngle);
+							int angle = -90 + scale.StartAngle;
 							float inner = scale.TickLabelRadius * Scale;
 							for (int i = 0; i < scale.TickLabels.Length; i++)
 							{

@@ -94,7 +94,8 @@ public class SegmentRenderer
 
         // The placeholder pattern sets the layout width, so the value is aligned against it rather
         // than against its own width.
-        var offText = SKTextBlob.Create(segment.FadeFormat, new SKFont(font, foregroundOffPaint.TextSize));
+        using var textFont = new SKFont(font, foregroundOffPaint.TextSize);
+        using var offText = SKTextBlob.Create(segment.FadeFormat, textFont);
 
         var top = _verticalOffset + (segment.Top * Scale);
         float left = _horizontalOffset + ((_width / 2) - offText.Bounds.Width / 2);
@@ -129,7 +130,7 @@ public class SegmentRenderer
                 ? segment.FormatValue(segment.Value)
                 : segment.Value.ToString(segment.Format, Segment.Culture);
 
-            var onText = SKTextBlob.Create(text, new SKFont(font, foregroundOffPaint.TextSize));
+            using var onText = SKTextBlob.Create(text, textFont);
             // Right-aligns the value with the placeholder's right edge so digits fill from the
             // right.
             var textLeft = left + offText.Bounds.Width - onText.Bounds.Width;

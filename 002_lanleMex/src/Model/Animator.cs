@@ -64,10 +64,9 @@ namespace _lanleMex.Model
         private void Elapsed(object sender)
         {
             double millis = DateTime.Now.Subtract(_startTime).TotalMilliseconds;
-            // A DurationMillis of zero gives infinity or NaN here. Infinity clamps to 1, but NaN
-            // passes both clamps unchanged.
+            // A DurationMillis of zero gives infinity or NaN here; both count as done.
             float percentThru = (float) (millis / DurationMillis);
-            percentThru = percentThru > 1f ? 1f : percentThru;
+            percentThru = percentThru > 1f || float.IsNaN(percentThru) ? 1f : percentThru;
             percentThru = percentThru < 0f ? 0f : percentThru;
 
             // Get the value delta - original value could be lower or higher so figure it out

@@ -24,7 +24,7 @@ namespace _lanleMex.Model
         private int _smoothing = 6;
         private List<float> _lastValues = new List<float>(10);
         /// <summary>
-        /// Guards _lastValues while it is trimmed, rebuilt or appended to.
+        /// Guards _lastValues while it is trimmed, rebuilt, appended to or averaged.
         /// </summary>
         private readonly object _lock = new object();
 
@@ -150,7 +150,7 @@ namespace _lanleMex.Model
             if (Math.Abs(CurrentRawValue - (int)(CurrentDisplayValue - StaticValue)) > 0.01 && _isFirstValue)
             {
                 _animator.Smoothing = 0;
-                _animator.Start(DefaultInputValue, CurrentRawValue);
+                _animator.Start(GetValue(DefaultInputValue), CurrentRawValue);
                 _isFirstValue = false;
                 return;
             }
@@ -174,6 +174,7 @@ namespace _lanleMex.Model
                 input = MinValue;
             }
 
+            float smoothedValue;
             lock (_lock)
             {
                 if (smoothing == 0)
@@ -208,10 +209,11 @@ namespace _lanleMex.Model
                         _lastValues.RemoveAt(0);
                     }
                 }
+
+                // History is empty only when smoothing is 0, so the clamped input is used unaveraged.
+                smoothedValue = _lastValues.Count > 0 ? _lastValues.Average() : input;
             }
 
-            // History is empty only when smoothing is 0, so the clamped input is used unaveraged.
-            var smoothedValue = _lastValues.Count > 0 ? _lastValues.Average() : input;
             CurrentSmoothedValue = smoothedValue;
             _displayFraction = (CurrentSmoothedValue - MinValue) / (MaxValue - MinValue);
             // Maps the fraction back onto the range and adds StaticValue, e.g. range 0..100 with

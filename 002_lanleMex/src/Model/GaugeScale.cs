@@ -69,19 +69,19 @@ namespace _lanleMex.Model
         /// <value>The degrees.</value>
         public int Degrees
         {
-            // Sweep of the arc; with the defaults 225 to 135 clockwise this is 135 + (360 - 225) =
-            // 270.
+            // Sweep of the arc, at most one turn; with the defaults 225 to 135 clockwise this is
+            // 135 + (360 - 225) = 270, and 0 to 90 clockwise gives 90.
             get
             {
-                // Counter-clockwise measures from EndAngle back to StartAngle, e.g. start 90 and
+                // Counter-clockwise measures from StartAngle back to EndAngle, e.g. start 90 and
                 // end 270 gives 90 + 90 = 180.
                 if (!PositiveClockwise)
                 {
-                    return StartAngle + (360 - EndAngle);
+                    return (StartAngle + (360 - EndAngle) - 1) % 360 + 1;
                 }
                 else
                 {
-                    return EndAngle + (360 - StartAngle);
+                    return (EndAngle + (360 - StartAngle) - 1) % 360 + 1;
                 }
             }
         }
@@ -121,9 +121,9 @@ namespace _lanleMex.Model
             // Min and max display values must differ, otherwise the fraction is infinite or NaN.
             var displayFraction = (value - this.MinDisplayValue) / (this.MaxDisplayValue - this.MinDisplayValue);
             var coeff = this.PositiveClockwise ? 1 : -1;
-            // Counter-clockwise starts at EndAngle and moves down; e.g. defaults with value
-            // halfway give 225 + 135 = 360.
-            var currentDegrees = (this.PositiveClockwise ? this.StartAngle : this.EndAngle) + coeff * (displayFraction * this.Degrees);
+            // Both directions start at StartAngle; counter-clockwise moves down, e.g. start 90,
+            // end 270 with value halfway gives 90 - 90 = 0.
+            var currentDegrees = this.StartAngle + coeff * (displayFraction * this.Degrees);
             // One wrap in each direction keeps the angle within 0..360; 360 itself is kept as is.
             if (currentDegrees > 360)
             {

@@ -59,12 +59,11 @@ namespace _lanleMex.Views
                 return;
             }
 
-            // Both branches pick Width, so the ratio is always applied to the width.
-            double width = Width <= Height ? Width : Width;
+            // The shorter side drives: the width on a portrait view, the height on a landscape one.
+            double width = Width <= Height ? Width : Height;
 
-            // On a portrait or square view the height is requested. Otherwise the width request
-            // becomes Width divided by the ratio, which at a ratio of 1 equals the current width,
-            // so no change is requested.
+            // On a portrait or square view the height is requested, the width divided by the
+            // ratio. Otherwise the width request becomes the height times the ratio.
             if (Width <= Height)
             {
                 // Height-driver rendering
@@ -78,7 +77,7 @@ namespace _lanleMex.Views
             else
             {
                 // Width-driven rendering
-                double newWidth = width / DesiredAspectRatio;
+                double newWidth = width * DesiredAspectRatio;
                 if ((int) newWidth != (int) Width)
                 {
                     WidthRequest = (int) newWidth;
@@ -107,11 +106,12 @@ namespace _lanleMex.Views
         {
             var gaugeView = (GaugeView) bindable;
             var gauge = (Gauge) newValue;
-            gaugeView.Renderer = new GaugeRenderer {Gauge = (Gauge) newValue};
+            gaugeView.Renderer = gauge != null ? new GaugeRenderer {Gauge = gauge} : null;
 
             // The gauge can ask to render from a timer thread, so invalidation is marshalled to
             // the main thread.
-            gauge.ShouldRenderEvent = () => { Device.BeginInvokeOnMainThread(() => { gaugeView.InvalidateSurface(); }); };
+            if (gauge != null)
+                gauge.ShouldRenderEvent = () => { Device.BeginInvokeOnMainThread(() => { gaugeView.InvalidateSurface(); }); };
             Device.BeginInvokeOnMainThread(() => { gaugeView.InvalidateSurface(); });
         }
 

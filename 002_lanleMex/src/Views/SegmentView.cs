@@ -51,11 +51,11 @@ namespace _lanleMex.Views
                 return;
             }
 
-            // Both branches pick Width, so the ratio is always applied to the width.
-            double width = Width <= Height ? Width : Width;
+            // The shorter side drives: the width on a portrait view, the height on a landscape one.
+            double width = Width <= Height ? Width : Height;
 
-            // The height request is set only on portrait or square views. In landscape, with a
-            // ratio of 1, the new width equals the old one and nothing changes.
+            // The height request is set on portrait or square views, the width request on
+            // landscape ones, so that width over height becomes the ratio.
             if (Width <= Height)
             {
                 // Height-driver rendering
@@ -69,7 +69,7 @@ namespace _lanleMex.Views
             else
             {
                 // Width-driven rendering
-                double newWidth = width / DesiredAspectRatio;
+                double newWidth = width * DesiredAspectRatio;
                 if ((int) newWidth != (int) Width)
                 {
                     WidthRequest = (int) newWidth;
@@ -98,9 +98,10 @@ namespace _lanleMex.Views
         {
             var segmentView = (SegmentView) bindable;
             var segment = (SegmentModel) newValue;
-            segmentView.Renderer = new SegmentRenderer {Segment = (SegmentModel) newValue};
+            segmentView.Renderer = segment != null ? new SegmentRenderer {Segment = segment} : null;
 
-            segment.ShouldRenderEvent = () => { Device.BeginInvokeOnMainThread(() => { segmentView.InvalidateSurface(); }); };
+            if (segment != null)
+                segment.ShouldRenderEvent = () => { Device.BeginInvokeOnMainThread(() => { segmentView.InvalidateSurface(); }); };
             Device.BeginInvokeOnMainThread(() => { segmentView.InvalidateSurface(); });
         }
 
