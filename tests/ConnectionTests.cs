@@ -71,6 +71,20 @@ namespace lorvaVia.Tests
 			Assert.Single(disconnected);
 			Assert.Null(connection.ConnectedDevice);
 			Assert.False(device.IsConnected);
+
+			// Connecting again needs no new search.
+			connection.Connect(device);
+			Assert.True(Wait.Until(() => connected.Count == 2));
+			Assert.True(device.IsConnected);
+		}
+
+		[Fact]
+		public void AdvertFlagsAreMasksAndTransmitPowerIsSigned()
+		{
+			var packet = AdvertisementPacket.Parse(new byte[] { 2, 0x01, 0x06, 2, 0x0A, 0x81, 0 });
+
+			Assert.Equal(AdvertisementFlag.GeneralDiscoverableMode | AdvertisementFlag.BREDRNotSupported, packet.Flag);
+			Assert.Equal(-127, packet.TransmitPower);
 		}
 
 		[Fact]

@@ -132,7 +132,7 @@ namespace _lanbeTor
                         case 0x0A: // Power Level
                             // The Tx Power Level data type defines the transmitted power level of the advertising physical channel packet in dBm.The size of Tx Power_Level shall be one octet 
                             // and it can take values in the range -127 to 127 dBm representing (-127 dBm for value 0x81, 0 dBm for value 0x00, and +127 dBm for value 0x7F) 
-                            advertisementPacket.TransmitPower = data[0];
+                            advertisementPacket.TransmitPower = (sbyte)data[0];
                             break;
                         default:
                             // An unknown type continues the for loop, so its iterator still moves

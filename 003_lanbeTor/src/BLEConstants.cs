@@ -14,18 +14,19 @@ namespace _lanbeTor
     }
 
     /// <summary>
-    /// Values are bit positions in the advertising Flags byte, not masks. For example,
-    /// BREDRNotSupported is mask 0x04.
+    /// Values are the bit masks of the advertising Flags byte. For example, BREDRNotSupported
+    /// is mask 0x04.
     /// </summary>
+    [System.Flags]
     public enum AdvertisementFlag
     {
-        LimitedDiscoverableMode = 0,
-        GeneralDiscoverableMode = 1,
-        BREDRNotSupported = 2,
-        SimultaneousController = 3,
-        SimultaneousHost = 4,
-        Reserved1 = 5,
-        Reserved2 = 6,
-        Reserved3 = 7
+        LimitedDiscoverableMode = 0x01,
+        GeneralDiscoverableMode = 0x02,
+        BREDRNotSupported = 0x04,
+        SimultaneousController = 0x08,
+        SimultaneousHost = 0x10,
+        Reserved1 = 0x20,
+        Reserved2 = 0x40,
+        Reserved3 = 0x80
     }
 }

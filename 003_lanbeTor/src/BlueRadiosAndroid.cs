@@ -21,7 +21,9 @@ namespace _lanbeTor {
         BlueRadiosCallback _callback;
 
 
-        readonly ConnectionThread _connectionThread;
+        ConnectionThread _connectionThread;
+
+        readonly object _sendLock = new object();
 
 
         public BlueRadiosAndroid(BluetoothManager manager, int inputBufferSize = 1024,
@@ -58,6 +60,7 @@ namespace _lanbeTor {
                 throw new ArgumentException("BluetoothDevice can not be null and must be android device");
             }
             var bluetoothDevice = device.Native;
+            _connectionThread = connectionThread;
 
             _callback = new BlueRadiosCallback(this);
 
@@ -195,18 +198,22 @@ namespace _lanbeTor {
             }
 
             // Only one packet is written at a time. The next one is sent from the Rx write
-            // callback, or from an RTS notification once RTS is 0.
-            if (IsSendingPacket || LastRTS != 0) {
-                return;
-            }
+            // callback, or from an RTS notification once RTS is 0. The lock keeps a Write and a
+            // callback from both taking a packet.
+            byte[] bytes;
+            lock (_sendLock) {
+                if (IsSendingPacket || LastRTS != 0) {
+                    return;
+                }
 
-            // 20 bytes is the size of each packet taken from the output buffer.
-            var bytes = BlueRadios.ReadBytes(OutputBuffer, 20);
-            if (bytes == null) {
-                return;
-            }
+                // 20 bytes is the size of each packet taken from the output buffer.
+                bytes = BlueRadios.ReadBytes(OutputBuffer, 20);
+                if (bytes == null) {
+                    return;
+                }
 
-            IsSendingPacket = true;
+                IsSendingPacket = true;
+            }
 
             var service = Gatt.GetService(BlueRadiosServiceId.ToUuid());
             var rx = service?.GetCharacteristic(RxCharacteristicId.ToUuid());
@@ -237,10 +244,12 @@ namespace _lanbeTor {
                 var success = Gatt.WriteCharacteristic(rx);
                 if (!success) {
                     _log.Debug("SendPacket write failure");
-                    // A failed write is retried once after 100 ms; a second failure is not
-                    // checked.
+                    // A failed write is retried once after 100 ms; after a second failure no
+                    // write callback comes, so the next packet may be sent.
                     Thread.Sleep(100);
-                    Gatt.WriteCharacteristic(rx);
+                    if (!Gatt.WriteCharacteristic(rx)) {
+                        IsSendingPacket = false;
+                    }
                 }
             } catch (Exception e) {
                 _log.Error("Error writing packet characteristic: " + e.Message, e);

@@ -41,10 +41,10 @@ public class DeviceBleAdapterRaytac : IDeviceAdapter
     /// </summary>
     private ProfileState ConnectionState => Gatt != null ? BluetoothManager.GetConnectionState(Gatt.Device, ProfileType.Gatt) : ProfileState.Disconnected;
     /// <summary>
-    /// Each entry does one GATT write; ProcessQueue runs them in order so only one write is in
-    /// flight at a time.
+    /// Each entry does one GATT write and tells whether it was sent; ProcessQueue runs them in
+    /// order so only one write is in flight at a time.
     /// </summary>
-    public ConcurrentQueue<Func<Task>> Commands { get; } = new ConcurrentQueue<Func<Task>>();
+    public ConcurrentQueue<Func<Task<bool>>> Commands { get; } = new ConcurrentQueue<Func<Task<bool>>>();
 
     public bool Connect(DeviceBLEAndroid device, ConnectionThread connectionThread)
     {
@@ -147,7 +147,7 @@ public class DeviceBleAdapterRaytac : IDeviceAdapter
                 if (service == null)
                 {
                     _log.Error("Raytac service not found!");
-                    return;
+                    return false;
                 }
 
                 // writing on characteristic
@@ -156,23 +156,24 @@ public class DeviceBleAdapterRaytac : IDeviceAdapter
                 if (rxChar == null)
                 {
                     _log.Error("RX characteristic not found!");
-                    return;
+                    return false;
                 }
 
                 rxChar.SetValue(data2);
                 var result = Gatt.WriteCharacteristic(rxChar);
-                // A failed write is retried once after 50 ms; a second failure is not checked or
-                // logged.
+                // A failed write is retried once after 50 ms; a second failure is not logged.
                 if (!result)
                 {
                     _log.Error("WriteCharacteristic ERROR");
                     await Task.Delay(50);
-                    Gatt.WriteCharacteristic(rxChar);
+                    result = Gatt.WriteCharacteristic(rxChar);
                 }
+                return result;
             }
             catch (Exception e)
             {
                 _log.Error("Error writing packet characteristic: " + e.Message, e);
+                return false;
             }
         });
 
@@ -184,24 +185,31 @@ public class DeviceBleAdapterRaytac : IDeviceAdapter
     }
 
     /// <summary>
-    /// Async void, so exceptions must be caught inside; the _running flag is not synchronised
-    /// between threads.
+    /// Async void, so exceptions must be caught inside. _running stays set while a sent write
+    /// awaits OnCharacteristicWrite.
     /// </summary>
     private async void ProcessQueue()
     {
-        if (_running)
+        lock (Commands)
         {
-            return;
+            if (_running)
+            {
+                return;
+            }
+
+            _running = true;
         }
 
         try
         {
-            _running = true;
             // The dequeue comes before the _running check, so a command taken out after _running
             // is cleared is dropped.
-            while (Commands.TryDequeue(out Func<Task> comm) && _running)
+            while (Commands.TryDequeue(out Func<Task<bool>> comm) && _running)
             {
-                await comm();
+                if (await comm())
+                {
+                    return;
+                }
             }
         }
         catch (TaskCanceledException)
@@ -410,6 +418,7 @@ public class DeviceBleAdapterRaytac : IDeviceAdapter
         public override void OnCharacteristicWrite(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status)
         {
             base.OnCharacteristicWrite(gatt, characteristic, status);
+            _adapter._running = false;
 
             if (status != GattStatus.Success)
             {

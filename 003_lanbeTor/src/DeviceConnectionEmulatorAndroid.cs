@@ -52,8 +52,10 @@ namespace _lanbeTor
 
             StopDiscovering();
             AttemptConnectDevice = simulatedDevice;
-            // The connection completes on a later timer tick, not within this call.
+            // The connection completes on a later timer tick, not within this call; the timer
+            // runs again if a disconnect stopped it.
             _invokeConnect = true;
+            _actionTimer.Change(500, 500);
         }
 
         public override void Disconnect(Device device, bool hardDisconnect, Action onDisconnected)
