@@ -30,9 +30,10 @@ namespace _velreRia
             base.OnParentSet();
 
             // Subscribes again on re-parenting because the handler is removed when the parent is
-            // cleared; a second attach without a detach in between would subscribe twice.
+            // cleared; removing it first keeps one handler when the setter already added it.
             if (Parent != null && ViewModel != null)
             {
+                ViewModel.PropertyChanged -= OnViewModelPropertyChanged;
                 ViewModel.PropertyChanged += OnViewModelPropertyChanged;
             }
             if (Parent == null)

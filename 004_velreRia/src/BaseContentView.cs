@@ -22,9 +22,11 @@ namespace _velreRia
         {
             base.OnParentSet();
 
-            // Mirrors the detach below so a view removed and re-added keeps exactly one handler.
+            // Mirrors the detach below so a view removed and re-added keeps exactly one handler;
+            // removing it first keeps one when the setter already added it.
             if (Parent != null && ViewModel != null)
             {
+                ViewModel.PropertyChanged -= OnViewModelPropertyChanged;
                 ViewModel.PropertyChanged += OnViewModelPropertyChanged;
             }
             if (Parent == null)

@@ -73,7 +73,7 @@ namespace _velreRia.Helpers
         IEnumerable<string> Files()
         {
             if (!Directory.Exists(_logDir))
-                return null;
+                return new List<string>();
 
             var files = new DirectoryInfo(_logDir).GetFiles().OrderByDescending(f => f.LastWriteTime).ToArray();
             var result = new List<string>();

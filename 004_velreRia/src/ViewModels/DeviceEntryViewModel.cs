@@ -108,7 +108,8 @@ namespace _velreRia.ViewModels
 							IsConnected = (this.Device != null) && Device.IsConnected;
 							break;
 						case "Description":
-							UpdateTitle();
+							if (this.Device != null)
+								UpdateTitle();
 							break;
 						case "LastSeenTime":
 						case "DiscoverTime":

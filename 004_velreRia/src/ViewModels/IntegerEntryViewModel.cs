@@ -14,8 +14,8 @@ namespace _velreRia.ViewModels
 
         public IntegerEntryViewModel()
         {
-            FormatString = "#";
-            PlaceHolderFormatString = "#";
+            FormatString = "0";
+            PlaceHolderFormatString = "0";
         }
 
         public override string PlaceHolder

@@ -48,7 +48,7 @@ namespace _velreRia.ViewModels
 			}
 			else if (Device.RuntimePlatform == Device.Android)
 			{
-				var result = await _appHandler.DisplaySingleListOptions(Title, Options, SelectedOption);
+				var result = await _appHandler.DisplaySingleListOptions(DialogTitle ?? Title, Options, SelectedOption);
 				if (result.Ok)
 					InvokeSelectedEvent(result.Input1);
 			}

@@ -121,11 +121,11 @@ namespace _velreRia.Views
         }
 
         /// <summary>
-        /// FontSize defaults to -1, and Refresh copies it onto both labels, replacing the 28 chosen
-        /// in the constructor whenever any property changes.
+        /// FontSize defaults to the 28 chosen in the constructor, and Refresh copies it onto both
+        /// labels whenever any property changes.
         /// </summary>
         public static readonly BindableProperty FontSizeProperty =
-            BindableProperty.Create(nameof(FontSize), typeof(double), typeof(DigitLabel), -1.0,
+            BindableProperty.Create(nameof(FontSize), typeof(double), typeof(DigitLabel), 28.0,
                 BindingMode.TwoWay, null, OnPropertyChanged);
 
         /// <summary>

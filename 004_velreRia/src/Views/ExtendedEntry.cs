@@ -115,7 +115,7 @@ namespace _velreRia.Views
     }
     
     public static readonly BindableProperty SelectAllOnFocusProperty = 
-      BindableProperty.Create("NumericTypeProperty", 
+      BindableProperty.Create("SelectAllOnFocusProperty", 
                               typeof(bool),
                               typeof(ExtendedEntry), 
                               false, 
@@ -132,17 +132,17 @@ namespace _velreRia.Views
     {
     }
     
-    Color _normalColor = Color.Default;
+    Color? _normalColor;
 
     public void UpdateError()
     {
-      // Color.Default marks the normal color as not yet captured. It is read once, before any red
-      // is applied, so clearing the error restores it.
-      if (_normalColor == Color.Default)
+      // Null marks the normal color as not yet captured. It is read once, before any red is
+      // applied, so clearing the error restores it.
+      if (_normalColor == null)
         _normalColor = TextColor;
       
       // A null or empty Error counts as no error.
-      TextColor = string.IsNullOrEmpty(Error) ? _normalColor : Color.Red;
+      TextColor = string.IsNullOrEmpty(Error) ? _normalColor.Value : Color.Red;
     }
 
     public static readonly BindableProperty IsEditableProperty = 

@@ -57,13 +57,18 @@ namespace _velreRia.Views
 
             Children.RemoveAt(index);
 
-            // Also drops the separator that followed the removed item.
+            // Also drops the separator that followed the removed item, or the one before a removed
+            // last item.
             if (Children.Count > index)
             {
                 if (Children[index] is FieldSeparatorView)
                 {
                     Children.RemoveAt(index);
                 }
+            }
+            else if (index > 0 && Children[index - 1] is FieldSeparatorView)
+            {
+                Children.RemoveAt(index - 1);
             }
         }
 
@@ -123,13 +128,12 @@ namespace _velreRia.Views
             ((FieldLayout)bindable).OnSelectedItemChanging();
         }
 
+        /// <summary>
+        /// A new selection leaves the items source subscribed, so its changes still rebuild the
+        /// children.
+        /// </summary>
         public void OnSelectedItemChanging()
         {
-            if (ItemsSource != null)
-            {
-                if (ItemsSource is INotifyCollectionChanged incc)
-                    incc.CollectionChanged -= ItemsSourceCollectionChanged;
-            }
         }
 
 
