@@ -75,6 +75,13 @@ namespace lorvaVia.Tests
 		public async Task DataLinesBecomeBmsValues()
 		{
 			await ConnectAndReadSettings();
+			var currents = new System.Collections.Concurrent.ConcurrentQueue<string>();
+			_connection.DataReceivedEvent += data =>
+			{
+				foreach (var line in System.Text.Encoding.ASCII.GetString(data).Split('\r'))
+					if (line.StartsWith("U_"))
+						currents.Enqueue(line);
+			};
 
 			Assert.Null(await Run(_bms.Service.EnableData(true)));
 
@@ -82,6 +89,9 @@ namespace lorvaVia.Tests
 			Assert.InRange(_bms.BatteryVoltage, 40, 60);
 			Assert.InRange(_bms.Cells[0].Voltage, 3.3, 3.5);
 			Assert.InRange(_bms.SolarCurrent - _bms.ConsumptionCurrent - _bms.BatteryCurrent, -0.2, 0.2);
+			// Each current is a sign and three hex digits.
+			Assert.True(Wait.Until(() => !currents.IsEmpty));
+			Assert.All(currents, line => Assert.Matches("^U_[0-9A-F]{6}(_[+-][0-9A-F]{3}){3}(_|$)", line));
 		}
 
 		[Fact]
@@ -103,13 +113,35 @@ namespace lorvaVia.Tests
 		}
 
 		[Fact]
+		public async Task VoltageExtremesHistoryReadsTheSevenDays()
+		{
+			await ConnectAndReadSettings();
+			var command = new VoltageExtremesHistoryCommand(_bms, _connection, 3000);
+			var done = new TaskCompletionSource<Exception>();
+			_connection.DataReceivedEvent += command.OnDataReceived;
+
+			command.OnStart(e => done.TrySetResult(e));
+
+			Assert.Null(await Run(done.Task));
+			Assert.Equal(7, _bms.VoltageExtremesHistory.Count);
+			Assert.All(_bms.VoltageExtremesHistory, day => Assert.InRange(day.LowestVoltage, 1, day.HighestVoltage));
+		}
+
+		[Fact]
 		public async Task CommandsFailWithoutAConnectionOrAnAnswer()
 		{
 			Assert.Equal(BaseServiceCommand.CommandNoConnection, (await Run(_bms.Service.AuthorizePIN("1234")))?.Message);
 
 			Connect(new SimulatedDevice(_connection, new ManufacturerData { DeviceType = DeviceType._lorvaViaGen3Raytac, SerialNumber = "00001" }));
 
-			Assert.Equal(BaseServiceCommand.CommandTimeOut, (await Run(_bms.Service.AuthorizePIN("1234")))?.Message);
+			// A command that a newer one replaces, or that is cancelled, ends as cancelled.
+			var replaced = _bms.Service.AuthorizePIN("1234");
+			var timedOut = _bms.Service.AuthorizePIN("1234");
+			Assert.Equal(DataService.CommandCancelled, (await Run(replaced))?.Message);
+			Assert.Equal(BaseServiceCommand.CommandTimeOut, (await Run(timedOut))?.Message);
+			var cancelled = _bms.Service.AuthorizePIN("1234");
+			_bms.Service.CancelCommand();
+			Assert.Equal(DataService.CommandCancelled, (await Run(cancelled))?.Message);
 		}
 	}
 }

@@ -55,14 +55,14 @@ namespace lorvaVia.Tests
 		/// once rebooted; the bootloader acknowledges the probe, the addresses, each page with its
 		/// CRC (a wrong one when asked) and the reboot.
 		/// </summary>
-		PeripheralBms Bms(int serial, bool wrongCrc = false) => new PeripheralBms(BluetoothTests.RaytacCompany, serial)
+		PeripheralBms Bms(int serial, bool wrongCrc = false, bool refuseBootloader = false) => new PeripheralBms(BluetoothTests.RaytacCompany, serial)
 		{
 			Answer = command =>
 			{
 				if (command.StartsWith("BTLDR!"))
 				{
-					_bootloader = true;
-					return command + "OK\r";
+					_bootloader = !refuseBootloader;
+					return command + (refuseBootloader ? "NA\r" : "OK\r");
 				}
 				if (!_updated || !command.Contains("V@"))
 					return null;
@@ -173,6 +173,24 @@ namespace lorvaVia.Tests
 
 				Assert.Equal("Failed updating firmware: Failure writing page with correct CRC", failure.Message);
 				Assert.Equal(4, _pages.Count);
+			}
+		}
+
+		[Fact]
+		public void ARefusedBootloaderSwitchRestartsTheData()
+		{
+			PublishInfo();
+			Publish("SmartBMS_3.4.0.bin", new byte[] { 1, 2, 3 });
+			using (var bms = Bms(0x1505, refuseBootloader: true))
+			{
+				AppHost.StartAndConnect(bms);
+				var starts = JobTests.DataStarts(bms);
+
+				Update();
+				AppHost.WaitForDialog("Error starting update").Press(DialogButtonType.Positive);
+
+				Assert.True(Wait.Until(() => JobTests.DataStarts(bms) > starts && App.AppViewModel.SettingsViewModel.IsEnabled));
+				Assert.Empty(_pages);
 			}
 		}
 	}

@@ -16,6 +16,9 @@ namespace lorvaVia.Tests
 			{
 				if (_started)
 					return;
+				// The platform services are loaded, as in the app's package, before Forms first
+				// scans the loaded assemblies for its dependencies.
+				System.Reflection.Assembly.Load("velreRiaAndroid");
 				MainLoop.Main.Start();
 				MainLoop.Main.Invoke(() => Xamarin.Forms.Forms.Init(Application.Context, null));
 				_started = true;

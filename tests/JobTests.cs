@@ -152,6 +152,26 @@ namespace lorvaVia.Tests
 		}
 
 		[Fact]
+		public void ARefusedChemistryWriteKeepsTheChemistry()
+		{
+			using (var bms = new PeripheralBms(BluetoothTests.RaytacCompany, 0x1401))
+			{
+				bms.Answer = command => command.Contains("-040!") ? command + "NA\r" : null;
+				AppHost.StartAndConnect(bms);
+				var settings = App.AppViewModel.SettingsViewModel;
+
+				Tap(settings.BatteryChemistry);
+				AppHost.WaitForDialog("").Pick("LTO");
+				AppHost.WaitForDialog("Switch chemistry").Press(DialogButtonType.Positive);
+				AppHost.WaitForDialog("Error").Press(DialogButtonType.Positive);
+
+				Assert.True(Wait.Until(() => settings.IsEnabled));
+				Assert.Equal(BatteryChemistryEnum.LFP, App.AppViewModel.BMS.BatteryChemistry);
+				Assert.DoesNotContain("Switched to LTO with standard settings", Android.Widget.Toast.Shown);
+			}
+		}
+
+		[Fact]
 		public void RelaysInExpertModeTakeForcePositionFunctionAndInvert()
 		{
 			var session = SimulatorSession.Start();
@@ -200,14 +220,22 @@ namespace lorvaVia.Tests
 			}
 		}
 
+		internal static int DataStarts(PeripheralBms bms) => bms.Peripheral.Writes.Count(write => System.Text.Encoding.ASCII.GetString(write.Value).Contains("E!"));
+
 		[Fact]
 		public void RenameWritesTheNameAndRefusesAnEmptyOne()
 		{
 			using (var bms = new PeripheralBms(BluetoothTests.RaytacCompany, 0x1201))
 			{
 				string name = null;
+				var refuseStop = false;
 				bms.Answer = command =>
 				{
+					if (refuseStop && command.Contains("D!"))
+					{
+						refuseStop = false;
+						return command + "NA\r";
+					}
 					if (!command.StartsWith("NAME"))
 						return null;
 					name = command.Substring(4, command.IndexOf('!') - 4);
@@ -227,6 +255,13 @@ namespace lorvaVia.Tests
 				AppHost.WaitForDialog("Change name").Type("").Press(DialogButtonType.Positive);
 				AppHost.WaitForDialog("Incorrect name length").Press(DialogButtonType.Positive);
 				Assert.True(Wait.Until(() => settings.IsEnabled && App.AppViewModel.BMS.State == BMSStateEnum.Running));
+
+				// A refused stop of the data asks for no name and starts the data again.
+				var starts = DataStarts(bms);
+				refuseStop = true;
+				Tap(settings.ChangeName);
+				Assert.True(Wait.Until(() => DataStarts(bms) > starts && settings.IsEnabled));
+				Assert.Null(AlertDialog.Current);
 			}
 		}
 
@@ -236,13 +271,23 @@ namespace lorvaVia.Tests
 			using (var bms = new PeripheralBms(BluetoothTests.RaytacCompany, 0x1301))
 			{
 				var stored = "1234";
+				var refuseStop = false;
+				var dropWrite = true;
 				bms.Answer = command =>
 				{
+					if (refuseStop && command.Contains("D!"))
+					{
+						refuseStop = false;
+						return command + "NA\r";
+					}
 					var digit = System.Text.RegularExpressions.Regex.Match(command, "^3([0-9])-02([6-9])!");
 					if (digit.Success)
 					{
+						// The first digit written is acknowledged but lost, so the PIN read back differs.
 						var index = digit.Groups[2].Value[0] - '6';
-						stored = stored.Remove(index, 1).Insert(index, digit.Groups[1].Value);
+						if (!dropWrite)
+							stored = stored.Remove(index, 1).Insert(index, digit.Groups[1].Value);
+						dropWrite = false;
 						return command + "OK\r";
 					}
 					if (!command.StartsWith("S1@"))
@@ -252,6 +297,13 @@ namespace lorvaVia.Tests
 				};
 				AppHost.StartAndConnect(bms);
 				var settings = App.AppViewModel.SettingsViewModel;
+
+				// A refused stop of the data asks for no PIN and starts the data again.
+				var starts = DataStarts(bms);
+				refuseStop = true;
+				Tap(settings.ChangePin);
+				Assert.True(Wait.Until(() => DataStarts(bms) > starts && settings.IsEnabled));
+				Assert.Null(AlertDialog.Current);
 
 				Tap(settings.ChangePin);
 				AppHost.WaitForDialog("Alter PIN").Type("4321", "4322").Press(DialogButtonType.Positive);
@@ -292,6 +344,7 @@ namespace lorvaVia.Tests
 				Assert.True(Wait.Until(() => settings.ChargePauseDelay.IsVisible));
 
 				var logo = MainLoop.Main.Invoke(() => (global::Views.LogoTitleView)NavigationPage.GetTitleView(AppHost.Main));
+				Assert.Single(Views<ConnectionStatusView>(logo));
 				void TapLogo(int times)
 				{
 					for (int i = 0; i < times; i++)

@@ -67,10 +67,11 @@ namespace _123Connection
 
 		public virtual void OnStart(Action<Exception> callback)
 		{
-			// With no connected device the callback gets the failure at once and is not stored, so
-			// later OnFinish calls reach nothing.
+			// With no connected device the callback gets the failure at once and none is stored
+			// (a retry's stored one is dropped), so later OnFinish calls reach nothing.
 			if (_deviceConnection.ConnectedDevice == null)
 			{
+				_callback = null;
 				callback.Invoke(new Exception(CommandNoConnection));
 				return;
 			}

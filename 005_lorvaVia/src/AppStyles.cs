@@ -18,7 +18,7 @@ namespace _lorvaVia
         {
             #region Colors 
             SharedStyles.ToolbarColor = Color.FromRgb(33, 33, 33);
-            SharedStyles.ToolbarTextColor = Color.FromRgb(33, 33, 33);
+            SharedStyles.ToolbarTextColor = Color.FromRgb(240, 240, 240);
             SharedStyles.PageBackgroundColor = Color.FromRgb(48, 48, 48);
             SharedStyles.FrameColor = Color.FromRgb(66, 66, 66);
             SharedStyles.FrameBorderColor = Color.FromRgb(55, 55, 55);
@@ -319,7 +319,7 @@ namespace _lorvaVia
                 }
             };
             // An entry in the error state keeps all the entryStyle triggers, and they set
-            // TextColor as well. While an enabled-state trigger is active, it can replace the red.
+            // TextColor as well, so its own enabled-state trigger keeps the red.
             var entryErrorStyle = new Style(typeof(Entry))
             {
                 BasedOn = entryStyle,
@@ -328,6 +328,15 @@ namespace _lorvaVia
                     new Setter {Property = Entry.TextColorProperty, Value = Color.Red },
                 }
             };
+            entryErrorStyle.Triggers.Add(new Trigger(typeof(Entry))
+            {
+                Property = Entry.IsEnabledProperty,
+                Value = true,
+                Setters =
+                {
+                    new Setter {Property = Entry.TextColorProperty, Value = Color.Red},
+                }
+            });
 
             // Each key can be added only once. ResourceDictionary.Add throws on a duplicate key,
             // so every StylesEnum and SharedStylesEnum value used below has to be distinct.

@@ -366,8 +366,12 @@ namespace _lorvaVia
             // thread.
             Device.BeginInvokeOnMainThread(() =>
             {
-                // BMS is only set once a DashboardViewModel arrives as binding context. A tick
-                // queued before then reads a null BMS.
+                // BMS is only set once a DashboardViewModel arrives as binding context; a tick
+                // queued before then does nothing.
+                if (BMS == null)
+                {
+                    return;
+                }
                 HandleStep(_solarActivityView, _currentStep, BMS.IsSolarActive);
                 HandleStep(_consumptionActivityView, _currentStep, BMS.IsConsumptionActive);
                 _currentStep++;

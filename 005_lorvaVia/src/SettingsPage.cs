@@ -75,11 +75,11 @@ namespace _lorvaVia
             // context is set.
             searchingDevices.SetBinding(ActivityIndicator.IsRunningProperty, "IsBusy");
 
-            // Grid.Children.Add takes (view, left, top), so these fill columns 0–2 of row 1.
-            // headerGrid defines one row only.
-            headerGrid.Children.Add(devicesHeader, 0, 1);
-            headerGrid.Children.Add(searchingDevices, 1, 1);
-            headerGrid.Children.Add(refreshButton, 2, 1);
+            // Grid.Children.Add takes (view, left, top), so these fill columns 0–2 of row 0,
+            // the one row headerGrid defines.
+            headerGrid.Children.Add(devicesHeader, 0, 0);
+            headerGrid.Children.Add(searchingDevices, 1, 0);
+            headerGrid.Children.Add(refreshButton, 2, 0);
 
             
 
@@ -281,8 +281,8 @@ namespace _lorvaVia
                 // GetFieldsFrame skips null fields, so the switch is left out with no separator.
                 Frame relayFrame = GetFieldsFrame("Relay \"" + relay.Relay.Name + "\"", relayFields, forcePositionField, relayFunctionField,
                     invertRelaySwitch, relay.Relay.HasForceOff ? forceOffSwitch : null);
-                // This binding resolves against the relay view model that the frame inherits from
-                // relayFields. Each relay frame shows only while that relay reports expert mode.
+                // The frame inherits the page's SettingsViewModel, whose IsInExpertMode follows the
+                // same expert mode as each relay's. Relay frames show only in expert mode.
                 relayFrame.SetBinding(VisualElement.IsVisibleProperty, new Binding(nameof(RelaySettingsViewModel.IsInExpertMode)));
 
                 _relayFrames.Children.Add(relayFrame);

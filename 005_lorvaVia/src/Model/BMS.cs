@@ -584,7 +584,11 @@ namespace _lorvaVia.Model
         public double ConsumptionCurrent
         {
             get => _consumptionCurrent;
-            set => SetProperty(ref _consumptionCurrent, value);
+            set
+            {
+                SetProperty(ref _consumptionCurrent, value);
+                UpdateConsumptionPower();
+            }
         }
 
         private double _consumptionPower;
@@ -1057,9 +1061,9 @@ namespace _lorvaVia.Model
 
         private void UpdateSolarPower()
         {
-            // When the current is invalid, power gets the sentinel double.MinValue and
-            // SolarPercentage keeps its previous value.
-            if (!SolarCurrent.IsValid())
+            // When the current or the voltage is invalid, power gets the sentinel
+            // double.MinValue and SolarPercentage keeps its previous value.
+            if (!SolarCurrent.IsValid() || !BatteryVoltage.IsValid())
             {
                 IsSolarActive = false;
                 SolarPower = double.MinValue;
@@ -1133,7 +1137,7 @@ namespace _lorvaVia.Model
             BatteryFactoryCapacity = int.MinValue;
             BatteryMeasuredCapacity = int.MinValue;
             InverterPeakPower = int.MinValue;
-            SyncFullTailCurrent = int.MinValue;
+            SyncFullTailCurrent = double.MinValue;
 
             // After this, ChargeRelay and DischargeRelay throw KeyNotFoundException until relays 1
             // and 2 are added again.
@@ -1256,11 +1260,8 @@ namespace _lorvaVia.Model
                     {
                         return;
                     }
-                    // The voltage is set before the currents so that the SolarCurrent and
-                    // BatteryCurrent setters compute power with this line's voltage.
-                    // ConsumptionPower is recomputed only in the BatteryVoltage setter. It
-                    // therefore uses the consumption current held at that moment, which is the
-                    // value from the previous "U" line.
+                    // The voltage is set before the currents so that the current setters compute
+                    // power with this line's voltage.
                     BatteryVoltage = Hex.ParseBatteryVolt(splitted[1]);
                     SolarCurrent = Hex.ParsePower(splitted[2], PowerStep);
                     BatteryCurrent = Hex.ParsePower(splitted[3], PowerStep);

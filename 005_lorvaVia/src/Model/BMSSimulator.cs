@@ -520,10 +520,13 @@ namespace _lorvaVia.Model
         {
             return ((int)(value/BMS.VoltageExtremeStep)).ToString("X4");
         }
+        /// <summary>
+        /// With includeSign the field is a sign and three hex digits, e.g. -20 gives "-014".
+        /// </summary>
         private static string Power3(double value, double step, bool includeSign = false)
         {
-            string format = includeSign ? "X3" : "+X3;-X3";
-            return ((int)(value / step)).ToString(format);
+            var power = (int)(value / step);
+            return includeSign ? (power < 0 ? "-" : "+") + Math.Abs(power).ToString("X3") : power.ToString("X3");
         }
 
         /// <summary>

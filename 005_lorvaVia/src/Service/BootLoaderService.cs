@@ -289,8 +289,7 @@ namespace _lorvaVia.Service
                             continue;
                         }
                         _log.Trace("Reboot OK. Finish.");
-                        Task.Delay(1000);
-                        Finish();
+                        Task.Delay(1000).ContinueWith(t => Finish());
                         break;
                 }
             }

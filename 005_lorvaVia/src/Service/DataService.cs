@@ -26,18 +26,20 @@ namespace _lorvaVia.Service
         private TaskCompletionSource<Exception> _tcs;
         private const int RelayEepromInstanceOffset = 0x20;
         private DeviceConnection _connection;
+        private readonly Timer _timer;
+        private readonly Timer _timerEnableData;
 
         public DataService(BMS bms)
         {
             _bms = bms;
-            // Polls the running command for its timeout every 250 ms; the timer is not stored, so
-            // only the callback keeps it alive.
-            var timer = new Timer(CheckTimeOutCommand);
-            timer.Change(250, 250);
+            // Polls the running command for its timeout every 250 ms; the timers are stored, so
+            // they live as long as the service.
+            _timer = new Timer(CheckTimeOutCommand);
+            _timer.Change(250, 250);
             // Every 3 s, after a 1.5 s start delay, restarts live data if the stream has gone
             // quiet.
-            var timerEnableData = new Timer(OnEnableDataTimer);
-            timerEnableData.Change(1500, 3000);
+            _timerEnableData = new Timer(OnEnableDataTimer);
+            _timerEnableData.Change(1500, 3000);
         }
 
         public DeviceConnection Connection
@@ -126,7 +128,7 @@ namespace _lorvaVia.Service
         {
             var split = data.Split(new[] { '_' });
             var original = split[split.Length - 1];
-            if (original.Length != 2)
+            if (original.Length != 2 || split.Length < 2)
                 return false;
             var orgCheck = Hex.ParseInt(original);
             // The checksum covers everything before the last '_', not the separator itself.
@@ -170,13 +172,17 @@ namespace _lorvaVia.Service
 
         private int TimeOut => 3000;
 
+        public const string CommandCancelled = "Command cancelled";
+
         public void CancelCommand()
         {
             if (_currentCommand is null)
                 return;
-            // Cancel is told to the command before it is dropped, so it can stop its own timers.
+            // Cancel is told to the command before it is dropped, so it can stop its own timers;
+            // its caller is told it was cancelled.
             _currentCommand.OnCancel();
             _currentCommand = null;
+            _tcs?.TrySetResult(new Exception(CommandCancelled));
         }
 
         public Task<Exception> AuthorizePIN(string pin)
@@ -448,9 +454,10 @@ namespace _lorvaVia.Service
         private async Task<Exception> RunCommand(BMSServiceCommand command, BMSStateEnum state = BMSStateEnum.ServiceCommand)
         {
             // A newer command cancels a running one; only one TaskCompletionSource is kept, so the
-            // old awaiter may never finish.
+            // old awaiter is told the command was cancelled.
             if (IsRunningCommand)
                 _currentCommand?.OnCancel();
+            _tcs?.TrySetResult(new Exception(CommandCancelled));
             if (_bms is null)
                 return null;
             _bms.State = state;
@@ -474,9 +481,12 @@ namespace _lorvaVia.Service
             }
 
             // The command may name the state to go to, e.g. Bootloader; otherwise the BMS returns
-            // to Running.
-            _bms.State = _currentCommand?.ResultState ?? BMSStateEnum.Running;
-            _currentCommand = null;
+            // to Running. A cancelled command leaves both to the command that replaced it.
+            if (_currentCommand == command)
+            {
+                _bms.State = _currentCommand?.ResultState ?? BMSStateEnum.Running;
+                _currentCommand = null;
+            }
             return exception;
         }
 

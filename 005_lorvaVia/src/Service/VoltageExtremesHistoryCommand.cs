@@ -40,9 +40,9 @@ namespace _lorvaVia.Service
         {
             _log.Trace("OnCurrentDataChanged: '" + data + "'");
 
-            // A reply with a field count other than 3 is ignored, and the command then relies on
-            // the timeout. Each day still reads two fields from index 1 onward, so a three-field
-            // reply throws in the loop, and the catch accepts it as read.
+            // A reply is complete with the index, the seven low/high pairs and the checksum; until
+            // then it is ignored, and a reply that cannot be read leaves the command to its
+            // timeout.
             if (!ParseHistoryLine(data))
                 return;
 
@@ -69,7 +69,7 @@ namespace _lorvaVia.Service
             try
             {
                 string[] parts = data.Split('_');
-                if (parts.Length != 3)
+                if (parts.Length != 2 + DAYS_PER_BLOCK * 2)
                     return false;
 
                 int nextDataIndex = Hex.ParseInt(parts[0]);
@@ -95,7 +95,7 @@ namespace _lorvaVia.Service
             catch (Exception ex)
             {
                 _log.Warning("ParseHistoryLine error: " + data, ex);
-                return true;
+                return false;
             }
         }
 

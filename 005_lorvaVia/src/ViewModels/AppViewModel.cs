@@ -958,6 +958,10 @@ namespace _lorvaVia.ViewModels
                     CheckReadSettingsGen3(true);
                 }
             }
+            else
+            {
+                BMS.Service.Connection.IsPinging = true;
+            }
         }
 
         public async void CheckReadSettingsGen2(bool enableData)
@@ -1036,6 +1040,8 @@ namespace _lorvaVia.ViewModels
                             _notificationService.HideOverlay(true);
                             return;
                         }
+                        // A failed read ends as the exceptions below do: reported, overlay hidden.
+                        throw exception;
                     }
                 }
                 else // Enable /Disable DATA when read settings is already performed !
@@ -1196,6 +1202,7 @@ namespace _lorvaVia.ViewModels
                         await AlertAsync("Invalid PIN", "Invalid PIN, please try again", "OK", "");
                         AskPinUser(enableData);
                     }
+                    Authorizing = false;
                 }
             }
             else

@@ -64,6 +64,7 @@ namespace _lorvaVia.ViewModels
 			set
 			{
 				SetProperty(ref _cellNr, value);
+				OnPropertyChanged(nameof(DisplayNr));
 			}
 		}
 

@@ -340,11 +340,11 @@ namespace _lorvaVia.ViewModels
 			}
             else
             {
-                // Without an outdated log, the badge shows the total number of listed items once
-                // any entry is newer than the stored timestamp.
+                // Without an outdated log, the badge shows the number of entries newer than the
+                // stored timestamp.
                 List<CellLog> logs = BMS.GetCellLogsNewerThan(timeStamp);
                 
-                BadgeText = logs.Count > 0 ? CellLogItems.Count.ToString() : String.Empty;
+                BadgeText = logs.Count > 0 ? logs.Count.ToString() : String.Empty;
             }
 			
 		}

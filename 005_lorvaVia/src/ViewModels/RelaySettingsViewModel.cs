@@ -156,7 +156,11 @@ namespace _lorvaVia.ViewModels
             if (error == null)
                 error = await _settingsViewModel.BMS.Service.RelayForceOff(_relay.Nr, enable);
             if (error != null)
+            {
                 await _appViewModel.AlertAsync("Error", "Error switching relay force: " + (enable ? "on" : "off"), "OK", "");
+                // The switch shows the model's value again.
+                SetValuesFromModel();
+            }
             else
             {
                 // The model is only updated on success, so on failure it keeps the previous value.
@@ -189,7 +193,11 @@ namespace _lorvaVia.ViewModels
                 var answer = await _appViewModel.AlertAsync("Force position on", "Forcing the relay on prevents the BMS from switching the relay off when a critical even occurs, continue?",
                     "Change", "Cancel");
                 if (!answer.Ok)
+                {
+                    // The picker shows the model's position again.
+                    SetValuesFromModel();
                     return;
+                }
             }
 
             _log.Trace("OnRelayForcePositionCommand: " + position);

@@ -1200,6 +1200,8 @@ namespace _lorvaVia.ViewModels
             var r = await BMS.Service.StopData();
             if (r != null)
             {
+                await BMS.Service.StartData();
+                IsEnabled = true;
                 return;
             }
 
@@ -1265,6 +1267,8 @@ namespace _lorvaVia.ViewModels
             var r = await BMS.Service.StopData();
             if (r != null)
             {
+                await BMS.Service.StartData();
+                IsEnabled = true;
                 return;
             }
 
@@ -1323,6 +1327,10 @@ namespace _lorvaVia.ViewModels
                     AuthorizedDevices.AddOrUpdateAuthorizedDevice(BMS.SerialNumber, BMS.PIN); // so after successfull alter pin, you can check back!
                     _notificationService.ShowToast("Saved new PIN");
                     _notificationService.HideOverlay(true);
+                }
+                else
+                {
+                    await WritePIN(Settings.NewPIN);
                 }
             }
             else
@@ -1404,32 +1412,43 @@ namespace _lorvaVia.ViewModels
 
             IsEnabled = false;
 
-            await BMS.Service.StopData();
+            // The first write that fails stops the rest, and the chemistry is then kept.
+            var exception = await BMS.Service.StopData();
 
             // change battery parameters
-            await BMS.Service.CellVoltageLowerLimit(profile.CellVoltageLowerLimit);
-            await BMS.Service.CellVoltageUpperLimit(profile.CellVoltageUpperLimit);
-            await BMS.Service.CellTemperatureChargeLimit(profile.CellTemperatureCharge);
-            await BMS.Service.CellTemperatureDischargeLimit(profile.CellTemperatureDischarge);
-            await BMS.Service.CellTemperatureUpperLimit(profile.CellTemperatureUpperLimit);
+            exception = exception ?? await BMS.Service.CellVoltageLowerLimit(profile.CellVoltageLowerLimit);
+            exception = exception ?? await BMS.Service.CellVoltageUpperLimit(profile.CellVoltageUpperLimit);
+            exception = exception ?? await BMS.Service.CellTemperatureChargeLimit(profile.CellTemperatureCharge);
+            exception = exception ?? await BMS.Service.CellTemperatureDischargeLimit(profile.CellTemperatureDischarge);
+            exception = exception ?? await BMS.Service.CellTemperatureUpperLimit(profile.CellTemperatureUpperLimit);
 
             if (BMS.FirmwareVersion >= BMS.Firmware3_3_0)
             {
-                await BMS.Service.BatteryChemistry(chemistry);
-                await BMS.Service.CellVoltageLow(profile.CellVoltageLow);
-                await BMS.Service.CellVoltageNominal(profile.CellVoltageNominal);
+                exception = exception ?? await BMS.Service.BatteryChemistry(chemistry);
+                exception = exception ?? await BMS.Service.CellVoltageLow(profile.CellVoltageLow);
+                exception = exception ?? await BMS.Service.CellVoltageNominal(profile.CellVoltageNominal);
             }
-            BMS.BatteryChemistry = chemistry;
+            if (exception == null)
+            {
+                BMS.BatteryChemistry = chemistry;
+            }
 
             await BMS.Service.ReadSettings();
             await BMS.Service.StartData();
 
-            if (!BMS.BalanceVoltage.NearlyEquals(profile.BalanceVoltage))
+            if (exception != null)
             {
-                await AppViewModel.AlertAsync($"{CellVoltageBalance.Title} not correct", $"Please set the {CellVoltageBalance.Title} to {profile.BalanceVoltage:0.00} V. You can change the {CellVoltageBalance.Title} with the dipswitches on the Begin Board.", "OK");
+                await AppViewModel.AlertAsync("Error", "Error switching battery chemistry: " + exception.Message, "OK");
             }
+            else
+            {
+                if (!BMS.BalanceVoltage.NearlyEquals(profile.BalanceVoltage))
+                {
+                    await AppViewModel.AlertAsync($"{CellVoltageBalance.Title} not correct", $"Please set the {CellVoltageBalance.Title} to {profile.BalanceVoltage:0.00} V. You can change the {CellVoltageBalance.Title} with the dipswitches on the Begin Board.", "OK");
+                }
 
-            _notificationService.ShowToast($"Switched to {BatteryChemistry.TranslateToOption(chemistry)} with standard settings");
+                _notificationService.ShowToast($"Switched to {BatteryChemistry.TranslateToOption(chemistry)} with standard settings");
+            }
 
             IsEnabled = true;
         }
@@ -2518,6 +2537,11 @@ namespace _lorvaVia.ViewModels
                         _notificationService.HideOverlay(true);
                         _log.Error("Exception switching to bootloader: ", exception);
                         await AppViewModel.AlertAsync("Error starting update", "Could not switch to bootloader: " + exception.Message, "OK");
+                        if (!Settings.PreventLock)
+                        {
+                            DeviceDisplay.KeepScreenOn = false;
+                        }
+                        await BMS.Service.StartData();
                         IsEnabled = true;
                         return;
                     }
@@ -2538,6 +2562,11 @@ namespace _lorvaVia.ViewModels
                         BMS.Service.Connection.IsPinging = true;
                         _log.Error("Exception detecting bootloader: ", exception);
                         await AppViewModel.AlertAsync("Error detecting bootloader", "Could not detect to bootloader: " + (exception?.Message), "OK");
+                        if (!Settings.PreventLock)
+                        {
+                            DeviceDisplay.KeepScreenOn = false;
+                        }
+                        await BMS.Service.StartData();
                         IsEnabled = true;
                         return;
                     }

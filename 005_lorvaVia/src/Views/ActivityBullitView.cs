@@ -73,21 +73,23 @@ namespace _lorvaVia.Views
             _dotOff.Opacity = _offOpacity;
             if (duration > 0)
             {
-                // The continuation is not marshalled to the UI thread, so Off may run off the main
-                // thread.
-                _animationOnTask = _dotOn.FadeTo(1, duration).ContinueWith(p =>
+                // The continuation hands a deferred Off to the UI thread, once the fade has
+                // completed.
+                _animationOnTask = _dotOn.FadeTo(1, duration);
+                _animationOnTask.ContinueWith(p =>
                 {
                     if (_offRequested)
                     {
-                        Off();
+                        Device.BeginInvokeOnMainThread(Off);
                     }
                 });
             }
             else
             {
-                // With a zero duration only the off image is hidden; the on image's opacity is
-                // left unchanged.
+                // With a zero duration the dot lights at once: the off image is hidden and the on
+                // image shown.
                 _dotOff.Opacity = 0;
+                _dotOn.Opacity = 1;
             }
         }
 

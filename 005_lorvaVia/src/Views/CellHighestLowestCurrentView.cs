@@ -123,14 +123,14 @@ namespace _lorvaVia.Views
                 Children = { highestLabel, _highestCellNr },
             };
 
-            // Unlike the lowest value, this one starts with IsError set. The first UpdateHighest
-            // or IsConnected(false) call overwrites it.
+            // Like the lowest value, this one starts without IsError. The first UpdateHighest or
+            // IsConnected(false) call sets it.
             _highestVoltageValue = new DigitLabel
             {
                 HorizontalOptions = LayoutOptions.End,
                 Format = "0.00",
                 FontSize = mainFontSize,
-                IsError = true,
+                IsError = false,
             };
 
             var voltageLabelHighest = new FontLabel

@@ -155,8 +155,7 @@ namespace _lorvaVia.Views
                 layout.Children.Add(lightStatus, new Rectangle(0, 0, 1, 1), AbsoluteLayoutFlags.All);
             }
 
-            // _zeroImage is never added to the layout. Setting its opacity therefore shows
-            // nothing, and at 0% all band images are hidden.
+            // _zeroImage lies over the band images and shows at 0%.
             _zeroImage=new PercentageStateImage
             {
                 Aspect = Aspect.AspectFit,
@@ -166,6 +165,7 @@ namespace _lorvaVia.Views
                 PercentageFrom = 0,
                 PercentageTo = 0,
             };
+            layout.Children.Add(_zeroImage, new Rectangle(0, 0, 1, 1), AbsoluteLayoutFlags.All);
 
             _currentImage=_zeroImage;
             

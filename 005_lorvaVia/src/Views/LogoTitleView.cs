@@ -59,7 +59,8 @@ namespace Views {
                 VerticalOptions = LayoutOptions.Center,
             };
 
-            // Only the logo is added to the grid (column 1); the auto-width column 0 stays empty.
+            // The indicator takes the auto-width column 0, the logo column 1.
+            layout.Children.Add(connectionIndicator, 0, 0);
             layout.Children.Add(logoImage, 1, 0);
             // The recognizer is on the whole view, so taps anywhere in it count, not only on the
             // logo.

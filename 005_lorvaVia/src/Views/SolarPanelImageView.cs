@@ -140,9 +140,10 @@ namespace _lorvaVia.Views
             }
             else if (from > to)
             {
-                // Falling: every cell whose band ends above the new value fades off; Reverse
-                // follows construction order reversed, not percentage order.
-                _cellsToAnimate = _cells.Where(p => p.PercentageTo > to).Reverse().ToList();
+                // Falling: every cell whose band starts at or above the new value fades off, the
+                // cells that rising leaves off; Reverse follows construction order reversed, not
+                // percentage order.
+                _cellsToAnimate = _cells.Where(p => p.PercentageFrom >= to).Reverse().ToList();
                 foreach (var panel in _cellsToAnimate)
                 {
                     panel.FadeOff();
