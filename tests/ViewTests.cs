@@ -12,7 +12,7 @@ using Application = Xamarin.Forms.Application;
 namespace lorvaVia.Tests
 {
 	/// <summary>
-	/// The shared Forms library's pages, fields and entries, on the host's main loop.
+	/// Pages, views and entries of the shared Forms library and the app, on the host's main loop.
 	/// </summary>
 	public class ViewTests
 	{
