@@ -309,7 +309,7 @@ namespace _123Connection
 
 			// The ping timer stops before the device is cleared, so no ping follows the
 			// disconnect.
-			_pingTimer.Change(-1, -1);
+			_pingTimer.Change(Timeout.Infinite, Timeout.Infinite);
 			PlayDisconnect();
 
 			ConnectedDevice = null;
@@ -398,7 +398,7 @@ namespace _123Connection
 
 		public string ReadCharacter(char c)
 		{
-			if (c == 7)
+			if (c == AsciiTable.BELL)
 			{
 				InvalidCommand();
 				return "";
@@ -467,7 +467,7 @@ namespace _123Connection
 
 		public delegate void DeviceRediscovered(Device device);
 
-		public event DeviceDisconnected DeviceAttemptConnectTimeoutEvent;
+		public event DeviceAttemptConnectTimeout DeviceAttemptConnectTimeoutEvent;
 
 		protected void OnDeviceAttemptConnectTimeoutEvent(Device device)
 		{
