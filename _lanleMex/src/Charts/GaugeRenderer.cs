@@ -65,7 +65,7 @@ namespace _lanleMex.Charts
 			// gauge-native units to pixels, e.g. a 300x500 view with OriginalSize 400 gives size
 			// 300 and Scale 0.75.
 			float size = (width <= height) ? width : height;
-			Scale = (float)size / (float)Gauge.OriginalSize;
+			Scale = size / Gauge.OriginalSize;
 			_width = size;
 			_height = size;
 
@@ -330,7 +330,7 @@ namespace _lanleMex.Charts
 				{
 					// Each major interval is split into MinorTickCount + 1 parts, e.g. 4 minor
 					// ticks in a 30 degree interval gives a 6 degree step.
-					var minorTickDegreeStep = degreeStep / (float)(scale.MinorTickCount + 1);
+					var minorTickDegreeStep = degreeStep / (scale.MinorTickCount + 1);
 
 					using (new SKAutoCanvasRestore(canvas))
 					{
@@ -433,7 +433,7 @@ namespace _lanleMex.Charts
 					// calculate the scale
 					var scale = Math.Min(width, height) / Math.Max(svg.Picture.CullRect.Width, svg.Picture.CullRect.Height);
 					// and the scale matrix
-					var matrix = SKMatrix.CreateScale((float)scale, (float)scale);
+					var matrix = SKMatrix.CreateScale(scale, scale);
 					matrix.TransX = x;
 					matrix.TransY = y;
 
@@ -481,8 +481,7 @@ namespace _lanleMex.Charts
 						x = _horizontalOffset + (_width - text.Right * Scale - textBlob.Bounds.Width);
 					}
 
-					var baseline = y;
-					canvas.DrawText(textBlob, x, baseline + textBlob.Bounds.Height, paint);
+					canvas.DrawText(textBlob, x, y + textBlob.Bounds.Height, paint);
 
 					y += textBlob.Bounds.Height + linePadding;
 				}
@@ -521,9 +520,7 @@ namespace _lanleMex.Charts
 					x = _horizontalOffset + (_width - segment.Right * Scale - textBlob.Bounds.Width);
 				}
 
-				var baseline = y;
-
-				canvas.DrawText(textBlob, x, baseline, paint);
+				canvas.DrawText(textBlob, x, y, paint);
 
 				// and then the main reading
 				if (segment.Enabled)
@@ -543,7 +540,7 @@ namespace _lanleMex.Charts
 
 						var x2 = x + textBlob.Bounds.Width - textBlob2.Bounds.Width;
 
-						canvas.DrawText(textBlob2, x2, baseline, paint2);
+						canvas.DrawText(textBlob2, x2, y, paint2);
 					}
 				}
 			}
@@ -577,7 +574,7 @@ namespace _lanleMex.Charts
 					// calculate the scale
 					var scale = Math.Min((width - 2 * adjustedPadding), (height - 2 * adjustedPadding)) / Math.Max(svg.Picture.CullRect.Width, svg.Picture.CullRect.Height);
 					// and the scale matrix
-					var matrix = SKMatrix.CreateScale((float)scale, (float)scale);
+					var matrix = SKMatrix.CreateScale(scale, scale);
 					matrix.TransX = _horizontalOffset + adjustedPadding;
 					matrix.TransY = _verticalOffset + adjustedPadding;
 

@@ -39,14 +39,12 @@ namespace SkiaSharp
                 using (labelPaint)
                 {
                     var labelBounds = new SKRect();
-                    labelBounds = default;
-                    var labelLocalText = label;
-                    labelPaint.MeasureText(labelLocalText, ref labelBounds);
+                    labelPaint.MeasureText(label, ref labelBounds);
                     // Subtracting the midpoint of the measured bounds centers the glyphs
                     // vertically on the point, since DrawText positions by baseline. With Top -40
                     // and Bottom 10, the baseline sits 15 below point.Y before the offset.
-                    float yPositonLabel = point.Y - (labelBounds.Top + labelBounds.Bottom) / 2f - yOffset;
-                    canvas.DrawText(labelLocalText, point.X, yPositonLabel, labelPaint);
+                    float yPositionLabel = point.Y - (labelBounds.Top + labelBounds.Bottom) / 2f - yOffset;
+                    canvas.DrawText(label, point.X, yPositionLabel, labelPaint);
                 }
             }
 
@@ -64,13 +62,11 @@ namespace SkiaSharp
                 using (valuePaint)
                 {
                     var valueBounds = new SKRect();
-                    valueBounds = default;
-                    var valueLocalText = value;
-                    valuePaint.MeasureText(valueLocalText, ref valueBounds);
+                    valuePaint.MeasureText(value, ref valueBounds);
                     // The value uses its own bounds, because fake bold can measure differently
                     // from the label paint.
-                    float yPositonValue = point.Y - (valueBounds.Top + valueBounds.Bottom) / 2f + yOffset;
-                    canvas.DrawText(valueLocalText, point.X, yPositonValue, valuePaint);
+                    float yPositionValue = point.Y - (valueBounds.Top + valueBounds.Bottom) / 2f + yOffset;
+                    canvas.DrawText(value, point.X, yPositionValue, valuePaint);
                 }
             }
         }

@@ -18,7 +18,7 @@ namespace _lanleMex.Model
         #region Value Range
 
         /// <summary>
-        /// Gets or sets the minumum value of the scale.
+        /// Gets or sets the minimum value of the scale.
         /// </summary>
         /// <value>The minimum.</value>
         public float MinDisplayValue { get; set; }
@@ -146,8 +146,7 @@ namespace _lanleMex.Model
         {
             var startDisplayFraction = (start - this.MinDisplayValue) / (this.MaxDisplayValue - this.MinDisplayValue);
             var endDisplayFraction = (end - this.MinDisplayValue) / (this.MaxDisplayValue - this.MinDisplayValue);
-            var difDegress = Math.Abs(endDisplayFraction - startDisplayFraction) * Degrees;
-            return difDegress;
+            return Math.Abs(endDisplayFraction - startDisplayFraction) * Degrees;
 
         }
 

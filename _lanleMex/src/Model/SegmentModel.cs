@@ -63,7 +63,7 @@ namespace _lanleMex.Model
 		public string Format { get; set; } = "#0";
 
         /// <summary>
-        /// Gets or sets the oppacity format.
+        /// Gets or sets the fade format.
         /// </summary>
         /// <value>The format.</value>
         public string FadeFormat { get; set; } = "00";

@@ -99,7 +99,6 @@ public class SegmentRenderer
 
         var top = _verticalOffset + (segment.Top * Scale);
         float left = _horizontalOffset + ((_width / 2) - offText.Bounds.Width / 2);
-        float textTop = top;
 
         // -1 marks an unset Left or Right; Left wins over Right, and with neither the text is
         // centred in the square.
@@ -113,7 +112,7 @@ public class SegmentRenderer
         }
 
         canvas.DrawText(offText,
-            left, textTop, foregroundOffPaint);
+            left, top, foregroundOffPaint);
 
         if (segment.Enabled)
         {
@@ -135,7 +134,7 @@ public class SegmentRenderer
             // right.
             var textLeft = left + offText.Bounds.Width - onText.Bounds.Width;
 
-            canvas.DrawText(onText, textLeft, textTop, foregroundPaint);
+            canvas.DrawText(onText, textLeft, top, foregroundPaint);
         }
     }
 }

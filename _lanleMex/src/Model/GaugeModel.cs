@@ -242,7 +242,7 @@ namespace _lanleMex.Model
         private static float Truncate(float value, int digits)
         {
             var factor = (float)Math.Pow(10, digits);
-            return (float)(Math.Truncate((double)(factor * value)) / factor);
+            return (float)(Math.Truncate(factor * value) / factor);
         }
 
         /// <summary>

@@ -55,7 +55,7 @@ namespace _lanleMex.Model
         public TickMark TickMark { get; set; }
 
         /// <summary>
-        /// Ticks text relative to TickPosition where every text value positoned at every tick point.
+        /// Ticks text relative to TickPosition where every text value positioned at every tick point.
         /// You can use same text for multiple value.
         /// Excess ticks values would be shown with last text.
         /// </summary>

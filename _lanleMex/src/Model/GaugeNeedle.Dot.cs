@@ -9,9 +9,9 @@ namespace _lanleMex.Model
     public partial class GaugeNeedle
     {
         /// <summary>
-        /// Gets or sets thesize of the needle dot.
+        /// Gets or sets the colour of the needle dot.
         /// </summary>
-        /// <value>The size.</value>
+        /// <value>The colour.</value>
         public Color Color { get; set; } 
 
         /// <summary>
