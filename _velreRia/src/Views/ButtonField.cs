@@ -1,14 +1,12 @@
 using _velreRia.ViewModels;
 using _123Helpers;
 using Xamarin.Forms;
-using BaseEntryViewModel = _velreRia.ViewModels.BaseEntryViewModel;
-using ButtonImageField = _velreRia.ViewModels.ButtonEntryViewModel;
 
 namespace _velreRia.Views
 {
 	/// <summary>
 	/// The most versatile and complex of all the field controls. Will includes an icon, title, subtitle, tooltip and command
-	/// button accordinag to the specifications set in the viewmodel.
+	/// button according to the specifications set in the viewmodel.
 	/// </summary>
 	public class ButtonField : BaseField
 	{
@@ -30,10 +28,10 @@ namespace _velreRia.Views
 			mainLayout.Children.Add(labels, 1, 0);
 
 			var button = new Button { VerticalOptions = LayoutOptions.Center };
-			button.SetBinding(Button.TextProperty, nameof(ButtonImageField.ButtonTitle));
+			button.SetBinding(Button.TextProperty, nameof(ButtonEntryViewModel.ButtonTitle));
 			// Visibility follows IsVisibleCommand, so the button can be hidden while the rest of
 			// the row stays.
-			button.SetBinding(VisualElement.IsVisibleProperty, nameof(ButtonImageField.IsVisibleCommand));
+			button.SetBinding(VisualElement.IsVisibleProperty, nameof(ButtonEntryViewModel.IsVisibleCommand));
 			button.SetBinding(Button.CommandProperty, nameof(ButtonEntryViewModel.Command));
 
 			// The labels view is added a second time at the same cell.

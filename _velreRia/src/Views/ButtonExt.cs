@@ -2,7 +2,7 @@ using Xamarin.Forms;
 namespace _velreRia.Views
 {
 	/// <summary>
-	/// My own version of Button that will support visibility and renderering effects
+	/// My own version of Button that will support visibility and rendering effects
 	/// </summary>
 	public class ButtonExt : Button
 	{

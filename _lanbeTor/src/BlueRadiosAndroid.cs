@@ -147,7 +147,7 @@ namespace _lanbeTor {
         }
 
         public override bool SetMode(BlueRadiosMode mode) {
-            // don't mofify Modes on ScanThread, switch Thread Context to main Thread!
+            // don't modify Modes on ScanThread, switch Thread Context to main Thread!
             if (_connectionThread!=ConnectionThread.MainThread) {
                 return SetModeImpl(mode);
             }
@@ -207,7 +207,7 @@ namespace _lanbeTor {
                 }
 
                 // 20 bytes is the size of each packet taken from the output buffer.
-                bytes = BlueRadios.ReadBytes(OutputBuffer, 20);
+                bytes = BlueRadios.ReadBytes(OutputBuffer, PacketSize);
                 if (bytes == null) {
                     return;
                 }
@@ -294,9 +294,8 @@ namespace _lanbeTor {
                     // Patch for some Android devices which will incorrectly send a Connected BluetoothGatt call in reply to a disconnect call
                     if (_blueRadios.IsDisconnecting && connectState == ProfileState.Connected) {
                         _blueRadios.IsDisconnecting = false;
-                        var error =
-                            "Internal Gatt Connection State changed to BluetoothGatt.STATE_CONNECTED after a disconnect sent. Bluetooth may have become unstable!";
-                        _log.Error(error);
+                        _log.Error(
+                            "Internal Gatt Connection State changed to BluetoothGatt.STATE_CONNECTED after a disconnect sent. Bluetooth may have become unstable!");
                         return;
                     }
                     switch (connectState) {
@@ -488,7 +487,7 @@ namespace _lanbeTor {
                         gatt.SetCharacteristicNotification(txCharacteristic, true);
                         var descriptor =
                             txCharacteristic.GetDescriptor(
-                                Guid.Parse("00002902-0000-1000-8000-00805f9b34fb").ToUuid());
+                                NotificationDescriptorCharacteristicId.ToUuid());
                         descriptor.SetValue(BluetoothGattDescriptor.EnableIndicationValue.ToArray());
                         var success = gatt.WriteDescriptor(descriptor);
                         if (!success) {

@@ -27,7 +27,7 @@ public class DeviceConnectionBLEAndroid : DeviceConnection
     private readonly Timer _timeoutStaleDevicesTimer;
     private bool _cyclingAdapter;
     private DeviceBleAdapterBlueRadios _blueRadiosAdapter;
-    private DeviceBleAdapterRaytac _raytecAdapter;
+    private DeviceBleAdapterRaytac _raytacAdapter;
 
     public bool Disconnecting { get; set; }
 
@@ -42,16 +42,16 @@ public class DeviceConnectionBLEAndroid : DeviceConnection
 
         // The receiver is registered for the lifetime of the process and is never unregistered
         // here.
-        var btFilter = new BluetoothStateReceiver(this);
+        var stateReceiver = new BluetoothStateReceiver(this);
         var filter = new IntentFilter(BluetoothAdapter.ActionStateChanged);
-        Application.Context.RegisterReceiver(btFilter, filter);
+        Application.Context.RegisterReceiver(stateReceiver, filter);
         // Sets the start state from the adapter now, since the broadcast only arrives on later
         // changes.
         UpdateState(manager.Adapter.State);
 
-        // Both timers are created stopped (-1, -1) and started only when needed.
-        _attemptConnectionTimeoutTimer = new Timer(OnAttemptConnectionTimeOut, null, -1, -1);
-        _timeoutStaleDevicesTimer = new Timer(RemoveTimedOutDevicesTimer, null, -1, -1);
+        // Both timers are created stopped and started only when needed.
+        _attemptConnectionTimeoutTimer = new Timer(OnAttemptConnectionTimeOut, null, Timeout.Infinite, Timeout.Infinite);
+        _timeoutStaleDevicesTimer = new Timer(RemoveTimedOutDevicesTimer, null, Timeout.Infinite, Timeout.Infinite);
     }
 
     private void RemoveTimedOutDevicesTimer(object state)
@@ -122,7 +122,7 @@ public class DeviceConnectionBLEAndroid : DeviceConnection
         _log.Debug("StopDiscovering");
         IsDiscovering = false;
 
-        _timeoutStaleDevicesTimer?.Change(-1, -1);
+        _timeoutStaleDevicesTimer?.Change(Timeout.Infinite, Timeout.Infinite);
 
         try
         {
@@ -136,7 +136,7 @@ public class DeviceConnectionBLEAndroid : DeviceConnection
         }
     }
 
-    private void OnScanCallback(BluetoothDevice device, int i, ScanRecord scanRecord)
+    private void OnScanCallback(BluetoothDevice device, int rssi, ScanRecord scanRecord)
     {
         OnDeviceDiscoveredEvent(device, scanRecord.GetBytes());
     }
@@ -202,7 +202,7 @@ public class DeviceConnectionBLEAndroid : DeviceConnection
                 adapter = _blueRadiosAdapter ?? new DeviceBleAdapterBlueRadios(this, _bluetoothManager);
                 break;
             case DeviceChipType.Raytac:
-                adapter = _raytecAdapter ?? new DeviceBleAdapterRaytac(this, _bluetoothManager);
+                adapter = _raytacAdapter ?? new DeviceBleAdapterRaytac(this, _bluetoothManager);
                 break;
             default:
                 adapter = _blueRadiosAdapter ?? new DeviceBleAdapterBlueRadios(this, _bluetoothManager);
@@ -251,7 +251,7 @@ public class DeviceConnectionBLEAndroid : DeviceConnection
     {
         // The timer is stopped first, because this runs both as the timer callback and when an
         // adapter reports failure directly.
-        _attemptConnectionTimeoutTimer.Change(-1, -1);
+        _attemptConnectionTimeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
         // Does nothing once connected or when no attempt is pending, so late or repeated reports
         // have no effect.

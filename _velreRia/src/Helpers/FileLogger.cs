@@ -16,13 +16,13 @@ namespace _velreRia.Helpers
         readonly string _logDir;
         string _logFile;
         bool _logging;
-        readonly string _appAppVersion;
+        readonly string _appVersion;
         readonly ThreadedLogger _fileLogger;
 
         public FileLogger(string appVersion)
         {
             _logDir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "logs");
-            _appAppVersion = appVersion;
+            _appVersion = appVersion;
             CheckRemoveOld();
             try
             {
@@ -99,7 +99,7 @@ namespace _velreRia.Helpers
                 using (var fileStream = new FileStream(_logFile, fileModeConstant))
                 using (var streamWriter = new StreamWriter(fileStream))
                 {
-                    streamWriter.WriteLine($"123Tune+ version {_appAppVersion} Trace log, device: {DeviceInfo.Idiom} {DeviceInfo.Manufacturer} {DeviceInfo.Model} {DeviceInfo.VersionString}");
+                    streamWriter.WriteLine($"123Tune+ version {_appVersion} Trace log, device: {DeviceInfo.Idiom} {DeviceInfo.Manufacturer} {DeviceInfo.Model} {DeviceInfo.VersionString}");
                 }
             }
             catch (Exception)

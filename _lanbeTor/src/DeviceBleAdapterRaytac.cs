@@ -13,7 +13,7 @@ using Android.Content;
 namespace _lanbeTor;
 
 /// <summary>
-/// Device adapter for first generation devices using RAYTEC MDBT40 chip with own proceeding.
+/// Device adapter for first generation devices using Raytac MDBT40 chip with own proceeding.
 /// </summary>
 public class DeviceBleAdapterRaytac : IDeviceAdapter
 {
@@ -124,12 +124,12 @@ public class DeviceBleAdapterRaytac : IDeviceAdapter
     {
         // Copies the buffer before handing it to another thread, so later changes by the caller or
         // the stack cannot change what is parsed.
-        var data2 = new byte[data.Length];
-        Array.Copy(data, data2, data.Length);
+        var dataCopy = new byte[data.Length];
+        Array.Copy(data, dataCopy, data.Length);
 
         Task.Run(() =>
         {
-            _connection.OnAdapterDataReceived(data2);
+            _connection.OnAdapterDataReceived(dataCopy);
         });
     }
 
@@ -137,8 +137,8 @@ public class DeviceBleAdapterRaytac : IDeviceAdapter
     {
         // Copied now because the write runs later from the queue and the caller may reuse its
         // array.
-        var data2 = new byte[data.Length];
-        Array.Copy(data, data2, data.Length);
+        var dataCopy = new byte[data.Length];
+        Array.Copy(data, dataCopy, data.Length);
         Commands.Enqueue(async () =>
         {
             try
@@ -159,7 +159,7 @@ public class DeviceBleAdapterRaytac : IDeviceAdapter
                     return false;
                 }
 
-                rxChar.SetValue(data2);
+                rxChar.SetValue(dataCopy);
                 var result = Gatt.WriteCharacteristic(rxChar);
                 // A failed write is retried once after 50 ms; a second failure is not logged.
                 if (!result)
@@ -235,21 +235,20 @@ public class DeviceBleAdapterRaytac : IDeviceAdapter
             return false;
         }
 
-        var chars = service.GetCharacteristic(RaytacUuids.TxCharacteristicId.ToUuid());
+        var txCharacteristic = service.GetCharacteristic(RaytacUuids.TxCharacteristicId.ToUuid());
 
-        if (chars == null)
+        if (txCharacteristic == null)
         {
             _connection.OnAttemptConnectionTimeOut(null);
             return false;
         }
         // The local notification flag alone is not enough; the peer only sends once the CCC
         // descriptor is written.
-        Gatt.SetCharacteristicNotification(chars, true);
-        var desc = chars.GetDescriptor(RaytacUuids.ClientCharacteristicConfigurationDescriptorId.ToUuid());
+        Gatt.SetCharacteristicNotification(txCharacteristic, true);
+        var desc = txCharacteristic.GetDescriptor(RaytacUuids.ClientCharacteristicConfigurationDescriptorId.ToUuid());
         // GetDescriptor may return null, and that is not checked here.
         desc.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray());
-        var ok = Gatt.WriteDescriptor(desc);
-        return ok;
+        return Gatt.WriteDescriptor(desc);
     }
 
     private void OnConnected()
@@ -271,16 +270,16 @@ public class DeviceBleAdapterRaytac : IDeviceAdapter
             return;
         }
 
-        var chars = service?.GetCharacteristic(RaytacUuids.TxCharacteristicId.ToUuid());
+        var txCharacteristic = service?.GetCharacteristic(RaytacUuids.TxCharacteristicId.ToUuid());
 
-        if (chars == null)
+        if (txCharacteristic == null)
         {
             _connection.OnAttemptConnectionTimeOut(null);
             return;
         }
 
-        Gatt.SetCharacteristicNotification(chars, false);
-        var desc = chars.GetDescriptor(RaytacUuids.ClientCharacteristicConfigurationDescriptorId.ToUuid());
+        Gatt.SetCharacteristicNotification(txCharacteristic, false);
+        var desc = txCharacteristic.GetDescriptor(RaytacUuids.ClientCharacteristicConfigurationDescriptorId.ToUuid());
         desc.SetValue(BluetoothGattDescriptor.DisableNotificationValue.ToArray());
         Gatt.WriteDescriptor(desc);
     }
@@ -335,9 +334,7 @@ public class DeviceBleAdapterRaytac : IDeviceAdapter
                 if (_isClosing && newState == ProfileState.Connected)
                 {
                     _isClosing = false;
-                    var infoPrefix = "Internal Gatt Connection State changed to BluetoothGatt.STATE_CONNECTED after a disconnect sent.";
-                    var errorMsg = infoPrefix + " Bluetooth may have become unstable!";
-                    _log.Error(errorMsg);
+                    _log.Error("Internal Gatt Connection State changed to BluetoothGatt.STATE_CONNECTED after a disconnect sent. Bluetooth may have become unstable!");
 
                     return;
                 }

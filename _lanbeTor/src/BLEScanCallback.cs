@@ -14,7 +14,7 @@ namespace _lanbeTor {
         public override void OnScanResult (ScanCallbackType callbackType, ScanResult result) {
             // The callback may run after its target has been disposed; that exception is swallowed
             // so the scan keeps going.
-            try { // Recieved empty object.
+            try { // Received empty object.
                 callback (result.Device, result.Rssi, result.ScanRecord);
             } catch (ObjectDisposedException) { }
         }

@@ -34,8 +34,6 @@ namespace _lanbeTor
             var advertisementPacket = new AdvertisementPacket();
             try
             {
-                var hex = BitConverter.ToString(advertisedData);
-
                 byte[] data;
                 // Each record is [Length][Type][Data], where Length counts the type byte plus the
                 // data, so the next record starts 2 + data.Length bytes later. The loop stops
@@ -60,8 +58,7 @@ namespace _lanbeTor
                     switch (type)
                     {
                         case 0x01:
-                            var flags = (AdvertisementFlag)data[0];
-                            advertisementPacket.Flag = flags;
+                            advertisementPacket.Flag = (AdvertisementFlag)data[0];
                             break;
 
                         // Partial list 16-bit UUIDs
@@ -92,7 +89,7 @@ namespace _lanbeTor
                             var arraySize = data.Length / 16;
                             for (var j = 0; j < arraySize; j++)
                             {
-                                var slicedUuid = ManufacturerDataParser.Slice(data, j * 16, 16).ToArray();
+                                var slicedUuid = ManufacturerDataParser.Slice(data, j * 16, 16);
                                 // The 16 bytes are little-endian, so the first 8 make the low half
                                 // of the UUID and the last 8 make the high half.
                                 var lsbits = BitConverter.ToInt64(slicedUuid, 0);

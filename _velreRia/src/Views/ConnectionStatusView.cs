@@ -23,7 +23,7 @@ namespace _velreRia.Views
 				Source = _disconnected
 			};
 
-			var dot = _dot = new Image
+			_dot = new Image
 				{
 					Aspect = Aspect.AspectFit,
 					WidthRequest = 30,
@@ -42,7 +42,7 @@ namespace _velreRia.Views
 								new Rectangle(0, 0, 1, 1),
 								AbsoluteLayoutFlags.All);
 
-			layout.Children.Add(dot,
+			layout.Children.Add(_dot,
 								new Rectangle(0, 0, 1, 1),
 								AbsoluteLayoutFlags.All);
 
@@ -92,7 +92,6 @@ namespace _velreRia.Views
 			get => (bool)GetValue(IsConnectedProperty);
 			set
 			{
-				var oldValue = IsConnected;
 				SetValue(IsConnectedProperty, value);
 				Update(value);
 			}
