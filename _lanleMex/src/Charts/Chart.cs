@@ -102,7 +102,6 @@ namespace _lanleMex.Charts
                 // Points with neither a name nor a value get no square and no text.
                 if (hasName || hasValue)
                 {
-                    bool bothExist = hasName && hasValue;
                     float xOffset = this.LabelTextSize * 0.6f;
                     // On the right the square ends one padding in from the edge and the text is
                     // right-aligned before it.

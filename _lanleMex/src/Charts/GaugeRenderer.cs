@@ -548,9 +548,6 @@ namespace _lanleMex.Charts
 
 		private void DrawPicture(SKCanvas canvas, SKBitmap bitmap, float width, float height)
 		{
-			float bgPadding = Gauge.Padding;
-			float adjustedPadding = bgPadding * Scale;
-
 			using (SKPaint paint = new SKPaint())
 			{
 				paint.FilterQuality = SKFilterQuality.Low;

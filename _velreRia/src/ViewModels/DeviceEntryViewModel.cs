@@ -84,7 +84,7 @@ namespace _velreRia.ViewModels
 				return;
 			}
 			
-			// Without a device subtitle a line is composed, e.g. "#torvolio4 - v2.1, last seen:
+			// Without a device subtitle a line is composed, e.g. "#01024 - v2.1, last seen:
 			// 14:05:09". The version part is left out when the major version is 0.
 			if (string.IsNullOrEmpty(Device.SubTitle))
 				SubTitle = "#" + Device.SerialNumber + (Device.FirmwareVersion.Major == 0 ? string.Empty : " - v" + Device.FirmwareVersion.ToString(Device.FirmwareVersionLength)) + ", last seen: " + Device.LastSeenTime.ToString("HH:mm:ss");
