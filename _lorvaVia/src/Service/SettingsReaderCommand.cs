@@ -187,7 +187,7 @@ namespace _lorvaVia.Service
                 }
 
                 BMS.ParseStatusByte1(BMS, Hex.ParseInt(parts[3]));
-                BMS.BalanceVoltage = Hex.ParseCellVoltage(parts[4], 0d, 5d);
+                BMS.BalanceVoltage = Hex.ParseCellVoltage(parts[4], BMS.MinVoltageLimit, BMS.MaxVoltageLimit);
 
                 bool hasForceOff = BMS.FirmwareVersion >= BMS.Firmware3_2_0 && BMS.FirmwareVersion < BMS.Firmware3_3_0;
 
@@ -223,9 +223,9 @@ namespace _lorvaVia.Service
             if (!BMS.Service.ValidateData(data))
                 return false;
 
-            BMS.SolarPeakPower = Hex.ParseWatt(parts[0], 0, 100000);
-            BMS.InverterPeakPower = Hex.ParseWatt(parts[1], 0, 100000);
-            BMS.BatteryFactoryCapacity = Hex.ParseCapacity(parts[2], 100, 1000000);
+            BMS.SolarPeakPower = Hex.ParseWatt(parts[0], BMS.MinSolarPeakPower, BMS.MaxSolarPeakPower);
+            BMS.InverterPeakPower = Hex.ParseWatt(parts[1], BMS.MinInverterPeakPower, BMS.MaxInverterPeakPower);
+            BMS.BatteryFactoryCapacity = Hex.ParseCapacity(parts[2], BMS.MinBatteryFactoryCapacityLimit, BMS.MaxBatteryFactoryCapacityLimit);
             char char1 = (char)int.Parse(parts[3].Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
             char char2 = (char)int.Parse(parts[3].Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
             char char3 = (char)int.Parse(parts[3].Substring(4, 2), System.Globalization.NumberStyles.HexNumber);
@@ -266,10 +266,10 @@ namespace _lorvaVia.Service
             if (!BMS.Service.ValidateData(data))
                 return false;
 
-            BMS.CellVoltageLowerLimit = Hex.ParseCellVoltage(parts[0], 0d, 5d);
-            BMS.CellVoltageUpperLimit = Hex.ParseCellVoltage(parts[1], 0d, 5d);
-            BMS.CellTemperatureCharge = Hex.ParseTemperature(parts[2], -40, 80);
-            BMS.CellTemperatureUpperLimit = Hex.ParseTemperature(parts[3], -40, 80);
+            BMS.CellVoltageLowerLimit = Hex.ParseCellVoltage(parts[0], BMS.MinVoltageLimit, BMS.MaxVoltageLimit);
+            BMS.CellVoltageUpperLimit = Hex.ParseCellVoltage(parts[1], BMS.MinVoltageLimit, BMS.MaxVoltageLimit);
+            BMS.CellTemperatureCharge = Hex.ParseTemperature(parts[2], BMS.MinTemperatureLimit, BMS.MaxTemperatureLimit);
+            BMS.CellTemperatureUpperLimit = Hex.ParseTemperature(parts[3], BMS.MinTemperatureLimit, BMS.MaxTemperatureLimit);
             BMS.ChargeRestartPercentage = Hex.ParsePercentage(parts[4]);
             BMS.DischargeRestartPercentage = Hex.ParsePercentage(parts[5]);
 
@@ -277,7 +277,7 @@ namespace _lorvaVia.Service
             if (numberOfSettings > 6)
             {
                 int temperature = Hex.ParseTemperature(parts[6]);
-                if (temperature < -40 || temperature > 80)
+                if (temperature < BMS.MinTemperatureLimit || temperature > BMS.MaxTemperatureLimit)
                 {
                     BMS.CellTemperatureDischarge = BMS.CellTemperatureCharge;       // migration from firmware <= 3.1.X
                 }
@@ -289,22 +289,22 @@ namespace _lorvaVia.Service
 
             if (numberOfSettings > 7)
             {
-                BMS.CellVoltageLow = Hex.ParseCellVoltage(parts[7], 0d, 5d);
+                BMS.CellVoltageLow = Hex.ParseCellVoltage(parts[7], BMS.MinVoltageLimit, BMS.MaxVoltageLimit);
             }
             
             if (numberOfSettings > 8)
             {
-                BMS.CellVoltageNominal = Hex.ParseCellVoltage(parts[8], 0d, 5d);
+                BMS.CellVoltageNominal = Hex.ParseCellVoltage(parts[8], BMS.MinVoltageLimit, BMS.MaxVoltageLimit);
             }
             
             if (numberOfSettings > 9)
             {
-                BMS.CellVoltageLowerLimitHysteresis = Hex.ParseCellVoltageHysteresis(parts[9], 0.01, 2d);
+                BMS.CellVoltageLowerLimitHysteresis = Hex.ParseCellVoltageHysteresis(parts[9], BMS.MinVoltageHysteresisLimit, BMS.MaxVoltageHysteresisLimit);
             }
             
             if (numberOfSettings > 10)
             {
-                BMS.CellVoltageUpperLimitHysteresis = Hex.ParseCellVoltageHysteresis(parts[10], 0.01, 2d);
+                BMS.CellVoltageUpperLimitHysteresis = Hex.ParseCellVoltageHysteresis(parts[10], BMS.MinVoltageHysteresisLimit, BMS.MaxVoltageHysteresisLimit);
             }
 
             _log.Trace("CellVoltageLowerLimit: " + BMS.CellVoltageLowerLimit +
@@ -385,22 +385,22 @@ namespace _lorvaVia.Service
 
             if (numberOfSettings > 5)
             {
-                BMS.ChargeRestartDelay = Hex.ParseRestartDelay(parts[5], 10, 325000);
+                BMS.ChargeRestartDelay = Hex.ParseRestartDelay(parts[5], BMS.MinRestartDelayLimit, BMS.MaxRestartDelayLimit);
             }
 
             if (numberOfSettings > 6)
             {
-                BMS.DischargeRestartDelay = Hex.ParseRestartDelay(parts[6], 10, 325000);
+                BMS.DischargeRestartDelay = Hex.ParseRestartDelay(parts[6], BMS.MinRestartDelayLimit, BMS.MaxRestartDelayLimit);
             }
 
             if (numberOfSettings > 7)
             {
-                BMS.ChargePauseDelay = Hex.ParsePauseDelay(parts[7], 2, 300);
+                BMS.ChargePauseDelay = Hex.ParsePauseDelay(parts[7], BMS.MinPauseDelayLimit, BMS.MaxPauseDelayLimit);
             }
 
             if (numberOfSettings > 8)
             {
-                BMS.DischargePauseDelay = Hex.ParsePauseDelay(parts[8], 2, 300);
+                BMS.DischargePauseDelay = Hex.ParsePauseDelay(parts[8], BMS.MinPauseDelayLimit, BMS.MaxPauseDelayLimit);
             }
 
             if (numberOfSettings > 9)
@@ -415,7 +415,7 @@ namespace _lorvaVia.Service
 
             if (numberOfSettings > 11)
             {
-                BMS.SyncFullTailCurrent = Hex.ParseFullSyncTailCurrent(parts[11], 1d, 25d);
+                BMS.SyncFullTailCurrent = Hex.ParseFullSyncTailCurrent(parts[11], BMS.MinSyncFullTailCurrentLimit, BMS.MaxSyncFullTailCurrentLimit);
             }
 
             _log.Trace("SensorType: " + BMS.SensorType + " CriticalMode: " + BMS.CriticalMode + 

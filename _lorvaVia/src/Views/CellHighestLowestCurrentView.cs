@@ -275,7 +275,7 @@ namespace _lorvaVia.Views
 
         /// <summary>
         /// Zero-pads to at least three digits, e.g. 7 -&gt; "#007", 42 -&gt; "#042". Four or more
-        /// digits are kept whole, e.g. torvolio4 -&gt; "#torvolio4".
+        /// digits are kept whole, e.g. 1024 -&gt; "#1024".
         /// </summary>
         private static string GetDisplayNr(int nr)
         {

@@ -30,9 +30,8 @@ namespace _lorvaVia.Service
         {
             base.OnStart(callback);
 
-            string descr = _hexValue;
             _log.Trace("Writing '" + _value + "' as '" + _hexValue + "' to address '" + _address + "'");
-            WriteCommand(GetCommand(_address, descr));
+            WriteCommand(GetCommand(_address, _hexValue));
         }
 
         public override void OnReceivedCommandResult(bool ok, string message = "")

@@ -132,12 +132,12 @@ namespace _lorvaVia.Service
                 case CellLogTypeEnum.Thigh:
                 case CellLogTypeEnum.TlowDischarge:
                     {
-                        cellLog.Temperature = Hex.ParseTemperature(split[2], -40, 80);
+                        cellLog.Temperature = Hex.ParseTemperature(split[2], BMS.MinTemperatureLimit, BMS.MaxTemperatureLimit);
                         break;
                     }
                 case CellLogTypeEnum.Vlow:
                 case CellLogTypeEnum.Vhigh:
-                    cellLog.Voltage = Hex.ParseCellVoltage(split[2], 0d, 5d);
+                    cellLog.Voltage = Hex.ParseCellVoltage(split[2], BMS.MinVoltageLimit, BMS.MaxVoltageLimit);
                     break;
             }
             cellLog.LogNr = _logNr;

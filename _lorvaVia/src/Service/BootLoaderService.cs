@@ -35,10 +35,10 @@ namespace _lorvaVia.Service
         public BootLoaderService(DeviceConnection deviceConnection)
         {
             _deviceConnection = deviceConnection;
-            // The timer is created stopped (due time and period -1) and only runs while an upload
+            // The timer is created stopped and only runs while an upload
             // is in progress.
             _timeOutTimer = new Timer(TimeOutWriteRom);
-            _timeOutTimer.Change(-1, -1);
+            _timeOutTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace _lorvaVia.Service
         /// </summary>
         void Finish(Exception e = null)
         {
-            _timeOutTimer.Change(-1, -1);
+            _timeOutTimer.Change(Timeout.Infinite, Timeout.Infinite);
             _finished = true;
             Progress = 100;
             _tcs.TrySetResult(e);
@@ -137,10 +137,10 @@ namespace _lorvaVia.Service
         /// </summary>
         static byte[] GetPageData(byte[] binData, int page)
         {
-            var pageData = new byte[128];
-            if ((page + 1) * 128 <= binData.Length)
+            var pageData = new byte[PageSize];
+            if ((page + 1) * PageSize <= binData.Length)
             {
-                Array.Copy(binData, page * 128, pageData, 0, PageSize);
+                Array.Copy(binData, page * PageSize, pageData, 0, PageSize);
             }
             else
             {
@@ -152,7 +152,7 @@ namespace _lorvaVia.Service
                 // Only the final page can take this branch, so the remainder binData.Length %
                 // PageSize is its byte count; an exact multiple of 128 always takes the first
                 // branch.
-                Array.Copy(binData, page * 128, pageData, 0, binData.Length % PageSize);
+                Array.Copy(binData, page * PageSize, pageData, 0, binData.Length % PageSize);
             }
             return pageData;
         }
@@ -186,7 +186,7 @@ namespace _lorvaVia.Service
         {
             if (_finished)
             {
-                _timeOutTimer.Change(-1, -1);
+                _timeOutTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 return;
             }
 
@@ -223,7 +223,7 @@ namespace _lorvaVia.Service
                 switch (_state)
                 {
                     case BootLoaderStateEnum.WriteAddress:
-                        if (datum != 6)
+                        if (datum != AsciiTable.ACK)
                         {
                             continue;
                         }
@@ -252,13 +252,13 @@ namespace _lorvaVia.Service
 
                         if (_receivedCrcByteCounter == 1)
                         {
-                            _receivedCrc |= (ushort)datum;
+                            _receivedCrc |= datum;
                             _log.Trace($"Second CRC byte: '{datum}' CRC: {_receivedCrc}");
                             _receivedCrcByteCounter++;
                             continue;
                         }
 
-                        if (datum != 6)
+                        if (datum != AsciiTable.ACK)
                         {
                             continue;
                         }
@@ -284,7 +284,7 @@ namespace _lorvaVia.Service
                         Finish(new Exception("Failure writing page with correct CRC"));
                         break;
                     case BootLoaderStateEnum.Rebooting:
-                        if (datum != 6)
+                        if (datum != AsciiTable.ACK)
                         {
                             continue;
                         }
@@ -325,8 +325,7 @@ namespace _lorvaVia.Service
             ushort crc = ushort.MaxValue;
             for (var i = 0; i < Data.Length; i++)
             {
-                var c = Convert.ToChar(Data[i]);
-                crc = Crc16Ccitt.Update(crc, (byte)c);
+                crc = Crc16Ccitt.Update(crc, Data[i]);
             }
             return crc;
         }

@@ -15,7 +15,7 @@ namespace _lorvaVia.Service
         private string _addressHigh;
         private int _value;
         private string _hexValue;
-        private bool _writtenLow;
+        private bool _lowPending;
         
         public WriteTwoBytesCommand(BMS bms, DeviceConnection connection, int timeOut, string addressHigh, string addressLow, int value)
             : base(bms, connection, BMSCommandEnum.WriteTwoBytes, timeOut)
@@ -35,10 +35,9 @@ namespace _lorvaVia.Service
 
             // The flag is true while the low byte is still to be written. The next successful
             // result sends it, and the one after that completes the command.
-            _writtenLow = true;
+            _lowPending = true;
             _log.Trace("Writing '" + _value + "' as '" + _hexValue + "' to addresses '" + _addressHigh + "' '" + _addressLow + "'");
-            string descr = _hexValue.Substring(0, 2);
-            WriteCommand(GetCommand(_addressHigh, descr));
+            WriteCommand(GetCommand(_addressHigh, _hexValue.Substring(0, 2)));
         }
 
         public override void OnReceivedCommandResult(bool ok, string message = "")
@@ -49,11 +48,10 @@ namespace _lorvaVia.Service
                 return;
             }
 
-            if (_writtenLow)
+            if (_lowPending)
             {
-                _writtenLow = false;
-                string descr = _hexValue.Substring(2);
-                WriteCommand(GetCommand(_addressLow, descr));
+                _lowPending = false;
+                WriteCommand(GetCommand(_addressLow, _hexValue.Substring(2)));
             }
             else
             {

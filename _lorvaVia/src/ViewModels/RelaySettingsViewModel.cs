@@ -231,23 +231,23 @@ namespace _lorvaVia.ViewModels
         /// Same flow as the other relay commands: skip if unchanged, stop data, send, update model
         /// on success, restart data.
         /// </summary>
-        async void OnFunctionCommand(RelayFunctionEnum position)
+        async void OnFunctionCommand(RelayFunctionEnum function)
         {
-            if (_relay.Function == position)
+            if (_relay.Function == function)
                 return;
 
-            _log.Trace("OnRelayFunctionOverrideCommand: " + position);
+            _log.Trace("OnRelayFunctionOverrideCommand: " + function);
 
             _settingsViewModel.IsEnabled = false;
 
             var error = await _settingsViewModel.BMS.Service.StopData();
             if (error == null)
-                error = await _settingsViewModel.BMS.Service.RelayFunction(_relay.Nr, position);
+                error = await _settingsViewModel.BMS.Service.RelayFunction(_relay.Nr, function);
             if (error != null)
-                await _appViewModel.AlertAsync("Error", "Error changing relay function: " + position.ToString(), "OK", "");
+                await _appViewModel.AlertAsync("Error", "Error changing relay function: " + function.ToString(), "OK", "");
             else
             {
-                _relay.Function = position;
+                _relay.Function = function;
                 _notificationService.ShowToast("Changed relay function");
             }
 

@@ -109,18 +109,17 @@ namespace _lorvaVia.Views
 
         private static void OnPercentagePropertyChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            var bpi = bindable as BatteryPanelImageView;
+            var view = bindable as BatteryPanelImageView;
             // The callback's old and new values are boxed ints, matching the property's declared
             // type.
-            bpi?.UpdatePercentage((int)oldValue, (int)newValue);
+            view?.UpdatePercentage((int)oldValue, (int)newValue);
         }
 
         public int Percentage
         {
             get
             {
-                var p = GetValue(PercentageProperty);
-                return (int)p;
+                return (int)GetValue(PercentageProperty);
             }
 
             set
@@ -131,12 +130,12 @@ namespace _lorvaVia.Views
 
         private static void OnErrorPropertyChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            var bpi = bindable as BatteryPanelImageView;
-            if (bpi != null)
+            var view = bindable as BatteryPanelImageView;
+            if (view != null)
             {
                 // Routes bound changes through the setter so the state view's error flag follows
                 // the property.
-                bpi.ErrorState = (bool)newValue;
+                view.ErrorState = (bool)newValue;
             }
         }
 
@@ -144,8 +143,7 @@ namespace _lorvaVia.Views
         {
             get
             {
-                var ep = GetValue(ErrorStateProperty);
-                return (bool)ep;
+                return (bool)GetValue(ErrorStateProperty);
             }
 
             set
@@ -183,10 +181,9 @@ namespace _lorvaVia.Views
                 img = _statusImages[0];
             }
 
-            var oldImg = _currentImage;
             // The old image is hidden before the new one is shown; if both are the same image it
             // ends visible.
-            oldImg.Opacity = 0;
+            _currentImage.Opacity = 0;
 
             _currentImage = img;
             _currentImage.Opacity = 1;

@@ -234,8 +234,7 @@ namespace _lorvaVia
             stackLayout.Children.Add(supportFrame);
 
             // view initialization
-            var sv = new ScrollView { Content = stackLayout };
-            Content = sv;
+            Content = new ScrollView { Content = stackLayout };
 
             // bindings
             BindingContextChanged += (_, _) =>
@@ -297,9 +296,9 @@ namespace _lorvaVia
         private Frame GetFieldsFrame(string title, FieldLayout fieldLayout, params BaseField[] fields)
         {
             Grid grid = GetFrameGrid(2); // header plus content
-            Label col1 = GetCardTitleLabel(title);
+            Label titleLabel = GetCardTitleLabel(title);
 
-            grid.Children.Add(col1, 0, 0);
+            grid.Children.Add(titleLabel, 0, 0);
 
             if (fieldLayout == null)
             {
@@ -316,8 +315,7 @@ namespace _lorvaVia
             }
 
             grid.Children.Add(fieldLayout, 0, 1);
-            Frame frame = GetFrame(grid);
-            return frame;
+            return GetFrame(grid);
         }
 
         /// <summary>

@@ -311,20 +311,17 @@ namespace _lorvaVia.Service
         {
             // Converts degrees to the raw sensor value the device stores; it is the inverse of
             // Hex.ParseTemperature.
-            var conVal = Hex.ToTemperature(value);
-            return RunCommand(new WriteTwoBytesCommand(_bms, _connection, TimeOut, "060", "061", conVal));
+            return RunCommand(new WriteTwoBytesCommand(_bms, _connection, TimeOut, "060", "061", Hex.ToTemperature(value)));
         }
 
         public Task<Exception> CellTemperatureDischargeLimit(int value)
         {
-            var conVal = Hex.ToTemperature(value);
-            return RunCommand(new WriteTwoBytesCommand(_bms, _connection, TimeOut, "062", "063", conVal));
+            return RunCommand(new WriteTwoBytesCommand(_bms, _connection, TimeOut, "062", "063", Hex.ToTemperature(value)));
         }
 
         public Task<Exception> CellTemperatureUpperLimit(int value)
         {
-            var conVal = Hex.ToTemperature(value);
-            return RunCommand(new WriteTwoBytesCommand(_bms, _connection, TimeOut, "070", "071", conVal));
+            return RunCommand(new WriteTwoBytesCommand(_bms, _connection, TimeOut, "070", "071", Hex.ToTemperature(value)));
         }
 
         public Task<Exception> SensorType(SensorTypeEnum sensorType)
@@ -470,7 +467,7 @@ namespace _lorvaVia.Service
 
             // When the device rejects a command for lack of a PIN, a saved PIN is re-sent so later
             // commands pass; the failed command is not retried.
-            if (!(command is AuthorizeCommand) && exception != null && exception.Message == "Not authorized")
+            if (!(command is AuthorizeCommand) && exception != null && exception.Message == BaseServiceCommand.CommandNotAuthorized)
             {
                 _log.Trace("Not authorized, authorize again");
                 if (AuthorizedDevices.IsDeviceShallowAuthorized(_bms.SerialNumber))
@@ -543,7 +540,7 @@ namespace _lorvaVia.Service
             {
                 switch (c)
                 {
-                    case '\x07':
+                    case AsciiTable.BELL:
                         // Passes the device bell on to the console.
                         Console.WriteLine("\a");
                         continue;

@@ -17,12 +17,12 @@ namespace _lorvaVia.ViewModels
         {
             get
             {
-                // CanClearLog here always returns true, so this command is always enabled.
-                return _showNotCalibratedCommand ??= new Command(OnShowNotCalibratedCommand, CanClearLog);
+                // CanShowNotCalibrated always returns true, so this command is always enabled.
+                return _showNotCalibratedCommand ??= new Command(OnShowNotCalibratedCommand, CanShowNotCalibrated);
             } 
         }        
 
-        bool CanClearLog(object parameter = null)
+        bool CanShowNotCalibrated(object parameter = null)
         {
             return true;
         }

@@ -58,9 +58,9 @@ namespace _lorvaVia.Model
 
             // The enquiry byte is answered by echoing it back. This branch is tested first, so a
             // frame that contains it never reaches any other command.
-            if (dataStr.Contains('\u0005'))
+            if (dataStr.Contains(AsciiTable.ENQ))
             {
-                Write('\u0005'.ToString());
+                Write(AsciiTable.ENQ.ToString());
             }
             else if (dataStr.Contains("PW"))
             {
@@ -966,11 +966,11 @@ namespace _lorvaVia.Model
                 }
                 bms.SolarCurrent = solarCurrent;
 
-                double endUsageEVening = _currentTime >= _startUsageEvening ? (1-(_currentTime-_startEvening/_startEvening-_startUsageEvening))*0.5 : 0;
+                double endUsageEvening = _currentTime >= _startUsageEvening ? (1-(_currentTime-_startEvening/_startEvening-_startUsageEvening))*0.5 : 0;
 
                 if(_updateConsumption==0)
                 {
-                    double consumptionCurrent = bms.ConsumptionCurrent + (_currentTime/_startEvening)*10 + endUsageEVening;
+                    double consumptionCurrent = bms.ConsumptionCurrent + (_currentTime/_startEvening)*10 + endUsageEvening;
 
                     if (consumptionCurrent > 53.8) consumptionCurrent = 53.8;
                     if (consumptionCurrent < 0) consumptionCurrent = 0;
@@ -1033,8 +1033,7 @@ namespace _lorvaVia.Model
 
             // Stored energy is kWh taken from the percentage. For example, 60 % of 2.4 kWh is 1.44
             // kWh, which matches the initial value.
-            var availableCapacity = bms.BatteryStateOfCharge * (bms.BatteryFactoryCapacity / 1000d) / 100d;
-            bms.BatteryEnergyStored = availableCapacity;
+            bms.BatteryEnergyStored = bms.BatteryStateOfCharge * (bms.BatteryFactoryCapacity / 1000d) / 100d;
             bms.SolarEnergyCollectedToday += bms.SolarPower / 10000d;
             bms.EnergyConsumedToday += bms.BatteryVoltage * bms.ConsumptionCurrent / 10000d;
 

@@ -131,7 +131,7 @@ namespace _lorvaVia
         {
             if (Device.Idiom == TargetIdiom.Tablet)
             {
-                // Configuración específica para tabletas
+                // Layout for tablets
                 absoluteLayout.Children.Add(_solarPanelImageView, new Rectangle(0.1, 0, 0.33, 0.29), AbsoluteLayoutFlags.All);
                 absoluteLayout.Children.Add(_solarPanelValuesView, new Rectangle(0.95, 0.08, 0.7, 0.2), AbsoluteLayoutFlags.All);
                 absoluteLayout.Children.Add(_solarActivityView, new Rectangle(0.15, 0.33, 0.2, 0.0625), AbsoluteLayoutFlags.All);
@@ -148,7 +148,7 @@ namespace _lorvaVia
             }
             else
             {
-                // Configuración para otros dispositivos
+                // Layout for other devices
                 absoluteLayout.Children.Add(_solarPanelImageView, new Rectangle(0.15, 0, 0.33, 0.29), AbsoluteLayoutFlags.All);
                 absoluteLayout.Children.Add(_solarPanelValuesView, new Rectangle(0.75, 0.12, 0.5, 0.2), AbsoluteLayoutFlags.All);
                 absoluteLayout.Children.Add(_solarActivityView, new Rectangle(0.2, 0.33, 0.2, 0.0625), AbsoluteLayoutFlags.All);
@@ -171,7 +171,7 @@ namespace _lorvaVia
         {
             if (Device.Idiom == TargetIdiom.Tablet)
             {
-                // Configuración específica para tabletas
+                // Layout for tablets
                 absoluteLayout.Children.Add(_solarPanelImageView, new Rectangle(0.04, 0.1, 0.27, 0.5), AbsoluteLayoutFlags.All);
                 absoluteLayout.Children.Add(_solarPanelValuesView, new Rectangle(0, 0.75, 0.35, 0.2), AbsoluteLayoutFlags.All);
                 absoluteLayout.Children.Add(_solarActivityView, new Rectangle(0.32, 0.3, 0.09, 0.12), AbsoluteLayoutFlags.All);
@@ -184,7 +184,7 @@ namespace _lorvaVia
             }
             else
             {
-                // Configuración para otros dispositivos
+                // Layout for other devices
                 absoluteLayout.Children.Add(_solarPanelImageView, new Rectangle(0.04, 0.1, 0.27, 0.5), AbsoluteLayoutFlags.All);
                 absoluteLayout.Children.Add(_solarPanelValuesView, new Rectangle(0.04, 0.75, 0.3, 0.2), AbsoluteLayoutFlags.All);
                 absoluteLayout.Children.Add(_solarActivityView, new Rectangle(0.32, 0.3, 0.09, 0.12), AbsoluteLayoutFlags.All);

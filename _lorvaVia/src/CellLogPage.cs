@@ -161,14 +161,14 @@ namespace _lorvaVia
 
 			var scrollView = new ScrollView { Content = socHistoryStack };
 
-			var settingsScrollViewer = new ViewSwitcher { Animate = true };
-			settingsScrollViewer.Children.Add(scrollView);
+			var viewSwitcher = new ViewSwitcher { Animate = true };
+			viewSwitcher.Children.Add(scrollView);
 			// Child order must match the tab order: index 0 is the SoC history, index 1 the error
 			// list.
-			settingsScrollViewer.Children.Add(logErrorsGrid);
+			viewSwitcher.Children.Add(logErrorsGrid);
 			// Bound to the same SelectedSegment as the tab host so the shown view follows the
 			// selected tab.
-			settingsScrollViewer.SetBinding(ViewSwitcher.SelectedIndexProperty, new Binding("SelectedSegment"));
+			viewSwitcher.SetBinding(ViewSwitcher.SelectedIndexProperty, new Binding("SelectedSegment"));
 
 			var tabHost = new TabHostView {
 				BackgroundColor = SharedStyles.ToolbarColor,
@@ -233,7 +233,7 @@ namespace _lorvaVia
 			grid.Children.Add(tabHost, 0, 2, 0, 1);
 			// The content spans rows 1 and 2, so the connection indicator in row 2 overlays its
 			// lower left corner.
-			grid.Children.Add(settingsScrollViewer, 0, 2, 1, 3);
+			grid.Children.Add(viewSwitcher, 0, 2, 1, 3);
 			grid.Children.Add(connectionStatus, 0, 1, 2, 3);
 
 			// Sets the margins once before the first size allocation; OnSizeAllocated keeps them
@@ -244,7 +244,7 @@ namespace _lorvaVia
 
 			// ViewModel is kept in step with BindingContext so the tab handler and property
 			// notifications reach the current view model.
-			BindingContextChanged += dt;
+			BindingContextChanged += SetViewModelFromBindingContext;
 		}
 
 		protected override void OnViewModelPropertyChanged(string propertyName)
@@ -267,11 +267,10 @@ namespace _lorvaVia
 			// wide page leaves 600 for the chart; portrait uses no margin.
 			_socChart.Margin = Orientation == OrientationEnum.Landscape ? new Thickness(Width / 6, 0) : new Thickness();
 		}
-		private void dt(object sender, EventArgs args)
+		private void SetViewModelFromBindingContext(object sender, EventArgs args)
 		{
 			// A binding context of another type leaves ViewModel null.
-			var bc = BindingContext as CellLogViewModel;
-			ViewModel = bc;
+			ViewModel = BindingContext as CellLogViewModel;
 		}
 	}
 }

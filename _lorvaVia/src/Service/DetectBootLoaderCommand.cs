@@ -33,7 +33,7 @@ namespace _lorvaVia.Service
             _log.Trace("OnStart write ENQ");
             // "$" is sent once before the first ENQ; after that only ENQ is repeated every 100 ms.
             _deviceConnection.WriteCommand("$");
-            _deviceConnection.WriteCommand('\x05'+"\r");
+            _deviceConnection.WriteCommand(AsciiTable.ENQ + "\r");
 
         }
 
@@ -49,7 +49,7 @@ namespace _lorvaVia.Service
                 return;
             }
             _log.Trace("OnWriteCommand write ENQ");
-            _deviceConnection.WriteCommand('\x05'+"\r");
+            _deviceConnection.WriteCommand(AsciiTable.ENQ + "\r");
         }
 
 
@@ -59,12 +59,12 @@ namespace _lorvaVia.Service
 
             // Both checks run; an ENQ echo and an ACK in the same chunk still end with the
             // Bootloader state.
-            if (dataStr.Contains('\x05'.ToString()))
+            if (dataStr.Contains(AsciiTable.ENQ.ToString()))
             {
                 _log.Trace("OnDataReceived receive ENQ echo");
                 OnSuccess();
             }
-            if (dataStr.Contains('\x06'.ToString()))
+            if (dataStr.Contains(AsciiTable.ACK.ToString()))
             {
                 _log.Trace("OnDataReceived receive ACK!!");
                 ResultState = BMSStateEnum.Bootloader;

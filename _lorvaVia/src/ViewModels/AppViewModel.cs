@@ -635,8 +635,8 @@ namespace _lorvaVia.ViewModels
             Byte[] xmlBytes = await _downloadService.DownloadFileAsync(url, null, default(CancellationToken));
             try
             {
-                XDocument XMLdocument = XDocument.Load(new StringReader(Encoding.UTF8.GetString(xmlBytes)));
-                var firmwareInfo = XMLdocument.Element("SmartBMS");
+                XDocument xmlDocument = XDocument.Load(new StringReader(Encoding.UTF8.GetString(xmlBytes)));
+                var firmwareInfo = xmlDocument.Element("SmartBMS");
                 if (firmwareInfo != null)
                 {
                     Version version;
@@ -648,8 +648,7 @@ namespace _lorvaVia.ViewModels
                     }
                     var firmwareUrl = (string)firmwareInfo.Element("firmwareURL");
                     _log.Trace("Release firmware version: " + version?.ToString());
-                    var releaseFirmware = new FirmwareFile() { Url = firmwareUrl, FirmwareVersion = version };
-                    BMS.ReleaseFirmwareFile = releaseFirmware;
+                    BMS.ReleaseFirmwareFile = new FirmwareFile() { Url = firmwareUrl, FirmwareVersion = version };
 
                     // Release candidate
                     var releaseCandidateElement = firmwareInfo.Element("releaseCandidate");
@@ -661,8 +660,7 @@ namespace _lorvaVia.ViewModels
                         }
                         firmwareUrl = (string)releaseCandidateElement.Element("firmwareURL");
                         _log.Trace("Release candidate firmware version: " + version?.ToString());
-                        var candidateFirmware = new FirmwareFile() { Url = firmwareUrl, FirmwareVersion = version };
-                        BMS.ReleaseCandidateFirmwareFile = candidateFirmware;
+                        BMS.ReleaseCandidateFirmwareFile = new FirmwareFile() { Url = firmwareUrl, FirmwareVersion = version };
                     }
                 }
             }
@@ -833,13 +831,13 @@ namespace _lorvaVia.ViewModels
                     }
                     else
                     {
-                        if (ex.Message == "Not authorized")
+                        if (ex.Message == BaseServiceCommand.CommandNotAuthorized)
                         {
                             _log.Trace("CheckReadSettingsGen3: Not authorized, remove PIN from settings");
                             AuthorizedDevices.RemoveDevice(BMS.SerialNumber);
                             await AlertAsync("Not authorized", "Incorrect PIN", "OK", "");
                         }
-                        else if (ex.Message != "No connection")
+                        else if (ex.Message != BaseServiceCommand.CommandNoConnection)
                         {
                             _notificationService.ShowToast("Communication error");
                         }
@@ -894,7 +892,7 @@ namespace _lorvaVia.ViewModels
 
                     BatteryChemistryEnum batteryChemistry = BatteryParametersPreset.MatchProfile(BMS, BMS.FirmwareVersion);
 
-                    // If changying to profile earlier than 3.30, it does not send Cells and Thermistors
+                    // If changing to profile earlier than 3.30, it does not send Cells and Thermistors
                     // in profileWrite
                     // We change cell values in firmware 3.30
                     BMS.CustomCellParameters = batteryChemistry == BatteryChemistryEnum.Unknown;
@@ -1099,7 +1097,7 @@ namespace _lorvaVia.ViewModels
 
                 device.IsPreferred = false;
 
-                // Clear preferred device from setings
+                // Clear preferred device from settings
                 Settings.PreferredDeviceSerial = string.Empty;
                 Connection.PreferredSerialNumber = string.Empty;
 

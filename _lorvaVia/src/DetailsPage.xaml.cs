@@ -12,11 +12,11 @@ namespace _lorvaVia
     public class DetailsPage : BaseContentPage<DetailsViewModel>
     {
         /// <summary>
-        /// Assigned once in the constructor; the null! initialisers only satisfy nullable analysis.
+        /// Assigned once in the constructor.
         /// </summary>
-        readonly CellOverviewState _cellOverviewState = null!;
-        readonly CellHighestLowestCurrentView _cellHighestLowestCurrent = null!;
-        readonly BatteryInfoView _batteryInfoState = null!;
+        readonly CellOverviewState _cellOverviewState;
+        readonly CellHighestLowestCurrentView _cellHighestLowestCurrent;
+        readonly BatteryInfoView _batteryInfoState;
 
         public DetailsPage()
         {
@@ -27,7 +27,7 @@ namespace _lorvaVia
             this.SetBinding(Plugin.Badge.Abstractions.TabBadge.BadgeTextProperty, new Binding("BadgeText"));
 
             // Top padding only on iOS; other platforms get 0 at the top.
-            Padding = new Thickness(10, Device.RuntimePlatform == "iOS" ? 10 : 0, 10, 5);
+            Padding = new Thickness(10, Device.RuntimePlatform == Device.iOS ? 10 : 0, 10, 5);
             BackgroundColor = Color.Black;
             if (App.ShowLayout)
             {

@@ -16,8 +16,8 @@ namespace _lorvaVia.Model
         public int Nr { get => _nr; set => SetProperty(ref _nr, value); }
 
         /// <summary>
-        /// Pads the number to at least three digits, so 7 shows as "#007" and torvolio4 as
-        /// "#torvolio4".
+        /// Pads the number to at least three digits, so 7 shows as "#007" and 1024 as
+        /// "#1024".
         /// </summary>
         public string DisplayNr { get => $"#{Nr:000}"; }
 

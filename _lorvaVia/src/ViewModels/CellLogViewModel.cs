@@ -467,7 +467,7 @@ namespace _lorvaVia.ViewModels
             await BMS.Service.EnableData(false);
             // The local log is cleared even when the device clear fails. A non-null result signals
             // that failure.
-            var res = await BMS.Service.ClearCellLog();
+            var exception = await BMS.Service.ClearCellLog();
 
             BMS.ClearCellLogs();
 
@@ -475,8 +475,8 @@ namespace _lorvaVia.ViewModels
 
             _notificationService.HideOverlay();
             
-            if (res != null)
-                await AppViewModel.AlertAsync("Clear log failed", $"Failed to clear cell log: {res.Message}", "OK", "");
+            if (exception != null)
+                await AppViewModel.AlertAsync("Clear log failed", $"Failed to clear cell log: {exception.Message}", "OK", "");
         }
 
 
@@ -582,7 +582,7 @@ namespace _lorvaVia.ViewModels
 		/// </summary>
 		static LineChart CreateChart()
 		{
-			var c = new LineChart
+			var chart = new LineChart
 			{
 
 				Padding = 20,
@@ -597,7 +597,7 @@ namespace _lorvaVia.ViewModels
 
 			// The series range equals the axis ranges so that points use the same hour and percent
 			// units.
-			c.Series = new DataPointSeries
+			chart.Series = new DataPointSeries
 			{
 				MinX = 0,
 				MaxX = 168,
@@ -623,7 +623,7 @@ namespace _lorvaVia.ViewModels
 				BackgroundColor = System.Drawing.Color.Transparent
 			};
 
-			c.XAxis.MajorGrid = new GridStyle
+			chart.XAxis.MajorGrid = new GridStyle
 			{
 				Interval = 5,
 				LineColor = System.Drawing.Color.FromArgb(125, 236, 236, 236),
@@ -646,7 +646,7 @@ namespace _lorvaVia.ViewModels
 				BackgroundColor = System.Drawing.Color.Transparent
 			};
 
-			c.YAxis.MajorGrid = new GridStyle
+			chart.YAxis.MajorGrid = new GridStyle
 			{
 				Interval = 5,
 				LineColor = System.Drawing.Color.FromArgb(125, 236, 236, 236),
@@ -657,7 +657,7 @@ namespace _lorvaVia.ViewModels
 				Label = new ChartLabel() { TextSize = 20, Padding = 2, Align = TextAlign.Center, Orientation = TextOrientation.Vertical, Text = "SoC" }
 			};
 
-			return c;
+			return chart;
 		}
 
         #endregion

@@ -149,8 +149,8 @@ namespace _lorvaVia.ViewModels
             SolarPeakPower = new DoubleEntryViewModel()
             {
                 Title = "Solar peak power",
-                Minimum = 0, // 0 kW
-                Maximum = 100000, // 100 kW
+                Minimum = BMS.MinSolarPeakPower, // 0 kW
+                Maximum = BMS.MaxSolarPeakPower, // 100 kW
                 FormatString = "#0.00",
                 PlaceHolderFormatString = "0",
                 Unit = "kW",
@@ -164,8 +164,8 @@ namespace _lorvaVia.ViewModels
             InverterPeakPower = new DoubleEntryViewModel()
             {
                 Title = "Inverter peak power",
-                Minimum = 0, // 0 kW
-                Maximum = 100000, // 100 kW
+                Minimum = BMS.MinInverterPeakPower, // 0 kW
+                Maximum = BMS.MaxInverterPeakPower, // 100 kW
                 FormatString = "#0.00",
                 PlaceHolderFormatString = "0",
                 Unit = "kW",
@@ -179,8 +179,8 @@ namespace _lorvaVia.ViewModels
             BatteryFactoryCapacity = new DoubleEntryViewModel()
             {
                 Title = "Battery capacity",
-                Minimum = 100, // 0.1 kWh
-                Maximum = 1000000, // 1000 kWh
+                Minimum = BMS.MinBatteryFactoryCapacityLimit, // 0.1 kWh
+                Maximum = BMS.MaxBatteryFactoryCapacityLimit, // 1000 kWh
                 FormatString = "#0.0",
                 PlaceHolderFormatString = "0",
                 Unit = "kWh",
@@ -274,8 +274,8 @@ namespace _lorvaVia.ViewModels
             ChargePauseDelay = new IntegerEntryViewModel()
             {
                 Title = "Charge pause delay",
-                Minimum = 2, // 2 sec
-                Maximum = 300, // 5 min
+                Minimum = BMS.MinPauseDelayLimit, // 2 sec
+                Maximum = BMS.MaxPauseDelayLimit, // 5 min
                 FormatString = "0",
                 PlaceHolderFormatString = "0",
                 Unit = "s",
@@ -288,8 +288,8 @@ namespace _lorvaVia.ViewModels
             ChargeRestartDelay = new IntegerEntryViewModel()
             {
                 Title = "Charge restart delay",
-                Minimum = 10, // 10 sec
-                Maximum = 325000, // 90h
+                Minimum = BMS.MinRestartDelayLimit, // 10 sec
+                Maximum = BMS.MaxRestartDelayLimit, // 90h
                 FormatString = "0",
                 PlaceHolderFormatString = "0",
                 Unit = "s",
@@ -316,8 +316,8 @@ namespace _lorvaVia.ViewModels
             DischargePauseDelay = new IntegerEntryViewModel()
             {
                 Title = "Discharge pause delay",
-                Minimum = 2, // 2 sec
-                Maximum = 300, // 5 min
+                Minimum = BMS.MinPauseDelayLimit, // 2 sec
+                Maximum = BMS.MaxPauseDelayLimit, // 5 min
                 FormatString = "0",
                 PlaceHolderFormatString = "0",
                 Unit = "s",
@@ -330,8 +330,8 @@ namespace _lorvaVia.ViewModels
             DischargeRestartDelay = new IntegerEntryViewModel()
             {
                 Title = "Discharge restart delay",
-                Minimum = 10, // 10 sec restart delay
-                Maximum = 325000, // 90h restart delay
+                Minimum = BMS.MinRestartDelayLimit, // 10 sec restart delay
+                Maximum = BMS.MaxRestartDelayLimit, // 90h restart delay
                 FormatString = "0",
                 PlaceHolderFormatString = "0",
                 Unit = "s",
@@ -344,8 +344,8 @@ namespace _lorvaVia.ViewModels
             SyncFullTailCurrent = new DoubleEntryViewModel()
             {
                 Title = "Sync SoC to full below charge rate",
-                Minimum = 1.0, // 1%
-                Maximum = 25.0, // 25 %
+                Minimum = BMS.MinSyncFullTailCurrentLimit, // 1%
+                Maximum = BMS.MaxSyncFullTailCurrentLimit, // 25 %
                 FormatString = "#0.0",
                 PlaceHolderFormatString = "0",
                 Unit = "%",
@@ -372,8 +372,8 @@ namespace _lorvaVia.ViewModels
             CellVoltageLowerLimit = new DoubleEntryViewModel()
             {
                 Title = "V min",
-                Minimum = 0,
-                Maximum = 5, // 0 ... 5 V
+                Minimum = BMS.MinVoltageLimit,
+                Maximum = BMS.MaxVoltageLimit, // 0 ... 5 V
                 FormatString = "0.00",
                 PlaceHolderFormatString = "0.00",
                 Unit = "volt",
@@ -386,8 +386,8 @@ namespace _lorvaVia.ViewModels
             CellVoltageLow = new DoubleEntryViewModel()
             {
                 Title = "V low",
-                Minimum = 0,
-                Maximum = 5, // 0 ... 5 V
+                Minimum = BMS.MinVoltageLimit,
+                Maximum = BMS.MaxVoltageLimit, // 0 ... 5 V
                 FormatString = "0.00",
                 PlaceHolderFormatString = "0.00",
                 Unit = "volt",
@@ -400,8 +400,8 @@ namespace _lorvaVia.ViewModels
             CellVoltageNominal = new DoubleEntryViewModel()
             {
                 Title = "V nominal",
-                Minimum = 0,
-                Maximum = 5, // 0 ... 5 V
+                Minimum = BMS.MinVoltageLimit,
+                Maximum = BMS.MaxVoltageLimit, // 0 ... 5 V
                 FormatString = "0.00",
                 PlaceHolderFormatString = "0.00",
                 Unit = "volt",
@@ -414,8 +414,8 @@ namespace _lorvaVia.ViewModels
             CellVoltageUpperLimit = new DoubleEntryViewModel()
             {
                 Title = "V max",
-                Minimum = 0,
-                Maximum = 5, // 0 ... 5 V
+                Minimum = BMS.MinVoltageLimit,
+                Maximum = BMS.MaxVoltageLimit, // 0 ... 5 V
                 FormatString = "0.00",
                 PlaceHolderFormatString = "0.00",
                 Unit = "volt",
@@ -428,8 +428,8 @@ namespace _lorvaVia.ViewModels
             CellVoltageLowerLimitHysteresis = new DoubleEntryViewModel()
             {
                 Title = "V min hysteresis",
-                Minimum = 0.01,
-                Maximum = 2,
+                Minimum = BMS.MinVoltageHysteresisLimit,
+                Maximum = BMS.MaxVoltageHysteresisLimit,
                 FormatString = "0.00",
                 PlaceHolderFormatString = "0.00",
                 Unit = "volt",
@@ -442,8 +442,8 @@ namespace _lorvaVia.ViewModels
             CellVoltageUpperLimitHysteresis = new DoubleEntryViewModel()
             {
                 Title = "V max hysteresis",
-                Minimum = 0.01,
-                Maximum = 2,
+                Minimum = BMS.MinVoltageHysteresisLimit,
+                Maximum = BMS.MaxVoltageHysteresisLimit,
                 FormatString = "0.00",
                 PlaceHolderFormatString = "0.00",
                 Unit = "volt",
@@ -456,8 +456,8 @@ namespace _lorvaVia.ViewModels
             CellVoltageBalance = new DoubleEntryViewModel()
             {
                 Title = "V balance",
-                Minimum = 0,
-                Maximum = 5, // 0 ... 5 V
+                Minimum = BMS.MinVoltageLimit,
+                Maximum = BMS.MaxVoltageLimit, // 0 ... 5 V
                 IsEditable = false,
                 FormatString = "0.00",
                 PlaceHolderFormatString = "0.00",
@@ -473,8 +473,8 @@ namespace _lorvaVia.ViewModels
             CellTemperatureChargeLimit = new IntegerEntryViewModel()
             {
                 Title = "T min charge",
-                Minimum = -40, // -40 °C
-                Maximum = 80, // 80 °C
+                Minimum = BMS.MinTemperatureLimit, // -40 °C
+                Maximum = BMS.MaxTemperatureLimit, // 80 °C
                 FormatString = "0",
                 PlaceHolderFormatString = "0",
                 Unit = "°C",
@@ -487,8 +487,8 @@ namespace _lorvaVia.ViewModels
             CellTemperatureDischargeLimit = new IntegerEntryViewModel()
             {
                 Title = "T min discharge",
-                Minimum = -40, // -40 °C
-                Maximum = 80, // 80 °C
+                Minimum = BMS.MinTemperatureLimit, // -40 °C
+                Maximum = BMS.MaxTemperatureLimit, // 80 °C
                 FormatString = "0",
                 PlaceHolderFormatString = "0",
                 Unit = "°C",
@@ -501,8 +501,8 @@ namespace _lorvaVia.ViewModels
             CellTemperatureUpperLimit = new IntegerEntryViewModel()
             {
                 Title = "T max",
-                Minimum = -40, // -40 °C
-                Maximum = 80, // 80°C
+                Minimum = BMS.MinTemperatureLimit, // -40 °C
+                Maximum = BMS.MaxTemperatureLimit, // 80°C
                 FormatString = "0",
                 PlaceHolderFormatString = "0",
                 Unit = "°C",
@@ -678,7 +678,7 @@ namespace _lorvaVia.ViewModels
                 case nameof(BMS.FirmwareVersion):
                 case nameof(BMS.ReleaseCandidateFirmwareFile):
                     FirmwareUpdateChannel.SelectedOption = FirmwareUpdateChannel.TranslateToOption(BMS.FirmwareUpdateChannel);
-                    FirmwareFile firmwareFile = new FirmwareFile();
+                    FirmwareFile firmwareFile;
                     switch (BMS.FirmwareUpdateChannel)
                     {
                         case FirmwareUpdateChannelEnum.Release:
@@ -738,7 +738,7 @@ namespace _lorvaVia.ViewModels
             SolarPeakPower.IsEnabled = IsConfigurable;
             InverterPeakPower.IsEnabled = IsConfigurable;
             BatteryFactoryCapacity.IsEnabled = IsConfigurable;
-            BatteryFactoryCapacity.Title = BMS.FirmwareVersion >= new Version(3, 3, 0) ? "Battery factory capacity" : "Battery capacity";
+            BatteryFactoryCapacity.Title = BMS.FirmwareVersion >= BMS.Firmware3_3_0 ? "Battery factory capacity" : "Battery capacity";
 
             CellVoltageBalance.Title = BMS.IsGen3OrNewer ? "V balance" : "V bypass";
 
@@ -1197,8 +1197,8 @@ namespace _lorvaVia.ViewModels
             if (!BMS.Connected) return;
 
             IsEnabled = false;
-            var r = await BMS.Service.StopData();
-            if (r != null)
+            var exception = await BMS.Service.StopData();
+            if (exception != null)
             {
                 await BMS.Service.StartData();
                 IsEnabled = true;
@@ -1264,8 +1264,8 @@ namespace _lorvaVia.ViewModels
             if (!BMS.Connected) return;
 
             IsEnabled = false;
-            var r = await BMS.Service.StopData();
-            if (r != null)
+            var exception = await BMS.Service.StopData();
+            if (exception != null)
             {
                 await BMS.Service.StartData();
                 IsEnabled = true;
@@ -1317,8 +1317,8 @@ namespace _lorvaVia.ViewModels
 
             Settings.NewPIN = pin;
             var exception = await BMS.Service.StoreNewPIN(pin);
-            var exception2 = await BMS.Service.ReadPIN();
-            if (exception == null && exception2 == null)
+            var readException = await BMS.Service.ReadPIN();
+            if (exception == null && readException == null)
             {
                 if (BMS.PIN == Settings.NewPIN)
                 {
@@ -2480,7 +2480,7 @@ namespace _lorvaVia.ViewModels
                     return;
                 }
 
-                FirmwareFile firmwareFile = new FirmwareFile();
+                FirmwareFile firmwareFile;
                 switch (BMS.FirmwareUpdateChannel)
                 {
                     case FirmwareUpdateChannelEnum.Release:
@@ -2664,13 +2664,13 @@ namespace _lorvaVia.ViewModels
                 return;
             }
 
-            var newLine = Environment.NewLine + Environment.NewLine + Environment.NewLine + "--" + Environment.NewLine;
-            newLine = newLine + "App: " + versionProvider.Version + ", build " + versionProvider.Build + Environment.NewLine;
-            newLine += $"Device: {DeviceInfo.Manufacturer} {DeviceInfo.Platform} {DeviceInfo.Version} {DeviceInfo.Model} {DeviceInfo.Name} {Environment.NewLine}";
+            var body = Environment.NewLine + Environment.NewLine + Environment.NewLine + "--" + Environment.NewLine;
+            body = body + "App: " + versionProvider.Version + ", build " + versionProvider.Build + Environment.NewLine;
+            body += $"Device: {DeviceInfo.Manufacturer} {DeviceInfo.Platform} {DeviceInfo.Version} {DeviceInfo.Model} {DeviceInfo.Name} {Environment.NewLine}";
             
             var files = GetLogFiles();
 
-            emailService.OpenEmail("feedback@vendor.example", "Feedback " + App.Name, newLine, files.ToArray());
+            emailService.OpenEmail("feedback@vendor.example", "Feedback " + App.Name, body, files.ToArray());
         }
 
         private List<string> GetLogFiles()

@@ -81,7 +81,6 @@ namespace _lorvaVia.Service
                     _startIndex = 0;
                 }
 
-                string historyData = parts[1];
                 for (int i = 0; i < DAYS_PER_BLOCK; i++)
                 {
                     double lowest = Hex.ParseVoltageExtreme(parts[1 + i * 2]);

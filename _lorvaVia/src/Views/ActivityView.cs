@@ -47,10 +47,10 @@ namespace _lorvaVia.Views
 
         private static void OnOrientationPropertyChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            var aiv = bindable as ActivityView;
-            if (aiv != null)
+            var view = bindable as ActivityView;
+            if (view != null)
             {
-                    aiv.UpdateUi();
+                    view.UpdateUi();
             }
         }
 

@@ -796,8 +796,7 @@ namespace _lorvaVia.Model
 
         private void UpdateNrCellsWithErrors()
         {
-            var count = Cells.Count(x => x.TemperatureError || x.VoltageError);
-            NrCellsWithErrors = count;
+            NrCellsWithErrors = Cells.Count(x => x.TemperatureError || x.VoltageError);
         }
 
         /// <summary>
@@ -1014,16 +1013,16 @@ namespace _lorvaVia.Model
         /// </summary>
         public void ParseStatusByte1(BMS bms, int state)
         {
-            var b = BitConverter.GetBytes(state).ToList()[0];
-            var b1 = new BitArray(new byte[] { b });
-            bms.AllowToCharge = b1[0];                 // AllowToCharge
-            bms.AllowToDischarge = b1[1];              // AllowToDischarge
-            bms.CommunicationError = b1[2];            // CommunicationError
-            bms.ExceedVmin = b1[3];                    // ExceedVmin
-            bms.ExceedVmax = b1[4];                    // ExceedVmax
-            bms.ExceedTmin = b1[5];                    // ExceedTmin
-            bms.ExceedTmax = b1[6];                    // ExceedTmax
-            bms.StateOfChargeNotCalibrated = b1[7];    // StateOfChargeNotCalibrated
+            var lowByte = BitConverter.GetBytes(state).ToList()[0];
+            var bits = new BitArray(new byte[] { lowByte });
+            bms.AllowToCharge = bits[0];               // AllowToCharge
+            bms.AllowToDischarge = bits[1];            // AllowToDischarge
+            bms.CommunicationError = bits[2];          // CommunicationError
+            bms.ExceedVmin = bits[3];                  // ExceedVmin
+            bms.ExceedVmax = bits[4];                  // ExceedVmax
+            bms.ExceedTmin = bits[5];                  // ExceedTmin
+            bms.ExceedTmax = bits[6];                  // ExceedTmax
+            bms.StateOfChargeNotCalibrated = bits[7];  // StateOfChargeNotCalibrated
             // ErrorState covers the communication error and the four limit flags.
             // StateOfChargeNotCalibrated does not raise it.
             bms.ErrorState = bms.CommunicationError || bms.ExceedVmin || bms.ExceedVmax || bms.ExceedTmin || bms.ExceedTmax;
@@ -1043,16 +1042,16 @@ namespace _lorvaVia.Model
         /// </summary>
         public void ParseStatusByte2(BMS bms, int state)
         {
-            var b = BitConverter.GetBytes(state).ToList()[0];
-            var b1 = new BitArray(new byte[] { b });
-            bms.EarlyWarning = b1[1];                  // EarlyWarning
-            bms.ExceedTminCharge = b1[2];              // ExceedTminCharge
-            bms.ExceedTminDischarge = b1[3];           // ExceedTminDischarge
+            var lowByte = BitConverter.GetBytes(state).ToList()[0];
+            var bits = new BitArray(new byte[] { lowByte });
+            bms.EarlyWarning = bits[1];                // EarlyWarning
+            bms.ExceedTminCharge = bits[2];            // ExceedTminCharge
+            bms.ExceedTminDischarge = bits[3];         // ExceedTminDischarge
             for (int i = 1; i <= 4; i++)
             {
                 if (bms.Relays.ContainsKey(i))
                 {
-                    bms.Relays[i].IsClosed = b1[4 + (i - 1)]; // Relay1, Relay2, Relay3, Relay4
+                    bms.Relays[i].IsClosed = bits[4 + (i - 1)]; // Relay1, Relay2, Relay3, Relay4
                 }
             }
         }
@@ -1252,7 +1251,7 @@ namespace _lorvaVia.Model
             var splitted = data.Split('_');
             var message = splitted[0].Trim().Replace("\r", "");
             if (string.IsNullOrEmpty(message) || message.Length != 1) return;
-            int l = 0;
+            int fieldCount = 0;
             switch (message)
             {
                 case "U":
@@ -1284,8 +1283,8 @@ namespace _lorvaVia.Model
                     break;
                 case "T":
                     // Gen 3 and newer append a sixth field holding the latest cell log index.
-                    l = IsGen3OrNewer ? 6 : 5;
-                    if (splitted.Length != l)
+                    fieldCount = IsGen3OrNewer ? 6 : 5;
+                    if (splitted.Length != fieldCount)
                     {
                         return;
                     }
@@ -1376,28 +1375,28 @@ namespace _lorvaVia.Model
                     }
                     // Cell numbers stay unique because a cell is added only when this lookup finds
                     // none. A duplicate number would make SingleOrDefault throw.
-                    var cell2 = Cells.SingleOrDefault(x => x.Nr == cellNr);
+                    var cellToUpdate = Cells.SingleOrDefault(x => x.Nr == cellNr);
                     var newCell = false;
-                    if (cell2 == null)
+                    if (cellToUpdate == null)
                     {
-                        cell2 = new Cell { Nr = cellNr };
+                        cellToUpdate = new Cell { Nr = cellNr };
                         newCell = true;
                     }
-                    cell2.Voltage = voltage;
-                    cell2.VoltageBalance = voltage >= BalanceVoltage;
-                    cell2.VoltageError = voltage <= CellVoltageLowerLimit || voltage >= CellVoltageUpperLimit;
-                    cell2.Temperature = temperature;
-                    cell2.TemperatureError = temperature <= CellTemperatureCharge || temperature >= CellTemperatureUpperLimit;
+                    cellToUpdate.Voltage = voltage;
+                    cellToUpdate.VoltageBalance = voltage >= BalanceVoltage;
+                    cellToUpdate.VoltageError = voltage <= CellVoltageLowerLimit || voltage >= CellVoltageUpperLimit;
+                    cellToUpdate.Temperature = temperature;
+                    cellToUpdate.TemperatureError = temperature <= CellTemperatureCharge || temperature >= CellTemperatureUpperLimit;
                     // After each accepted line exactly one cell has IsLastUpdated set: the one
                     // just written.
                     Cells.ForEach(x => x.IsLastUpdated = false);
-                    cell2.IsLastUpdated = true;
+                    cellToUpdate.IsLastUpdated = true;
                     // An existing cell is updated in place and raises no "Cells" notification.
                     // Only a new cell goes through AddCell, which sorts, recounts errors and
                     // notifies.
                     if (newCell)
                     {
-                        AddCell(cell2);
+                        AddCell(cellToUpdate);
                     }
                     break;
                 case "E":
@@ -1445,8 +1444,7 @@ namespace _lorvaVia.Model
                     var hours = Hex.ParseInt(time[0]);
                     var minutes = Hex.ParseInt(time[1]);
                     var now = DateTime.Now;
-                    var d = new DateTime(now.Year, now.Month, now.Day, hours, minutes, 0);
-                    Time = d;
+                    Time = new DateTime(now.Year, now.Month, now.Day, hours, minutes, 0);
 
                     // On Gen 3 firmware below 3.3.0, battery totals are offered only when
                     // production and consumption cannot be measured. Both totals are then set to

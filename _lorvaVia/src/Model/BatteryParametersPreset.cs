@@ -177,13 +177,13 @@ namespace _lorvaVia.Model
         }
 
         /// <summary>
-        /// Returns the shared preset instance, not a copy. It returns null for Unknown, for the
-        /// zero value, or for a chemistry with no preset. SingleOrDefault would throw if two
+        /// Returns the shared preset instance, not a copy. It returns null for Unknown, for
+        /// Other, or for a chemistry with no preset. SingleOrDefault would throw if two
         /// presets had the same chemistry.
         /// </summary>
         public static BatteryParametersPreset GetPreset(BatteryChemistryEnum chemistry)
         {
-            if (chemistry == BatteryChemistryEnum.Unknown || chemistry == 0)
+            if (chemistry == BatteryChemistryEnum.Unknown || chemistry == BatteryChemistryEnum.Other)
                 return null;
 
             return Profiles.SingleOrDefault((x) =>

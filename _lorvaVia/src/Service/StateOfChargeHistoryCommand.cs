@@ -85,8 +85,7 @@ namespace _lorvaVia.Service
                 for (int i = 0; i < 12; i++)
                 {
                     // An unparseable byte becomes -1 and is filtered out later.
-                    int value = Hex.ParseInt(historyData.Substring(i * 2, 2), -1); 
-                    _values[_valueIndex] = value;
+                    _values[_valueIndex] = Hex.ParseInt(historyData.Substring(i * 2, 2), -1);
 
                     _valueIndex ++;
                 }
