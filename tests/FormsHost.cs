@@ -18,7 +18,7 @@ namespace lorvaVia.Tests
 					return;
 				// The platform services are loaded, as in the app's package, before Forms first
 				// scans the loaded assemblies for its dependencies.
-				System.Reflection.Assembly.Load("velreRiaAndroid");
+				System.Reflection.Assembly.Load("_velreRiaAndroid");
 				MainLoop.Main.Start();
 				MainLoop.Main.Invoke(() => Xamarin.Forms.Forms.Init(Application.Context, null));
 				_started = true;

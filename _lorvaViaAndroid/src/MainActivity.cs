@@ -64,13 +64,13 @@ namespace _lorvaViaAndroid
             // builds a new instance on every read, so it is read only here.
             NativeConnection = versionService.IsEmulator ? EmulatorConnection : InitConnection();
             _app = new App(this, new SettingsAndroid(this));
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
             
             _lorvaVia.Service.BMSSettings settings = App.AppViewModel.Settings;
-            // Delegate.Combine appends this handler to any already attached, so each OnCreate adds
-            // another subscription to the same settings object.
-            settings.RotationPreferenceChanged = (Action)Delegate.Combine(settings.RotationPreferenceChanged, new Action(RotationPreferenceChanged));
+            // The handler is appended to any already attached, so each OnCreate adds another
+            // subscription to the same settings object.
+            settings.RotationPreferenceChanged += RotationPreferenceChanged;
             // Applied once by hand so the stored choice takes effect before the first page is
             // shown, not only after the user next changes it.
             this.RotationPreferenceChanged();
@@ -105,7 +105,7 @@ namespace _lorvaViaAndroid
             // A missing adapter and a switched-off adapter both start as PoweredOff; only an
             // enabled adapter starts as PoweredOn.
             bleAndroid.State = bluetoothManager.Adapter == null || !bluetoothManager.Adapter.IsEnabled ? ConnectionStateEnum.PoweredOff : ConnectionStateEnum.PoweredOn;
-            return (DeviceConnection)bleAndroid;
+            return bleAndroid;
         }
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Android.Content.PM.Permission[] grantResults)
         {
@@ -120,9 +120,9 @@ namespace _lorvaViaAndroid
         {
             base.OnActivityResult(requestCode, result, intent);
 
-            // Request code 2 with an Ok result turns the adapter on; any other code or result
-            // leaves it as it is.
-            if ((requestCode == 2) && ((int)result == (int)Result.Ok))
+            // The Bluetooth enable request with an Ok result turns the adapter on; any other code or
+            // result leaves it as it is.
+            if ((requestCode == (int)BluetoothRequestEnum.Enable) && (result == Result.Ok))
             {
                 BluetoothAdapter.DefaultAdapter.Enable();
             }
